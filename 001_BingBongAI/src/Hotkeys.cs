@@ -141,7 +141,7 @@ internal sealed class Hotkeys : MonoBehaviour
         {
             (string, object)[] args = [("key", Plugin.SettingsKey.Value.ToUpperInvariant()),
                 ("tab", Lang.Get("settings.tab_behaviour")), ("setting", Lang.Get("settings.enabled"))];
-            Player host = Net.Brain.Current;
+            Photon.Realtime.Player host = Net.Brain.Current;
             // In a lobby where another player is the brain, the message names that player, because
             // only their setting counts.
             Messages.Show(host != null && !host.IsLocal
@@ -260,7 +260,7 @@ internal sealed class Hotkeys : MonoBehaviour
                     Messages.Show(Lang.Get("msg.not_heard"));
                     return;
                 }
-                BrainNet.AskByVoice(onRecord, pcm);
+                BrainNet.AskByVoice(onRecord, pcm, MicRecorder.SampleRate);
                 return;
             }
 
@@ -287,7 +287,7 @@ internal sealed class Hotkeys : MonoBehaviour
             }
             // The squish plays only when a question is really accepted, with the toy held and the
             // brain idle.
-            if (!BingBongBrain.Busy && onRecord.Instance != null && onRecord.Spot == Spot.Held)
+            if (!BingBongBrain.Busy && onRecord.Instance != null && onRecord.Spot == BingBongSpot.Hand)
             {
                 AskPatch.Squish(onRecord.Instance);
             }

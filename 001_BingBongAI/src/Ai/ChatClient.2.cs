@@ -6,7 +6,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Threading;
-using BingBongAI.Log;
 using UnityEngine.Networking;
 
 namespace BingBongAI.Ai;

@@ -36,7 +36,7 @@ internal static class ReplyCleaner
     private static readonly Regex s_bracketDirection =
         new Regex(@"(^|(?<=[.!?…]\s*)|(?<=[。！？]))\s*[\(\[（【][^()\[\]（）【】]{1,100}[\)\]）】]\s*|\s*[\(\[（【][^()\[\]（）【】]{1,100}[\)\]）】]\s*$");
 
-    private static readonly Regex s_spaceAfterFullStop = new Regex(@"");
+    private static readonly Regex s_spaceAfterFullStop = new Regex(@"(?<=[。！？])\s");
 
     private static readonly Regex s_richTextTag = new Regex(@"</?[a-zA-Z#][^<>]{0,40}>");
 

@@ -63,7 +63,7 @@ internal static class BingBongJournal
     /// <summary>
     /// Everything since a moment, with what a prompt would say as well.
     /// </summary>
-    public static List<(JournalEvent Kind, int Amount, string Text)> Since(Guid id, float time)
+    public static List<(JournalEvent Event, int Amount, string Text)> Since(Guid id, float time)
         => s_entries
             .Where(e => e.Time >= time && (id == Guid.Empty || e.Id == Guid.Empty || e.Id == id))
             .Select(e => (e.Kind, e.Amount, Render(e)))

@@ -46,16 +46,16 @@ internal sealed class BingBongPlace
         {
             // In a backpack — whoever wears it is the carrier.
             var wearer = WearerOf(id);
-            // A backpack nobody wears counts as lying on the ground.
+            // A backpack nobody wears is a backpack lying on the ground.
             return new BingBongPlace(id,
-                wearer != null ? BingBongSpot.Backpack : BingBongSpot.Ground,
+                wearer != null ? BingBongSpot.Backpack : BingBongSpot.GroundBackpack,
                 action, action, wearer);
         }
 
-        // Neither in a backpack nor held: Spot is Other and Carrier is null.
+        // Neither in a backpack nor held: Spot is Ground and Carrier is null.
         var carrier = item != null ? item.holderCharacter : null;
         return new BingBongPlace(id,
-            carrier != null ? BingBongSpot.Hand : BingBongSpot.Other,
+            carrier != null ? BingBongSpot.Hand : BingBongSpot.Ground,
             action, action, carrier);
     }
 

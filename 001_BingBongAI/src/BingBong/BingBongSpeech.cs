@@ -78,7 +78,7 @@ internal sealed partial class BingBongSpeech : MonoBehaviour
         }
         // The holder is only taken while he is held or pocketed. Otherwise the last one is kept.
         if (place.Carrier != null
-            && (place.Spot == BingBongSpot.Held || place.Spot == BingBongSpot.Pocket))
+            && (place.Spot == BingBongSpot.Hand || place.Spot == BingBongSpot.Pocket))
         {
             speech._holder = place.Carrier;
         }

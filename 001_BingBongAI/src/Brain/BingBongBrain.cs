@@ -191,7 +191,7 @@ namespace BingBongAI.Brain
             // is asked locally.
             if (Net.Brain.Remote)
             {
-                Net.BrainNet.Ask(place, Net.AskKind.Squeeze);
+                Net.BrainNet.Ask(place, Net.AskKind.Squeeze, "");
                 return;
             }
 
@@ -325,7 +325,7 @@ namespace BingBongAI.Brain
 
                 // Only squished when it is actually in someone's hands, so the reaction looks like
                 // the game's own squeeze.
-                if (place.Instance != null && place.Spot == BingBongSpot.Held)
+                if (place.Instance != null && place.Spot == BingBongSpot.Hand)
                 {
                     AskPatch.Squish(place.Instance);
                 }
@@ -356,7 +356,7 @@ namespace BingBongAI.Brain
             {
                 if (guest != null)
                 {
-                    Net.BrainNet.Refuse(guest, messageKey: "msg.busy");
+                    Net.BrainNet.Refuse(guest, key: "msg.busy");
                 }
                 else if (!spontaneous)
                 {
@@ -456,7 +456,7 @@ namespace BingBongAI.Brain
                 }
                 if (guest != null)
                 {
-                    Net.BrainNet.Refuse(guest, messageKey: "msg.brain_failed");
+                    Net.BrainNet.Refuse(guest, key: "msg.brain_failed");
                 }
                 if (!spontaneous)
                 {
@@ -473,7 +473,7 @@ namespace BingBongAI.Brain
                 }
                 if (guest != null)
                 {
-                    Net.BrainNet.Refuse(guest, messageKey: "msg.brain_failed");
+                    Net.BrainNet.Refuse(guest, key: "msg.brain_failed");
                 }
                 if (!spontaneous)
                 {

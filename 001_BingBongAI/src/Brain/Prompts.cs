@@ -1,3 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
 namespace BingBongAI.Brain;
 
 /// <summary>The system prompt Bing Bong thinks with at the moment, with its variable parts filled in: the personality the player chose, the reply length, the names and the answer language.</summary>

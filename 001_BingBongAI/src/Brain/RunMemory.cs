@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using BingBongAI.Ai;
 using BingBongAI.BingBong;
 using BingBongAI.Game;
@@ -242,7 +246,7 @@ internal sealed class RunTracker : MonoBehaviour
         // Additive loads add to the current scene, so memory and the journal survive them.
         if (mode != LoadSceneMode.Single) return;     //additive scenes are not a new run
         s_segment = null;
-        Commentator.FinishGame(abort: false);          //a game in progress ends with the run
+        Commentator.FinishGame(showResult: false);     //a game in progress ends with the run
         HoloBoard.Hide();                              //and its board goes with it
         GameEvents.NewScene();
         // Run before the journal is cleared, since the last summary reads its notable events.

@@ -1,6 +1,5 @@
 namespace BingBongAI.Game;
 
-using Smelly.Compat;
 using UnityEngine;
 
 // Where every client drew this board.

@@ -1,6 +1,4 @@
 namespace BingBongAI.Game;
 
-using Smelly.Compat;
-
 // One player's live contest state.
 internal sealed record BoardPlayer(string Name, int Colour, int Made, int Shots, int Streak);

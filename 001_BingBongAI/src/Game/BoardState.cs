@@ -1,7 +1,6 @@
 namespace BingBongAI.Game;
 
 using System.Collections.Generic;
-using Smelly.Compat;
 using UnityEngine;
 
 // One board presented from a single score snapshot.

@@ -46,9 +46,9 @@ namespace BingBongAI.Game
                     ("time", now.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture))));
             }
 
-            // Only living scouts are listed, so a carrier who has died is not found in the names
-            // and shows as "?".
-            var scouts = ScoutNames.All(alive: true);
+            // Only the players' scouts are listed, so a carrier who is not one of them is not found
+            // in the names and shows as "?".
+            var scouts = ScoutNames.All(withColour: true);
             Character holder = place?.Carrier;
             string who = holder != null && scouts.TryGetValue(holder, out string name) ? name : "?";
             BingBongSpot spot = place?.Spot ?? BingBongSpot.Ground;

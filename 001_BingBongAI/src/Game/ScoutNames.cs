@@ -67,7 +67,7 @@ internal static class ScoutNames
     private static (string name, string note) Label(Character scout, string colour)
     {
         string nick = scout.characterName?.Trim() ?? "";
-        CallPrefs? prefs = Brain.CallOf(scout);
+        CallPrefs? prefs = Net.Brain.CallOf(scout);
         bool byName;
         string name = "";
         bool byNick;
@@ -104,7 +104,7 @@ internal static class ScoutNames
     /// <summary>
     /// The word for the scout's gender, or null where it is not known.
     /// </summary>
-    private static string? GenderWord(Character scout) => Brain.GenderOf(scout) switch
+    private static string? GenderWord(Character scout) => Net.Brain.GenderOf(scout) switch
     {
         "m" => Lang.Get("ctx.gender_m"),
         "f" => Lang.Get("ctx.gender_f"),

@@ -8,6 +8,8 @@ using UnityEngine;
 
 namespace BingBongAI.Net;
 
+using Player = Photon.Realtime.Player;
+
 /// <summary>
 /// Who writes Bing Bong's lines for the lobby.
 ///

@@ -269,7 +269,7 @@ namespace BingBongAI.Net
             if (data.Length < 6 || data[1] is not int request || data[2] is not byte[] id || id.Length != 16 || data[3] is not byte kind || data[4] is not string text || data[5] is not byte[] audio)
                 return;
 
-            var guest = new Guest(sender, request);
+            var guest = new Guest(sender, request, "");
             // The checks run in this order so the guest always gets a refusal rather than silence:
             // no brain first, then rate limit, then busy.
             if (!Brain.ForRoom || !BingBongAI.Brain.BingBongBrain.IsActive) { Refuse(guest, "msg.brain_moved"); return; }

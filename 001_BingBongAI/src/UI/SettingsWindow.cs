@@ -954,9 +954,9 @@ internal sealed class SettingsWindow : MenuWindow
                 var value = BingBongAI.Net.Brain.LocalCall ?? new CallPrefs(false, false, false, "");
                 switch (which)
                 {
-                    case "name": value.ByName = !value.ByName; break;
-                    case "nick": value.ByNick = !value.ByNick; break;
-                    default: value.ByColour = !value.ByColour; break;
+                    case "name": value = value with { ByName = !value.ByName }; break;
+                    case "nick": value = value with { ByNick = !value.ByNick }; break;
+                    default: value = value with { ByColour = !value.ByColour }; break;
                 }
                 // The flags are what is stored; LocalCall is read from them on the next rebuild.
                 Plugin.CallMeBy.Value = value.Flags;
@@ -1463,7 +1463,6 @@ internal sealed class SettingsWindow : MenuWindow
         if (_support != null) Destroy(_support.gameObject);
         _support = null;
         _supportClose = null;
-        _closeWithSupport = false;
         if (alsoWindow) CloseWindow();
         else if (isOpen && _firstSelectable != null)
             UIInputHandler.SetSelectedObject(_firstSelectable.gameObject);
@@ -1489,12 +1488,14 @@ internal sealed class SettingsWindow : MenuWindow
 
     private void SetEnabled(bool enabled)
     {
+        ApplyFields();
         Plugin.AiEnabled.Value = enabled;
         Rebuild();
     }
 
     private void SetNicknames(bool send)
     {
+        ApplyFields();
         Plugin.SendNicknames.Value = send;
         Rebuild();
     }

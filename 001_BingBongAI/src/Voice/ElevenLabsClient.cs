@@ -17,7 +17,7 @@ namespace BingBongAI.Voice
     public const string DefaultBaseUrl = "https://api.elevenlabs.io";
 
     public static ChatEndpoint Endpoint(string key, string baseUrl = DefaultBaseUrl) =>
-      new ChatEndpoint(baseUrl, "", key, ChatProtocol.ElevenLabs, showReasoning: false, imagesByUrl: false);
+      new ChatEndpoint(baseUrl, "", key, ChatProtocol.ElevenLabs, Kie: false, Fal: false);
 
     // The speed is sent only when it differs from the default, held to 0.7–1.2.
     public static async Task<VoiceAudio> SynthesizeAsync(ChatEndpoint endpoint, string voiceId, string modelId, string text,

@@ -64,7 +64,7 @@ namespace BingBongAI.Voice
     };
 
     public static ChatEndpoint Endpoint(string key, string baseUrl = DefaultBaseUrl) =>
-      new ChatEndpoint(baseUrl, "", key, ChatProtocol.OpenAiCompatible, showReasoning: false, imagesByUrl: true);
+      new ChatEndpoint(baseUrl, "", key, ChatProtocol.OpenAiCompatible, Kie: false, Fal: true);
 
     // Returns the audio's address.
     public static async Task<string> SpeakToUrlAsync(ChatEndpoint endpoint, string model, string voice,

@@ -34,7 +34,7 @@ namespace BingBongAI.Voice
     private const int PcmRate = 24000;   // raw answers are 24 kHz mono 16-bit
 
     public static ChatEndpoint Endpoint(string key, string baseUrl = DefaultBaseUrl) =>
-      new ChatEndpoint(baseUrl, "", key, ChatProtocol.Google, showReasoning: false, imagesByUrl: false);
+      new ChatEndpoint(baseUrl, "", key, ChatProtocol.Google, Kie: false, Fal: false);
 
     // The text goes in as it is spoken; the style rides along as an annotation.
     public static async Task<VoiceAudio> SynthesizeAsync(ChatEndpoint endpoint, string model, string voice,

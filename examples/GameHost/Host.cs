@@ -1,0 +1,397 @@
+// The host example: the host's part only, what BepInEx, Unity and the game do around the plug-in (their
+// stand-ins live in stubs/). It loads BingBongAI as BepInEx would, runs the frames, turns typed lines into the
+// player's keys, clicks and game events, prints what the player would see (the log, on-screen texts,
+// subtitles, on request the open window) and saves what he would hear as WAV files.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
+using BepInEx;
+using BepInEx.Bootstrap;
+using GuineaPigsAndTreats;
+using Photon.Pun;
+using TMPro;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+
+namespace GameHost
+{
+    public sealed class Host
+    {
+        public const float FrameSeconds = 1f / 30f;
+
+        // Settings of the host (the command line's options).
+        public string Root = Path.Combine(Environment.CurrentDirectory, "BepInEx");
+        public string Nick = "Scout";
+        public int RoomPort;           // 0: a room of one; else the relay's port on 127.0.0.1
+        public bool Pigs;              // load the guinea-pig mod stand-in too
+        public string Winmm = Path.Combine(AppContext.BaseDirectory, "libwinmm.so");
+        public string Sounds;          // where heard clips go as WAV (default: <Root>/sounds)
+
+        public Character Scout { get; private set; }
+        public Item BingBong { get; private set; }
+
+        readonly Dictionary<TMP_Text, string> _shown = new Dictionary<TMP_Text, string>();
+        readonly Dictionary<string, GuineaPig> _pigs = new Dictionary<string, GuineaPig>(StringComparer.OrdinalIgnoreCase);
+        readonly Stopwatch _clock = new Stopwatch();
+        long _frames;
+        int _heard;
+        IntPtr _mic;
+
+        /// <summary>Loads the plug-ins as BepInEx does, then the level with this game's scout holding Bing Bong.</summary>
+        public void Load()
+        {
+            Paths.BepInExRootPath = Root;
+            Directory.CreateDirectory(Paths.ConfigPath);
+            Directory.CreateDirectory(Paths.PluginPath);
+            Sounds ??= Path.Combine(Root, "sounds");
+            NativeLibrary.SetDllImportResolver(typeof(BingBongAI.Plugin).Assembly, Resolve);
+            UnityHost.AudioPlayed += SaveHeard;
+            PhotonNetwork.JoinLocalRoom(Nick, RoomPort);
+
+            var manager = new GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(manager);
+            if (Pigs) LoadPlugin(manager, typeof(PigsPlugin));
+            string cfg = Path.Combine(Paths.ConfigPath, BingBongAI.Plugin.Id + ".cfg");
+            var before = Settings(cfg);
+            LoadPlugin(manager, typeof(BingBongAI.Plugin));
+            if (before.Count == 0) Console.WriteLine($"[host] Settings file written with its defaults: {cfg}");
+            else
+            {
+                var changed = Settings(cfg).Where(e => e.Value.value != e.Value.byDefault)
+                    .Select(e => $"{e.Key} = {e.Value.value}" + (before.TryGetValue(e.Key, out var was) && was.value != e.Value.value ? $" (the file said {was.value})" : ""));
+                Console.WriteLine($"[host] Settings read from {cfg}; not as by default: {string.Join(", ", changed.DefaultIfEmpty("none"))}");
+            }
+
+            UnityHost.LoadScene("Level_1");
+            new GameObject("Map").AddComponent<MapHandler>();
+            new GameObject("Day and night").AddComponent<DayNightManager>();
+            new GameObject("GUI").AddComponent<GUIManager>();
+            var camera = new GameObject("Main Camera", typeof(Camera)) { tag = "MainCamera" };
+            camera.AddComponent<MainCamera>();
+            LocalizedText.SetText("BINGBONG_1", LocalizedText.Language.English, "Bing Bong!");
+            Scout = Character.Spawn(Nick, Vector3.zero, Colour(PhotonNetwork.LocalPlayer.ActorNumber));
+            camera.transform.position = Scout.Head;
+            BingBong = Item.Spawn("Bing Bong", Scout.Center + Vector3.forward, typeof(Action_AskBingBong), typeof(BingBongMouth), typeof(ItemCooking));
+            BingBong.GetComponent<Action_AskBingBong>().responses = new[] { new Action_AskBingBong.BingBongResponse { subtitleID = "BINGBONG_1" } };
+            Scout.refs.items.PickUp(BingBong);
+            _clock.Start();
+            Frame();
+        }
+
+        // The .cfg's "Section.Key" entries with their values and the defaults noted above them.
+        static Dictionary<string, (string value, string byDefault)> Settings(string cfg)
+        {
+            var found = new Dictionary<string, (string, string)>();
+            string section = "", byDefault = null;
+            foreach (string line in File.Exists(cfg) ? File.ReadAllLines(cfg) : Array.Empty<string>())
+            {
+                if (line.StartsWith("[")) section = line.Trim('[', ']');
+                else if (line.StartsWith("# Default value: ")) byDefault = line.Substring(17);
+                else if (!line.StartsWith("#") && line.Contains(" = ")) found[section + "." + line.Split(" = ")[0]] = (line.Substring(line.IndexOf(" = ") + 3), byDefault);
+            }
+            return found;
+        }
+
+        // BepInEx's part: the plug-in in the list of loaded plug-ins, then its component on the manager object.
+        static void LoadPlugin(GameObject manager, Type type)
+        {
+            var meta = (BepInPlugin)Attribute.GetCustomAttribute(type, typeof(BepInPlugin));
+            var info = new PluginInfo { Metadata = meta };
+            Chainloader.PluginInfos[meta.GUID] = info;
+            info.Instance = (BaseUnityPlugin)manager.AddComponent(type);
+        }
+
+        // The plug-in's native names on this machine: Photon Voice's Opus is Debian's libopus; winmm's microphone the stand-in.
+        IntPtr Resolve(string name, Assembly assembly, DllImportSearchPath? path) => name switch
+        {
+            "opus_egpv" => NativeLibrary.Load("libopus.so.0"),
+            "winmm.dll" or "winmm" => _mic = NativeLibrary.Load(Winmm),
+            _ => IntPtr.Zero,
+        };
+
+        /// <summary>Runs frames for that many seconds of game time, at the pace of the clock.</summary>
+        public void Wait(float seconds)
+        {
+            for (int n = Math.Max(1, (int)Math.Round(seconds / FrameSeconds)); n > 0; n--) Frame();
+        }
+
+        public void Frame()
+        {
+            UnityHost.Frame(FrameSeconds);
+            SpawnRemoteScouts();
+            Watch();
+            _frames++;
+            long due = (long)(_frames * FrameSeconds * 1000) - _clock.ElapsedMilliseconds;
+            if (due > 0) Thread.Sleep((int)due);
+        }
+
+        // The game gives every other player in the room a scout; one who left takes theirs along.
+        void SpawnRemoteScouts()
+        {
+            var players = PhotonNetwork.PlayerList;
+            foreach (var p in players.Where(p => !p.IsLocal && PlayerHandler.GetPlayerCharacter(p) == null))
+                Character.Spawn(p.NickName, new Vector3(2f * p.ActorNumber, 0f, 0f), Colour(p.ActorNumber), p);
+            foreach (var c in Character.AllCharacters.Where(c => c != null && c.photonView.Owner != null && !players.Contains(c.photonView.Owner)).ToList())
+                UnityEngine.Object.Destroy(c.gameObject);
+        }
+
+        static Color Colour(int actor) => new[] { Color.red, Color.blue, Color.green, Color.yellow, new Color(1f, 0.5f, 0f), new Color(0.6f, 0.2f, 0.8f) }[actor % 6];
+
+        // What the player sees appear: subtitles and other texts in the world, and texts on screens without controls.
+        void Watch()
+        {
+            foreach (var text in UnityEngine.Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None))
+            {
+                bool visible = text.isActiveAndEnabled && text.text.Length > 0 && (text is TextMeshPro || !InWindow(text.transform));
+                if (!visible) { _shown.Remove(text); continue; }
+                if (_shown.TryGetValue(text, out string was) && was == text.text) continue;
+                _shown[text] = text.text;
+                string kind = text is not TextMeshPro ? "screen"
+                    : text.GetComponentInParent<Action_AskBingBong>() != null || text.transform.root.name == "Bing Bong AI speech" ? "subtitle" : "in the world";
+                Console.WriteLine($"[{kind}] {text.text}");
+            }
+        }
+
+        static bool InWindow(Transform t) => t.root.GetComponentsInChildren<Selectable>().Length > 0;
+
+        // Every clip an audio source plays, as 16-bit PCM WAV.
+        void SaveHeard(AudioSource source, AudioClip clip)
+        {
+            Directory.CreateDirectory(Sounds);
+            string file = Path.Combine(Sounds, $"{++_heard:000}-{source.gameObject.name}.wav");
+            var samples = new float[clip.samples * clip.channels];
+            clip.GetData(samples, 0);
+            using (var w = new BinaryWriter(File.Create(file)))
+            {
+                w.Write("RIFF"u8); w.Write(36 + samples.Length * 2); w.Write("WAVEfmt "u8);
+                w.Write(16); w.Write((short)1); w.Write((short)clip.channels); w.Write(clip.frequency);
+                w.Write(clip.frequency * clip.channels * 2); w.Write((short)(clip.channels * 2)); w.Write((short)16);
+                w.Write("data"u8); w.Write(samples.Length * 2);
+                foreach (float s in samples) w.Write((short)Math.Round(Math.Clamp(s, -1f, 1f) * short.MaxValue));
+            }
+            Console.WriteLine($"[heard] {clip.length.ToString("0.0", CultureInfo.InvariantCulture)} s from {source.gameObject.name}, saved as {file}");
+        }
+
+        /// <summary>One typed line; false for quit.</summary>
+        public bool Do(string line)
+        {
+            string[] words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0 || words[0].StartsWith("#")) return true;
+            string rest = line.Trim().Substring(words[0].Length).Trim();
+            string verb = words[0].ToLowerInvariant();
+            try
+            {
+                switch (verb)
+                {
+                    case "quit": case "exit": return false;
+                    case "wait": Wait(Number(words, 1, 1f)); break;
+                    case "press": Key(words[1], true); Frame(); Key(words[1], false); Frame(); break;
+                    case "hold": Key(words[1], true); Frame(); break;
+                    case "release": Key(words[1], false); Frame(); break;
+                    case "click": Click(rest); Frame(); break;
+                    case "type": Type(FocusedField(), rest, submit: true); Frame(); break;
+                    case "field": Type(Fields().ElementAtOrDefault((int)Number(words, 1, 1f) - 1), string.Join(" ", words.Skip(2)), submit: false); Frame(); break;
+                    case "show": Show(); break;
+                    case "mic": Mic(rest); break;
+                    default:
+                        if (!Game(verb, words)) Console.WriteLine($"[host] Unknown command '{verb}'. " + Usage);
+                        else Frame();
+                        break;
+                }
+            }
+            catch (Exception e) when (e is IndexOutOfRangeException || e is FormatException)
+            {
+                Console.WriteLine($"[host] '{line.Trim()}' is missing or has a wrong value. " + Usage);
+            }
+            return true;
+        }
+
+        public const string Usage = "Commands: wait S | press K | hold K | release K | click LABEL | type TEXT | field N TEXT | show | mic FILE.wav"
+            + " | squeeze | take | pocket | drop | throw CHARGE | move X Y Z | campfire | stage | water | hoop | miss | photo | bugle | mirage"
+            + " | scout NAME | passout/wakeup/die/revive [NAME] | status NAME VALUE | pig summon NAME [TRAITS] [FOOD] | pig feed/pet/sleep/wake/beg NAME [FOOD] | pig meet A B [friends] | quit";
+
+        static float Number(string[] words, int index, float fallback)
+            => words.Length > index ? float.Parse(words[index], CultureInfo.InvariantCulture) : fallback;
+
+        static void Key(string name, bool down)
+        {
+            if (!Enum.TryParse(name, true, out Key key)) throw new FormatException();
+            UnityHost.SetKey(key, down);
+        }
+
+        // Controls of the open windows: the screens that have any.
+        static IEnumerable<Selectable> Controls() => UnityEngine.Object.FindObjectsByType<Canvas>(FindObjectsSortMode.None)
+            .Where(c => c.isActiveAndEnabled && c.transform.parent == null)
+            .SelectMany(c => c.GetComponentsInChildren<Selectable>()).Where(s => s.isActiveAndEnabled);
+
+        static IEnumerable<TMP_InputField> Fields() => Controls().OfType<TMP_InputField>();
+
+        static string Label(Selectable s) => s is TMP_InputField f ? f.text
+            : string.Join(" ", s.GetComponentsInChildren<TMP_Text>().Where(t => t.isActiveAndEnabled).Select(t => t.text.Trim()).Where(t => t.Length > 0));
+
+        static void Click(string label)
+        {
+            var buttons = Controls().OfType<Button>().Where(b => b.IsInteractable()).ToList();
+            var button = buttons.FirstOrDefault(b => string.Equals(Label(b), label, StringComparison.OrdinalIgnoreCase))
+                ?? buttons.FirstOrDefault(b => Label(b).Contains(label, StringComparison.OrdinalIgnoreCase));
+            if (button == null) { Console.WriteLine($"[host] No button '{label}' in the open window."); return; }
+            Console.WriteLine($"[host] Clicked '{Label(button)}'.");
+            button.onClick.Invoke();
+        }
+
+        static TMP_InputField FocusedField()
+            => UIInputHandler.SelectedObject != null && UIInputHandler.SelectedObject.GetComponent<TMP_InputField>() is TMP_InputField f && f.isActiveAndEnabled
+                ? f : Fields().FirstOrDefault();
+
+        // Typing replaces the field's text; Enter submits it, leaving the field ends the edit.
+        static void Type(TMP_InputField field, string text, bool submit)
+        {
+            if (field == null) { Console.WriteLine("[host] No text field in the open window."); return; }
+            field.text = text;
+            if (submit) field.onSubmit.Invoke(field.text);
+            field.onEndEdit.Invoke(field.text);
+        }
+
+        // The open windows' texts in their order: labels, [buttons], numbered text fields.
+        static void Show()
+        {
+            var windows = UnityEngine.Object.FindObjectsByType<Canvas>(FindObjectsSortMode.None)
+                .Where(c => c.isActiveAndEnabled && c.transform.parent == null && InWindow(c.transform)).ToList();
+            if (windows.Count == 0) Console.WriteLine("[window] No window is open.");
+            int field = 0;
+            foreach (var window in windows)
+            {
+                Console.WriteLine($"[window] {window.name}");
+                ShowUnder(window.transform, ref field);
+            }
+        }
+
+        static void ShowUnder(Transform t, ref int field)
+        {
+            if (!t.gameObject.activeInHierarchy) return;
+            if (t.GetComponent<TMP_InputField>() is TMP_InputField f)
+            {
+                string hint = f.placeholder is TMP_Text p ? p.text : "";
+                Console.WriteLine($"  [field {++field}] {(f.contentType == TMP_InputField.ContentType.Password ? new string('*', f.text.Length) : f.text)}{(f.text.Length == 0 && hint.Length > 0 ? "(" + hint + ")" : "")}");
+                return;
+            }
+            if (t.GetComponent<Button>() is Button b && b.isActiveAndEnabled)
+            {
+                Console.WriteLine($"  [{Label(b)}]{(b.IsInteractable() ? "" : " (off)")}");
+                return;
+            }
+            if (t.GetComponent<TMP_Text>() is TMP_Text text && text.isActiveAndEnabled && text.text.Trim().Length > 0)
+                Console.WriteLine("  " + text.text.Trim());
+            for (int i = 0; i < t.childCount; i++) ShowUnder(t.GetChild(i), ref field);
+        }
+
+        // What the microphone hears from now on: a WAV file (16 kHz mono 16-bit), played into the recording.
+        void Mic(string file)
+        {
+            if (_mic == IntPtr.Zero) _mic = NativeLibrary.Load(Winmm);
+            var setWav = Marshal.GetDelegateForFunctionPointer<SetWav>(NativeLibrary.GetExport(_mic, "bingbong_mic_set_wav"));
+            setWav(Path.GetFullPath(file));
+            Console.WriteLine($"[host] The microphone hears {file}.");
+        }
+
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        delegate void SetWav([MarshalAs(UnmanagedType.LPUTF8Str)] string path);
+
+        // The game's events, through the game stand-in's host entries.
+        bool Game(string verb, string[] words)
+        {
+            var items = Scout.refs.items;
+            Vector3 beside = Scout.Center + Vector3.right;
+            switch (verb)
+            {
+                case "squeeze": BingBong.Use(); break;
+                case "take":
+                    var slot = Scout.player.itemSlots.Append(Scout.player.tempFullSlot).FirstOrDefault(s => s.prefab == BingBong);
+                    if (slot != null) items.Equip(slot.itemSlotID); else items.PickUp(BingBong);
+                    break;
+                case "pocket": items.Pocket(); break;
+                case "drop": items.Throw(0f); break;
+                case "throw": items.Throw(Number(words, 1, 1f)); break;
+                case "move": Scout.transform.position = new Vector3(Number(words, 1, 0f), Number(words, 2, 0f), Number(words, 3, 0f)); break;
+                case "campfire": Place<Campfire>("Campfire", beside).Light(); break;
+                case "stage": MapHandler.Instance.NextSegment(); break;
+                case "water": Place<WaterZone>("Water", Scout.Center).zoneBounds = new Bounds(Scout.Center, new Vector3(40f, 4f, 40f)); break;
+                case "hoop": case "miss": Shoot(verb == "hoop"); break;
+                case "photo": Place<AirportPhotoboothKiosk>("Photo booth", beside).Interact(); break;
+                case "bugle": UseOnce("Bugle", typeof(BugleEventProc)); break;
+                case "mirage": Place<Mirage>("Mirage", Scout.Center + Vector3.forward * 10f).Fade(); break;
+                case "scout": Character.Spawn(words[1], beside, Color.white); break;
+                case "passout": Who(words).PassOut(); break;
+                case "wakeup": Who(words).WakeUp(); break;
+                case "die": Who(words).Die(); break;
+                case "revive": Who(words).Revive(Scout.Center + Vector3.left); break;
+                case "status":
+                    Who(words).refs.afflictions.SetStatus(Enum.Parse<CharacterAfflictions.STATUSTYPE>(words[2], true), Number(words, 3, 1f));
+                    break;
+                case "pig": Pig(words); break;
+                default: return false;
+            }
+            return true;
+        }
+
+        Character Who(string[] words) => words.Length < 2 ? Scout
+            : Character.AllCharacters.FirstOrDefault(c => c != null && string.Equals(c.characterName, words[1], StringComparison.OrdinalIgnoreCase))
+              ?? throw new FormatException();
+
+        static T Place<T>(string name, Vector3 at) where T : Component
+        {
+            var found = UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault(o => o.gameObject.activeInHierarchy);
+            if (found != null) return found;
+            var go = new GameObject(name);
+            go.transform.position = at;
+            return go.AddComponent<T>();
+        }
+
+        // Another item in hand for one use, then set down, and Bing Bong back in hand if he was.
+        void UseOnce(string name, params Type[] parts)
+        {
+            bool held = Scout.data.currentItem == BingBong;
+            var item = Item.Spawn(name, Scout.Center, parts);
+            Scout.refs.items.PickUp(item);
+            item.Use();
+            Scout.refs.items.Throw(0f);
+            if (held) Do("take");
+        }
+
+        // A basketball thrown at the hoop ahead: through the rim, or beside it.
+        void Shoot(bool scores)
+        {
+            var hoop = Place<BasketballHoop>("Hoop", Scout.Center + new Vector3(0f, 3f, 6f));
+            bool held = Scout.data.currentItem == BingBong;
+            var ball = Item.Spawn("Basketball", Scout.Center, typeof(Basketball));
+            Scout.refs.items.PickUp(ball);
+            Scout.refs.items.Throw(0.6f);
+            if (scores) hoop.Score(ball);
+            if (held) Do("take");
+        }
+
+        void Pig(string[] words)
+        {
+            string name = words[2];
+            GuineaPig pig = words[1] == "summon" ? null : _pigs.TryGetValue(name, out var p) ? p : throw new FormatException();
+            switch (words[1])
+            {
+                case "summon": _pigs[name] = GuineaPig.Summon(Scout, name, words.ElementAtOrDefault(3) ?? "", words.ElementAtOrDefault(4) ?? ""); break;
+                case "feed": pig.Feed(Scout, words.ElementAtOrDefault(3) ?? "berry"); break;
+                case "pet": pig.Pet(Scout); break;
+                case "sleep": pig.Do(PigDoing.Sleeping); break;
+                case "wake": pig.Do(PigDoing.Idle); break;
+                case "beg": pig.Do(PigDoing.Begging, Scout, treat: true); break;
+                case "meet": pig.Meet(_pigs[words[3]], words.ElementAtOrDefault(4) == "friends"); break;
+                default: throw new FormatException();
+            }
+        }
+    }
+}

@@ -1,0 +1,36 @@
+// Stand-in for Unity's SceneManagement (CoreModule): a scene is a name; UnityHost.LoadScene(name) destroys
+// the objects not kept with DontDestroyOnLoad, makes the new scene active and raises sceneLoaded (Single mode).
+using System.Linq;
+using UnityEngine.Events;
+
+namespace UnityEngine.SceneManagement
+{
+    public enum LoadSceneMode { Single, Additive }
+
+    public struct Scene
+    {
+        public string name { get; internal set; }
+        public int buildIndex { get; internal set; }
+        public bool isLoaded => name != null;
+        public bool IsValid() => name != null;
+    }
+
+    public static class SceneManager
+    {
+        static Scene s_active = new Scene { name = "", buildIndex = 0 };
+        static int s_loaded;
+
+        public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
+
+        public static Scene GetActiveScene() => s_active;
+
+        public static void LoadScene(string sceneName)
+        {
+            foreach (var go in GameObject.s_all.ToArray())
+                if (go.transform.parent == null && !go.keepOnLoad) UnityHost.DestroyNow(go);
+            s_active = new Scene { name = sceneName, buildIndex = ++s_loaded };
+            Time.levelLoadTime = Time.time;
+            sceneLoaded?.Invoke(s_active, LoadSceneMode.Single);
+        }
+    }
+}
