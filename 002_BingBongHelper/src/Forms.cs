@@ -78,7 +78,7 @@ namespace BingBongHelper
 
             Heading(T("Голос", "Voice"));
             Choice("voice.engine", "Piper", settings.VoiceEngine,
-                ("builtin", "BingBongVoice.exe"), ("python", T("Python (piper-tts)", "Python (piper-tts)")));
+                ("builtin", "BingBongVoice.exe"), ("python", "Python (piper-tts)"));
             Field("voices", T("Папка голосов", "Voices folder"), settings.VoicesFolder, true);
             _voices = new Label { AutoSize = true, MaximumSize = new Size(420, 0), Tag = "soft", Margin = new Padding(3, 0, 3, 6) };
             _grid.Controls.Add(_voices, 1, _grid.RowCount);
@@ -243,7 +243,7 @@ namespace BingBongHelper
         // The helper keeps writing its log, so it is opened sharing both reading and writing.
         internal static string Read(string path)
         {
-            if (!File.Exists(path)) return BingBongHelper.Text.T("журнала ещё нет: помощник не запускался", "no log yet: the helper has not been started");
+            if (!File.Exists(path)) return BingBongHelper.Text.T("журнала ещё нет: помощник не запускался", "no log yet: the helper has not been started") + "\r\n";
             using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             using var reader = new StreamReader(stream, Encoding.UTF8);
             return reader.ReadToEnd().Replace("\r\n", "\n").Replace("\n", "\r\n");

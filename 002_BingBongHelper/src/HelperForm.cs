@@ -249,7 +249,6 @@ namespace BingBongHelper
 
             (long, long?)?[] memory = await Task.Run(() =>
             {
-                try {
                 HashSet<int> ports = Ports.Listening();
                 var result = new (long, long?)?[services.Length];
                 for (int i = 0; i < services.Length; i++)
@@ -262,7 +261,6 @@ namespace BingBongHelper
                         result[i] = services[i].Memory();
                 }
                 return result;
-                } catch (Exception ex) { Console.Error.WriteLine("DEBUG2 " + ex); throw; }
             });
 
             _refreshing = false;

@@ -135,7 +135,8 @@ namespace BingBongHelper
             // the previous run cannot race the dispose.
             lock (this)
                 _log?.Dispose();
-            _log = new StreamWriter(LogPath, false, Encoding.UTF8) { AutoFlush = true };
+            // Shared for writing too: a row the settings replaced after it stopped or failed still holds the same log.
+            _log = new StreamWriter(new FileStream(LogPath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite), Encoding.UTF8) { AutoFlush = true };
             _log.WriteLine($"[{DateTime.Now:HH:mm:ss}] {start.FileName} {start.Arguments}");
             _stopping = false;
             _lastLine = "";
@@ -300,6 +301,10 @@ namespace BingBongHelper
         {
             try
             {
+                // Mono lists every open socket as a listener; its connection list carries each one's state.
+                if (Type.GetType("Mono.Runtime") != null)
+                    return new HashSet<int>(System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+                        .Where(c => c.State == System.Net.NetworkInformation.TcpState.Listen).Select(c => c.LocalEndPoint.Port));
                 return new HashSet<int>(System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties()
                     .GetActiveTcpListeners().Select(endpoint => endpoint.Port));
             }

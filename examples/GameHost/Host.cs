@@ -10,6 +10,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Threading;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -41,6 +42,7 @@ namespace GameHost
         readonly Dictionary<string, GuineaPig> _pigs = new Dictionary<string, GuineaPig>(StringComparer.OrdinalIgnoreCase);
         readonly Stopwatch _clock = new Stopwatch();
         long _frames;
+        bool _fast;
         int _heard;
         IntPtr _mic;
 
@@ -69,6 +71,15 @@ namespace GameHost
                 Console.WriteLine($"[host] Settings read from {cfg}; not as by default: {string.Join(", ", changed.DefaultIfEmpty("none"))}");
             }
 
+            Level();
+            _clock.Start();
+            Frame();
+        }
+
+        /// <summary>A new run: the level loaded afresh, with this game's scout holding a new Bing Bong.</summary>
+        void Level()
+        {
+            _pigs.Clear();
             UnityHost.LoadScene("Level_1");
             new GameObject("Map").AddComponent<MapHandler>();
             new GameObject("Day and night").AddComponent<DayNightManager>();
@@ -81,8 +92,6 @@ namespace GameHost
             BingBong = Item.Spawn("Bing Bong", Scout.Center + Vector3.forward, typeof(Action_AskBingBong), typeof(BingBongMouth), typeof(ItemCooking));
             BingBong.GetComponent<Action_AskBingBong>().responses = new[] { new Action_AskBingBong.BingBongResponse { subtitleID = "BINGBONG_1" } };
             Scout.refs.items.PickUp(BingBong);
-            _clock.Start();
-            Frame();
         }
 
         // The .cfg's "Section.Key" entries with their values and the defaults noted above them.
@@ -122,6 +131,14 @@ namespace GameHost
             for (int n = Math.Max(1, (int)Math.Round(seconds / FrameSeconds)); n > 0; n--) Frame();
         }
 
+        /// <summary>Runs frames for that many seconds of game time as fast as they go (the clock's pace holds again after).</summary>
+        public void Skip(float seconds)
+        {
+            _fast = true;
+            try { Wait(seconds); } finally { _fast = false; }
+            _frames = (long)(_clock.ElapsedMilliseconds / 1000.0 / FrameSeconds);
+        }
+
         public void Frame()
         {
             UnityHost.Frame(FrameSeconds);
@@ -129,7 +146,7 @@ namespace GameHost
             Watch();
             _frames++;
             long due = (long)(_frames * FrameSeconds * 1000) - _clock.ElapsedMilliseconds;
-            if (due > 0) Thread.Sleep((int)due);
+            if (due > 0 && !_fast) Thread.Sleep((int)due);
         }
 
         // The game gives every other player in the room a scout; one who left takes theirs along.
@@ -155,28 +172,32 @@ namespace GameHost
                 _shown[text] = text.text;
                 string kind = text is not TextMeshPro ? "screen"
                     : text.GetComponentInParent<Action_AskBingBong>() != null || text.transform.root.name == "Bing Bong AI speech" ? "subtitle" : "in the world";
-                Console.WriteLine($"[{kind}] {text.text}");
+                Console.WriteLine($"[{kind}] {Plain(text.text)}");
             }
         }
 
+        // A text as it reads on screen: without its rich-text tags, its lines indented.
+        static string Plain(string text) => Regex.Replace(text.Trim(), "<[^>]*>", "").Replace("\n", "\n    ");
+
         static bool InWindow(Transform t) => t.root.GetComponentsInChildren<Selectable>().Length > 0;
 
-        // Every clip an audio source plays, as 16-bit PCM WAV.
+        // Every clip an audio source plays, as 16-bit PCM WAV at the source's pitch (faster and higher, as it sounds).
         void SaveHeard(AudioSource source, AudioClip clip)
         {
             Directory.CreateDirectory(Sounds);
+            int rate = (int)Math.Round(clip.frequency * Math.Abs(source.pitch));
             string file = Path.Combine(Sounds, $"{++_heard:000}-{source.gameObject.name}.wav");
             var samples = new float[clip.samples * clip.channels];
             clip.GetData(samples, 0);
             using (var w = new BinaryWriter(File.Create(file)))
             {
                 w.Write("RIFF"u8); w.Write(36 + samples.Length * 2); w.Write("WAVEfmt "u8);
-                w.Write(16); w.Write((short)1); w.Write((short)clip.channels); w.Write(clip.frequency);
-                w.Write(clip.frequency * clip.channels * 2); w.Write((short)(clip.channels * 2)); w.Write((short)16);
+                w.Write(16); w.Write((short)1); w.Write((short)clip.channels); w.Write(rate);
+                w.Write(rate * clip.channels * 2); w.Write((short)(clip.channels * 2)); w.Write((short)16);
                 w.Write("data"u8); w.Write(samples.Length * 2);
                 foreach (float s in samples) w.Write((short)Math.Round(Math.Clamp(s, -1f, 1f) * short.MaxValue));
             }
-            Console.WriteLine($"[heard] {clip.length.ToString("0.0", CultureInfo.InvariantCulture)} s from {source.gameObject.name}, saved as {file}");
+            Console.WriteLine($"[heard] {((float)clip.samples / rate).ToString("0.0", CultureInfo.InvariantCulture)} s (pitch {source.pitch.ToString("0.##", CultureInfo.InvariantCulture)}) from {source.gameObject.name}, saved as {file}");
         }
 
         /// <summary>One typed line; false for quit.</summary>
@@ -192,6 +213,7 @@ namespace GameHost
                 {
                     case "quit": case "exit": return false;
                     case "wait": Wait(Number(words, 1, 1f)); break;
+                    case "skip": Skip(Number(words, 1, 1f)); break;
                     case "press": Key(words[1], true); Frame(); Key(words[1], false); Frame(); break;
                     case "hold": Key(words[1], true); Frame(); break;
                     case "release": Key(words[1], false); Frame(); break;
@@ -213,8 +235,8 @@ namespace GameHost
             return true;
         }
 
-        public const string Usage = "Commands: wait S | press K | hold K | release K | click LABEL | type TEXT | field N TEXT | show | mic FILE.wav"
-            + " | squeeze | take | pocket | drop | throw CHARGE | move X Y Z | campfire | stage | water | hoop | miss | photo | bugle | mirage"
+        public const string Usage = "Commands: wait S | skip S | press K | hold K | release K | click LABEL | type TEXT | field N TEXT | show | mic FILE.wav"
+            + " | squeeze | take | pocket | drop | throw CHARGE | move X Y Z | campfire | stage | run | water | hoop | miss | photo | capybara | bugle | mirage"
             + " | scout NAME | passout/wakeup/die/revive [NAME] | status NAME VALUE | pig summon NAME [TRAITS] [FOOD] | pig feed/pet/sleep/wake/beg NAME [FOOD] | pig meet A B [friends] | quit";
 
         static float Number(string[] words, int index, float fallback)
@@ -234,12 +256,13 @@ namespace GameHost
         static IEnumerable<TMP_InputField> Fields() => Controls().OfType<TMP_InputField>();
 
         static string Label(Selectable s) => s is TMP_InputField f ? f.text
-            : string.Join(" ", s.GetComponentsInChildren<TMP_Text>().Where(t => t.isActiveAndEnabled).Select(t => t.text.Trim()).Where(t => t.Length > 0));
+            : string.Join(" ", s.GetComponentsInChildren<TMP_Text>().Where(t => t.isActiveAndEnabled).Select(t => Plain(t.text)).Where(t => t.Length > 0));
 
         static void Click(string label)
         {
             var buttons = Controls().OfType<Button>().Where(b => b.IsInteractable()).ToList();
-            var button = buttons.FirstOrDefault(b => string.Equals(Label(b), label, StringComparison.OrdinalIgnoreCase))
+            // Of two alike the later one is drawn on top (an open list, a panel over the window) and takes the click.
+            var button = buttons.LastOrDefault(b => string.Equals(Label(b), label, StringComparison.OrdinalIgnoreCase))
                 ?? buttons.FirstOrDefault(b => Label(b).Contains(label, StringComparison.OrdinalIgnoreCase));
             if (button == null) { Console.WriteLine($"[host] No button '{label}' in the open window."); return; }
             Console.WriteLine($"[host] Clicked '{Label(button)}'.");
@@ -282,13 +305,14 @@ namespace GameHost
                 Console.WriteLine($"  [field {++field}] {(f.contentType == TMP_InputField.ContentType.Password ? new string('*', f.text.Length) : f.text)}{(f.text.Length == 0 && hint.Length > 0 ? "(" + hint + ")" : "")}");
                 return;
             }
-            if (t.GetComponent<Button>() is Button b && b.isActiveAndEnabled)
+            // A button holding other controls (an open list's click-away backdrop) is shown by its contents.
+            if (t.GetComponent<Button>() is Button b && b.isActiveAndEnabled && b.GetComponentsInChildren<Selectable>().Length == 1)
             {
                 Console.WriteLine($"  [{Label(b)}]{(b.IsInteractable() ? "" : " (off)")}");
                 return;
             }
             if (t.GetComponent<TMP_Text>() is TMP_Text text && text.isActiveAndEnabled && text.text.Trim().Length > 0)
-                Console.WriteLine("  " + text.text.Trim());
+                Console.WriteLine("  " + Plain(text.text));
             for (int i = 0; i < t.childCount; i++) ShowUnder(t.GetChild(i), ref field);
         }
 
@@ -322,11 +346,13 @@ namespace GameHost
                 case "move": Scout.transform.position = new Vector3(Number(words, 1, 0f), Number(words, 2, 0f), Number(words, 3, 0f)); break;
                 case "campfire": Place<Campfire>("Campfire", beside).Light(); break;
                 case "stage": MapHandler.Instance.NextSegment(); break;
+                case "run": Level(); break;
                 case "water": Place<WaterZone>("Water", Scout.Center).zoneBounds = new Bounds(Scout.Center, new Vector3(40f, 4f, 40f)); break;
                 case "hoop": case "miss": Shoot(verb == "hoop"); break;
                 case "photo": Place<AirportPhotoboothKiosk>("Photo booth", beside).Interact(); break;
                 case "bugle": UseOnce("Bugle", typeof(BugleEventProc)); break;
-                case "mirage": Place<Mirage>("Mirage", Scout.Center + Vector3.forward * 10f).Fade(); break;
+                case "mirage": Place<Mirage>("Capybara mirage", Scout.Center + Vector3.forward * 10f).Fade(); break;
+                case "capybara": Place<Capybara>("Capybara", Scout.Center + Vector3.forward * 5f); break;
                 case "scout": Character.Spawn(words[1], beside, Color.white); break;
                 case "passout": Who(words).PassOut(); break;
                 case "wakeup": Who(words).WakeUp(); break;

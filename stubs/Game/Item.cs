@@ -117,7 +117,7 @@ public class ItemCooking : MonoBehaviour
     public Item item;
     public bool canBeCooked = true;
     public bool wreckWhenCooked;
-    public float cookSeconds = 5f;
+    public float cookSeconds = 30f;
     public float cookedAmount;
     public NetworkedCooking state = NetworkedCooking.Stopped;
 

@@ -19,7 +19,6 @@ namespace UnityEngine
         public int channels { get; private set; }
         public int frequency { get; private set; }
         public float length => frequency > 0 ? (float)samples / frequency : 0f;
-        public bool LoadAudioData() => true;
 
         // An empty clip of lengthSamples frames; `stream` makes no difference here.
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
@@ -45,14 +44,12 @@ namespace UnityEngine
 
     public class AudioSource : Behaviour
     {
-        float _startedAt, _startOffset;
+        float _startedAt;
         bool _playing;
         readonly Dictionary<AudioSourceCurveType, AnimationCurve> _curves = new Dictionary<AudioSourceCurveType, AnimationCurve>();
 
         public AudioClip clip { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public bool loop { get; set; }
-        public bool mute { get; set; }
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public float spatialBlend { get; set; }
@@ -68,36 +65,22 @@ namespace UnityEngine
         public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => _curves[type] = curve;
         public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => _curves.TryGetValue(type, out var c) ? c : null;
 
-        float Elapsed => (Time.time - _startedAt) * Math.Abs(pitch) + _startOffset;
+        float Elapsed => (Time.time - _startedAt) * Math.Abs(pitch);
 
-        public bool isPlaying => _playing && clip != null && isActiveAndEnabled && (loop || Elapsed < clip.length);
+        public bool isPlaying => _playing && clip != null && isActiveAndEnabled && Elapsed < clip.length;
 
         // Playback position in seconds.
-        public float time
-        {
-            get => !_playing || clip == null ? _startOffset : loop && clip.length > 0f ? Elapsed % clip.length : Math.Min(Elapsed, clip.length);
-            set { _startOffset = value; _startedAt = Time.time; }
-        }
+        public float time => !_playing || clip == null ? 0f : Math.Min(Elapsed, clip.length);
 
         public void Play()
         {
             _playing = true;
             _startedAt = Time.time;
-            _startOffset = 0f;
             if (clip != null) UnityHost.OnAudioPlayed(this, clip);
         }
 
-        public void PlayOneShot(AudioClip oneShot) { if (oneShot != null) UnityHost.OnAudioPlayed(this, oneShot); }
-
         public void Stop()
         {
-            _playing = false;
-            _startOffset = 0f;
-        }
-
-        public void Pause()
-        {
-            _startOffset = time;
             _playing = false;
         }
     }
@@ -105,7 +88,6 @@ namespace UnityEngine
     public sealed class AudioLowPassFilter : Behaviour
     {
         public float cutoffFrequency { get; set; } = 5000f;
-        public float lowpassResonanceQ { get; set; } = 1f;
     }
 
     public sealed class Microphone

@@ -23,15 +23,11 @@ namespace UnityEngine
             startFrame = Time.frameCount;
         }
 
-        internal bool Runs(IEnumerator routine) => _stack.Contains(routine);
-
         bool Ready()
         {
             switch (_waiting)
             {
                 case WaitForSeconds _: return Time.time >= _until;
-                case WaitForSecondsRealtime _: return Time.realtimeSinceStartup >= _until;
-                case CustomYieldInstruction c: return !c.keepWaiting;
                 case Coroutine c: return c.done;
                 case AsyncOperation op: return op.isDone;
                 default: return true;
@@ -49,10 +45,9 @@ namespace UnityEngine
                 try { more = e.MoveNext(); }
                 catch (Exception ex) { Debug.LogException(ex); break; }
                 if (!more) { _stack.Pop(); continue; }
-                if (e.Current is IEnumerator inner && !(e.Current is CustomYieldInstruction)) { _stack.Push(inner); continue; }
+                if (e.Current is IEnumerator inner) { _stack.Push(inner); continue; }
                 _waiting = e.Current;
                 if (_waiting is WaitForSeconds w) _until = Time.time + w.seconds;
-                if (_waiting is WaitForSecondsRealtime r) _until = Time.realtimeSinceStartup + r.waitTime;
                 return;
             }
             done = true;
@@ -65,38 +60,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
-
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        public float waitTime { get; set; }
-        readonly float _end;
-        public WaitForSecondsRealtime(float time) { waitTime = time; _end = Time.realtimeSinceStartup + time; }
-        public override bool keepWaiting => Time.realtimeSinceStartup < _end;
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> _predicate;
-        public WaitUntil(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => !_predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> _predicate;
-        public WaitWhile(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => _predicate();
-    }
-
     // An operation that finishes later; `completed` fires on the main thread (from UnityHost.Frame) once done.
     public class AsyncOperation : YieldInstruction
     {
@@ -104,9 +67,6 @@ namespace UnityEngine
         volatile bool _done;
 
         public bool isDone => _done;
-        public float progress => _done ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
 
         public event Action<AsyncOperation> completed
         {

@@ -34,12 +34,12 @@ namespace UnityEngine
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && !destroyed && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
         public GameObject gameObject => this;
-        public string tag { get; set; } = "Untagged";
+        // The physics layer (see LayerMask).
         public int layer { get; set; }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
-        public Component AddComponent(Type type)
+        internal Component AddComponent(Type type)
         {
             if (typeof(Transform).IsAssignableFrom(type))
             {
@@ -87,7 +87,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => components.Where(c => !c.destroyed).OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
         public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -129,7 +128,7 @@ namespace UnityEngine
 
         static GameObject CopyTree(GameObject original, Transform parent, Dictionary<Object, Object> map)
         {
-            var copy = new GameObject(original.name) { _activeSelf = original._activeSelf, tag = original.tag, layer = original.layer };
+            var copy = new GameObject(original.name) { _activeSelf = original._activeSelf, layer = original.layer };
             map[original] = copy;
             if (original.transform is RectTransform) copy.ReplaceTransform(new RectTransform());
             copy.transform.CopyLocal(original.transform);
@@ -172,7 +171,6 @@ namespace UnityEngine
 
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         internal virtual bool NeedsRectTransform => false;
 
         internal Component CloneComponent()
@@ -186,7 +184,6 @@ namespace UnityEngine
         internal virtual void AfterClone() { }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
@@ -257,8 +254,6 @@ namespace UnityEngine
     {
         internal List<Coroutine> coroutines = new List<Coroutine>();
 
-        public bool useGUILayout { get; set; } = true;
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             var c = new Coroutine(routine);
@@ -275,21 +270,14 @@ namespace UnityEngine
             coroutines.Remove(routine);
         }
 
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var c in coroutines.Where(c => c.Runs(routine)).ToArray()) StopCoroutine(c);
-        }
+        // Runs the named method of this behaviour after `time` seconds of game time.
+        public void Invoke(string methodName, float time) => UnityHost.Later(this, methodName, time);
 
-        public void StopAllCoroutines()
+        internal void StopAllCoroutines()
         {
             foreach (var c in coroutines) c.done = true;
             coroutines.Clear();
         }
-
-        // Runs the named method of this behaviour after `time` seconds of game time.
-        public void Invoke(string methodName, float time) => UnityHost.Later(this, methodName, time);
-        public void CancelInvoke() => UnityHost.CancelLater(this, null);
-        public void CancelInvoke(string methodName) => UnityHost.CancelLater(this, methodName);
 
         internal void TickCoroutines()
         {

@@ -20,8 +20,7 @@ namespace UnityEngine.InputSystem
 
     public class KeyControl
     {
-        internal bool down, wasDown, changedUp, changedDown;
-        public Key keyCode { get; internal set; }
+        internal bool down, changedUp, changedDown;
         public bool isPressed => down;
         public bool wasPressedThisFrame => changedDown;
         public bool wasReleasedThisFrame => changedUp;
@@ -39,7 +38,7 @@ namespace UnityEngine.InputSystem
             {
                 lock (_keys)
                 {
-                    if (!_keys.TryGetValue(key, out var k)) _keys[key] = k = new KeyControl { keyCode = key };
+                    if (!_keys.TryGetValue(key, out var k)) _keys[key] = k = new KeyControl();
                     return k;
                 }
             }

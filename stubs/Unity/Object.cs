@@ -12,8 +12,6 @@ namespace UnityEngine
 
     public enum FindObjectsSortMode { None, InstanceID }
 
-    public enum FindObjectsInactive { Exclude, Include }
-
     public class Object
     {
         static int s_nextId;
@@ -42,8 +40,8 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public static implicit operator bool(Object o) => !Dead(o);
 
-        // Marks the object for destruction at the end of the current frame (or after t seconds).
-        public static void Destroy(Object obj, float t = 0f) => UnityHost.ScheduleDestroy(obj, t);
+        // Marks the object for destruction at the end of the current frame.
+        public static void Destroy(Object obj) => UnityHost.ScheduleDestroy(obj);
         public static void DestroyImmediate(Object obj) => UnityHost.DestroyNow(obj);
 
         // Keeps the root GameObject across UnityHost.LoadScene.
@@ -55,24 +53,14 @@ namespace UnityEngine
 
         // Copies the GameObject with its children and components under the given parent.
         public static GameObject Instantiate(GameObject original, Transform parent) => GameObject.Clone(original, parent);
-        public static GameObject Instantiate(GameObject original) => GameObject.Clone(original, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Component
-            => (T)GameObject.Clone(original.gameObject, parent).GetComponent(original.GetType());
 
+        // The live objects of type T on active GameObjects (and those that belong to none).
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
-            => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
-
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
         {
-            var found = All<T>(findObjectsInactive == FindObjectsInactive.Include);
+            var found = All<T>(false);
             if (sortMode == FindObjectsSortMode.InstanceID) found = found.OrderBy(o => o.GetInstanceID());
             return found.ToArray();
         }
-
-        public static T[] FindObjectsOfType<T>() where T : Object => All<T>(false).ToArray();
-        public static T FindObjectOfType<T>() where T : Object => All<T>(false).FirstOrDefault();
-        public static T FindAnyObjectByType<T>() where T : Object => All<T>(false).FirstOrDefault();
-        public static T FindFirstObjectByType<T>() where T : Object => All<T>(false).OrderBy(o => o.GetInstanceID()).FirstOrDefault();
 
         // Every live object of type T: components and GameObjects of the scene (inactive ones only when asked),
         // and objects that belong to no GameObject.

@@ -11,14 +11,12 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
-        public bool isKinematic { get; set; }
     }
 
     public class Collider : Component
     {
         bool _enabled = true;
         public bool enabled { get => _enabled; set => _enabled = value; }
-        public bool isTrigger { get; set; }
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
@@ -34,7 +32,7 @@ namespace UnityEngine
             }
         }
 
-        public Vector3 ClosestPoint(Vector3 p)
+        internal Vector3 ClosestPoint(Vector3 p)
         {
             var b = bounds;
             return new Vector3(Mathf.Clamp(p.x, b.min.x, b.max.x), Mathf.Clamp(p.y, b.min.y, b.max.y), Mathf.Clamp(p.z, b.min.z, b.max.z));
@@ -49,8 +47,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
-        public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 
     public struct LayerMask
@@ -58,9 +54,9 @@ namespace UnityEngine
         static readonly List<string> s_names = new List<string> { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
         public int value;
         public static implicit operator int(LayerMask m) => m.value;
-        public static implicit operator LayerMask(int v) => new LayerMask { value = v };
 
-        public static int NameToLayer(string layerName)
+        // The layer of that name; a name not met before takes the next free layer from 8 on.
+        internal static int NameToLayer(string layerName)
         {
             lock (s_names)
             {
@@ -73,8 +69,6 @@ namespace UnityEngine
             }
         }
 
-        public static string LayerToName(int layer) { lock (s_names) return layer >= 0 && layer < s_names.Count ? s_names[layer] : ""; }
-
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;
@@ -85,11 +79,11 @@ namespace UnityEngine
 
     public static class Physics
     {
+        // Colliders have no trigger flag here, so the trigger choice changes nothing.
         static IEnumerable<Collider> Colliders(int layerMask, QueryTriggerInteraction triggers)
         {
             foreach (var c in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
-                if (c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0 && !(c.isTrigger && triggers == QueryTriggerInteraction.Ignore))
-                    yield return c;
+                if (c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0) yield return c;
         }
 
         public static bool CheckSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
@@ -98,9 +92,6 @@ namespace UnityEngine
                 if (Vector3.Distance(c.ClosestPoint(position), position) <= radius) return true;
             return false;
         }
-
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = -1)
-            => CheckSphere(position, radius, layerMask, QueryTriggerInteraction.UseGlobal);
 
         // The nearest box the ray enters within maxDistance (slab test).
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask,
@@ -141,8 +132,5 @@ namespace UnityEngine
             }
             return found;
         }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = -1)
-            => Raycast(origin, direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
     }
 }

@@ -10,15 +10,11 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public string name { get; internal set; }
-        public int buildIndex { get; internal set; }
-        public bool isLoaded => name != null;
-        public bool IsValid() => name != null;
     }
 
     public static class SceneManager
     {
-        static Scene s_active = new Scene { name = "", buildIndex = 0 };
-        static int s_loaded;
+        static Scene s_active = new Scene { name = "" };
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
 
@@ -28,8 +24,7 @@ namespace UnityEngine.SceneManagement
         {
             foreach (var go in GameObject.s_all.ToArray())
                 if (go.transform.parent == null && !go.keepOnLoad) UnityHost.DestroyNow(go);
-            s_active = new Scene { name = sceneName, buildIndex = ++s_loaded };
-            Time.levelLoadTime = Time.time;
+            s_active = new Scene { name = sceneName };
             sceneLoaded?.Invoke(s_active, LoadSceneMode.Single);
         }
     }

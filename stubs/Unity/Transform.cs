@@ -15,12 +15,9 @@ namespace UnityEngine
         public virtual Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Transform parent { get => parentT; set => SetParent(value, true); }
         public Transform root => parentT is null ? this : parentT.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
 
         public Vector3 position
         {
@@ -34,11 +31,8 @@ namespace UnityEngine
             set => localRotation = parentT is null ? value : Quaternion.Inverse(parentT.rotation) * value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => parentT is null ? localScale : Vector3.Scale(parentT.lossyScale, localScale);
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -55,11 +49,6 @@ namespace UnityEngine
 
         static float Div(float a, float b) => b == 0f ? 0f : a / b;
 
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-
-        public void SetParent(Transform p) => SetParent(p, true);
-
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (ReferenceEquals(p, parentT)) return;
@@ -73,33 +62,12 @@ namespace UnityEngine
             if (wasActive != gameObject.activeInHierarchy) gameObject.ActivationChanged(!wasActive);
         }
 
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public int GetSiblingIndex() => parentT?.children.IndexOf(this) ?? 0;
-
-        public void SetSiblingIndex(int index)
+        // Drawn last: moved to the end of its parent's children.
+        public void SetAsLastSibling()
         {
             if (parentT is null) return;
             parentT.children.Remove(this);
-            parentT.children.Insert(System.Math.Max(0, System.Math.Min(index, parentT.children.Count)), this);
-        }
-
-        // A child by name, or a path of names separated by '/'.
-        public Transform Find(string n)
-        {
-            var t = this;
-            foreach (var part in n.Split('/'))
-            {
-                t = t.children.Find(c => c.gameObject.name == part);
-                if (t is null) return null;
-            }
-            return t;
-        }
-
-        public bool IsChildOf(Transform p)
-        {
-            for (var t = this; t != null; t = t.parentT) if (ReferenceEquals(t, p)) return true;
-            return false;
+            parentT.children.Add(this);
         }
 
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
@@ -193,16 +161,15 @@ namespace UnityEngine
             fourCornersArray[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0f));
         }
 
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
+        // Gives the rect this width (or height) whatever the anchors' span.
+        internal void SetSize(bool vertical, float size)
         {
             var s = sizeDelta;
             var pr = ParentRect;
-            if (axis == Axis.Horizontal) s.x = size - pr.width * (anchorMax.x - anchorMin.x);
+            if (!vertical) s.x = size - pr.width * (anchorMax.x - anchorMin.x);
             else s.y = size - pr.height * (anchorMax.y - anchorMin.y);
             sizeDelta = s;
         }
-
-        public enum Axis { Horizontal, Vertical }
 
         internal override void CopyLocal(Transform from)
         {

@@ -292,9 +292,9 @@ namespace UnityEngine.UI
             foreach (var fitter in r.GetComponents<ContentSizeFitter>().Where(f => f.enabled))
             {
                 if (fitter.horizontalFit != ContentSizeFitter.FitMode.Unconstrained)
-                    r.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, fitter.horizontalFit == ContentSizeFitter.FitMode.MinSize ? Min(r, false) : Preferred(r, false));
+                    r.SetSize(false, fitter.horizontalFit == ContentSizeFitter.FitMode.MinSize ? Min(r, false) : Preferred(r, false));
                 if (fitter.verticalFit != ContentSizeFitter.FitMode.Unconstrained)
-                    r.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, fitter.verticalFit == ContentSizeFitter.FitMode.MinSize ? Min(r, true) : Preferred(r, true));
+                    r.SetSize(true, fitter.verticalFit == ContentSizeFitter.FitMode.MinSize ? Min(r, true) : Preferred(r, true));
             }
             var group = r.GetComponents<LayoutGroup>().FirstOrDefault(g => g.enabled);
             if (group is HorizontalOrVerticalLayoutGroup hv) Place(r, hv);

@@ -20,13 +20,11 @@ namespace UnityEngine
         static MainThreadContext s_context;
         static Thread s_main;
         static readonly List<Behaviour> s_behaviours = new List<Behaviour>();
-        static readonly List<(Object obj, float at)> s_destroy = new List<(Object, float)>();
+        static readonly List<Object> s_destroy = new List<Object>();
         static readonly List<(MonoBehaviour target, string method, float at)> s_later = new List<(MonoBehaviour, string, float)>();
         static readonly ConcurrentDictionary<(Type, string), MethodInfo> s_messages = new ConcurrentDictionary<(Type, string), MethodInfo>();
 
-        // The context that runs work on the main thread (pumped by Frame).
-        public static SynchronizationContext MainContext { get { EnsureStarted(); return s_context; } }
-        public static bool IsMainThread => s_main == Thread.CurrentThread;
+        internal static bool IsMainThread => s_main == Thread.CurrentThread;
 
         internal static void EnsureStarted()
         {
@@ -59,14 +57,7 @@ namespace UnityEngine
             InputSystem.Keyboard.current.EndFrame();
         }
 
-        // Runs queued main-thread work (await continuations) without advancing time.
-        public static void Pump()
-        {
-            Adopt();
-            s_context.Pump();
-        }
-
-        // The thread that runs the loop is the main thread, with the main context as its current one.
+        // The thread that runs the loop (Frame) is the main thread, with the main context as its current one.
         static void Adopt()
         {
             EnsureStarted();
@@ -117,7 +108,6 @@ namespace UnityEngine
         });
 
         internal static void Later(MonoBehaviour target, string method, float delay) => s_later.Add((target, method, Time.time + delay));
-        internal static void CancelLater(MonoBehaviour target, string method) => s_later.RemoveAll(l => l.target == target && (method == null || l.method == method));
 
         static void RunDue()
         {
@@ -131,19 +121,17 @@ namespace UnityEngine
             }
         }
 
-        internal static void ScheduleDestroy(Object obj, float delay)
+        internal static void ScheduleDestroy(Object obj)
         {
             if (obj is null || obj.destroyed) return;
-            s_destroy.Add((obj, Time.time + delay));
+            s_destroy.Add(obj);
         }
 
         static void FinishDestroy()
         {
-            foreach (var due in s_destroy.Where(d => d.at <= Time.time).ToArray())
-            {
-                s_destroy.Remove(due);
-                DestroyNow(due.obj);
-            }
+            var due = s_destroy.ToArray();
+            s_destroy.Clear();
+            foreach (var obj in due) DestroyNow(obj);
         }
 
         internal static void DestroyNow(Object obj)
@@ -214,30 +202,22 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
-        public static float unscaledDeltaTime { get; private set; }
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
-        public static float timeSinceLevelLoad => time - levelLoadTime;
-        internal static float levelLoadTime;
         // Wall-clock seconds since the engine started.
         public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
-        public static double timeAsDouble => time;
 
         internal static void Advance(float seconds)
         {
             frameCount++;
-            unscaledDeltaTime = seconds;
             unscaledTime += seconds;
-            deltaTime = seconds * timeScale;
-            time += deltaTime;
+            deltaTime = seconds;
+            time += seconds;
         }
     }
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
+        // An exception thrown by a Unity message or coroutine: logged, and the loop goes on.
         public static void LogException(Exception exception) => Console.Error.WriteLine("Exception: " + exception);
     }
 
@@ -245,7 +225,6 @@ namespace UnityEngine
     {
         // No browser here: the URL the player would see opened is printed.
         public static void OpenURL(string url) => Console.WriteLine("[Application.OpenURL] " + url);
-        public static bool isPlaying => true;
     }
 
     public enum CursorLockMode { None, Locked, Confined }
@@ -253,6 +232,5 @@ namespace UnityEngine
     public static class Cursor
     {
         public static CursorLockMode lockState { get; set; }
-        public static bool visible { get; set; } = true;
     }
 }
