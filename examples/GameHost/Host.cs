@@ -89,9 +89,7 @@ namespace GameHost
             LocalizedText.SetText("BINGBONG_1", LocalizedText.Language.English, "Bing Bong!");
             Scout = Character.Spawn(Nick, Vector3.zero, Colour(PhotonNetwork.LocalPlayer.ActorNumber));
             camera.transform.position = Scout.Head;
-            BingBong = Item.Spawn("Bing Bong", Scout.Center + Vector3.forward, typeof(Action_AskBingBong), typeof(BingBongMouth), typeof(ItemCooking));
-            BingBong.GetComponent<Action_AskBingBong>().responses = new[] { new Action_AskBingBong.BingBongResponse { subtitleID = "BINGBONG_1" } };
-            Scout.refs.items.PickUp(BingBong);
+            Scout.refs.items.PickUp(BingBong = Plush(PhotonNetwork.LocalPlayer.ActorNumber));
         }
 
         // The .cfg's "Section.Key" entries with their values and the defaults noted above them.
@@ -154,9 +152,21 @@ namespace GameHost
         {
             var players = PhotonNetwork.PlayerList;
             foreach (var p in players.Where(p => !p.IsLocal && PlayerHandler.GetPlayerCharacter(p) == null))
-                Character.Spawn(p.NickName, new Vector3(2f * p.ActorNumber, 0f, 0f), Colour(p.ActorNumber), p);
+                Character.Spawn(p.NickName, new Vector3(2f * p.ActorNumber, 0f, 0f), Colour(p.ActorNumber), p).refs.items.PickUp(Plush(p.ActorNumber));
             foreach (var c in Character.AllCharacters.Where(c => c != null && c.photonView.Owner != null && !players.Contains(c.photonView.Owner)).ToList())
+            {
+                if (c.data.currentItem != null) UnityEngine.Object.Destroy(c.data.currentItem.gameObject);
                 UnityEngine.Object.Destroy(c.gameObject);
+            }
+        }
+
+        // Each player's Bing Bong; his network id (the item's guid) is the same in every game of the room.
+        static Item Plush(int actor)
+        {
+            var plush = Item.Spawn("Bing Bong", Vector3.forward, typeof(Action_AskBingBong), typeof(BingBongMouth), typeof(ItemCooking));
+            plush.data.guid = new Guid(actor, 0x0B1B, 0, new byte[8]);
+            plush.GetComponent<Action_AskBingBong>().responses = new[] { new Action_AskBingBong.BingBongResponse { subtitleID = "BINGBONG_1" } };
+            return plush;
         }
 
         static Color Colour(int actor) => new[] { Color.red, Color.blue, Color.green, Color.yellow, new Color(1f, 0.5f, 0f), new Color(0.6f, 0.2f, 0.8f) }[actor % 6];
@@ -166,7 +176,7 @@ namespace GameHost
         {
             foreach (var text in UnityEngine.Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None))
             {
-                bool visible = text.isActiveAndEnabled && text.text.Length > 0 && (text is TextMeshPro || !InWindow(text.transform));
+                bool visible = text.isActiveAndEnabled && text.text.Length > 0 && (text is TextMeshPro || !InWindow(text.transform)) && !InWorld(text.transform);
                 if (!visible) { _shown.Remove(text); continue; }
                 if (_shown.TryGetValue(text, out string was) && was == text.text) continue;
                 _shown[text] = text.text;
@@ -180,6 +190,9 @@ namespace GameHost
         static string Plain(string text) => Regex.Replace(text.Trim(), "<[^>]*>", "").Replace("\n", "\n    ");
 
         static bool InWindow(Transform t) => t.root.GetComponentsInChildren<Selectable>().Length > 0;
+
+        // A screen standing in the world (a world-space canvas, e.g. a scoreboard): read with "look", not watched.
+        static bool InWorld(Transform t) => t.root.GetComponent<Canvas>() is Canvas c && c.renderMode == RenderMode.WorldSpace;
 
         // Every clip an audio source plays, as 16-bit PCM WAV at the source's pitch (faster and higher, as it sounds).
         void SaveHeard(AudioSource source, AudioClip clip)
@@ -221,6 +234,7 @@ namespace GameHost
                     case "type": Type(FocusedField(), rest, submit: true); Frame(); break;
                     case "field": Type(Fields().ElementAtOrDefault((int)Number(words, 1, 1f) - 1), string.Join(" ", words.Skip(2)), submit: false); Frame(); break;
                     case "show": Show(); break;
+                    case "look": Look(); break;
                     case "mic": Mic(rest); break;
                     default:
                         if (!Game(verb, words)) Console.WriteLine($"[host] Unknown command '{verb}'. " + Usage);
@@ -235,7 +249,7 @@ namespace GameHost
             return true;
         }
 
-        public const string Usage = "Commands: wait S | skip S | press K | hold K | release K | click LABEL | type TEXT | field N TEXT | show | mic FILE.wav"
+        public const string Usage = "Commands: wait S | skip S | press K | hold K | release K | click LABEL | type TEXT | field N TEXT | show | look | mic FILE.wav"
             + " | squeeze | take | pocket | drop | throw CHARGE | move X Y Z | campfire | stage | run | water | hoop | miss | photo | capybara | bugle | mirage"
             + " | scout NAME | passout/wakeup/die/revive [NAME] | status NAME VALUE | pig summon NAME [TRAITS] [FOOD] | pig feed/pet/sleep/wake/beg NAME [FOOD] | pig meet A B [friends] | quit";
 
@@ -280,6 +294,31 @@ namespace GameHost
             field.text = text;
             if (submit) field.onSubmit.Invoke(field.text);
             field.onEndEdit.Invoke(field.text);
+        }
+
+        // The screens standing in the world as one reads them: their texts in order, a row of alike lights as ● (lit) and ○ (dim).
+        static void Look()
+        {
+            var screens = UnityEngine.Object.FindObjectsByType<Canvas>(FindObjectsSortMode.None).Where(c => c.isActiveAndEnabled && InWorld(c.transform)).ToList();
+            if (screens.Count == 0) Console.WriteLine("[look] No screen stands in the world.");
+            foreach (var screen in screens)
+            {
+                var parts = new List<string>();
+                LookUnder(screen.transform, parts);
+                Console.WriteLine($"[look] {screen.name}: {string.Join(" | ", parts)}");
+            }
+        }
+
+        static void LookUnder(Transform t, List<string> parts)
+        {
+            if (!t.gameObject.activeInHierarchy) return;
+            if (t.GetComponent<TMP_Text>() is TMP_Text text && text.isActiveAndEnabled && text.text.Trim().Length > 0) parts.Add(Plain(text.text));
+            else if (t.GetComponent<Image>() is Image light && t.parent != null && Enumerable.Range(0, t.parent.childCount).Count(i => t.parent.GetChild(i).name == t.name) > 2)
+            {
+                string mark = light.color.a >= 0.5f ? "●" : "○";
+                if (parts.Count > 0 && parts[^1].Trim('●', '○').Length == 0) parts[^1] += mark; else parts.Add(mark);
+            }
+            for (int i = 0; i < t.childCount; i++) LookUnder(t.GetChild(i), parts);
         }
 
         // The open windows' texts in their order: labels, [buttons], numbered text fields.

@@ -34,12 +34,13 @@ namespace UnityEngine
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && !destroyed && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
         public GameObject gameObject => this;
+        public string tag { get; set; } = "Untagged";
         // The physics layer (see LayerMask).
         public int layer { get; set; }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
-        internal Component AddComponent(Type type)
+        public Component AddComponent(Type type)
         {
             if (typeof(Transform).IsAssignableFrom(type))
             {
@@ -128,7 +129,7 @@ namespace UnityEngine
 
         static GameObject CopyTree(GameObject original, Transform parent, Dictionary<Object, Object> map)
         {
-            var copy = new GameObject(original.name) { _activeSelf = original._activeSelf, layer = original.layer };
+            var copy = new GameObject(original.name) { _activeSelf = original._activeSelf, tag = original.tag, layer = original.layer };
             map[original] = copy;
             if (original.transform is RectTransform) copy.ReplaceTransform(new RectTransform());
             copy.transform.CopyLocal(original.transform);

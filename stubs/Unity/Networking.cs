@@ -29,8 +29,6 @@ namespace UnityEngine.Networking
         public int timeout { get; set; }
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
-        public long responseCode { get; private set; }
-        public bool isDone => result != Result.InProgress;
 
         public UnityWebRequest(string url, string method)
         {
@@ -48,7 +46,6 @@ namespace UnityEngine.Networking
                     using var cts = timeout > 0 ? new CancellationTokenSource(TimeSpan.FromSeconds(timeout)) : new CancellationTokenSource();
                     using var message = new HttpRequestMessage(new HttpMethod(method), url);
                     using var response = await s_http.SendAsync(message, cts.Token).ConfigureAwait(false);
-                    responseCode = (long)response.StatusCode;
                     byte[] body = await response.Content.ReadAsByteArrayAsync(cts.Token).ConfigureAwait(false);
                     if (!response.IsSuccessStatusCode)
                     {
@@ -76,18 +73,10 @@ namespace UnityEngine.Networking
         public void Dispose() => downloadHandler?.Dispose();
     }
 
-    public class DownloadHandler : IDisposable
+    public abstract class DownloadHandler : IDisposable
     {
-        public byte[] data { get; private set; }
-        public string text => data == null ? null : Encoding.UTF8.GetString(data);
-
         // Takes the downloaded body; returns an error text when it cannot be used.
-        internal virtual string Receive(byte[] body)
-        {
-            data = body;
-            return null;
-        }
-
+        internal abstract string Receive(byte[] body);
         public virtual void Dispose() { }
     }
 
@@ -103,16 +92,15 @@ namespace UnityEngine.Networking
             _type = audioType;
         }
 
+        // Both are accepted; the clip is always decoded in full here.
         public bool streamAudio { get; set; }
         public bool compressed { get; set; }
-        public AudioClip audioClip => _clip;
 
         public static AudioClip GetContent(UnityWebRequest www)
             => www.downloadHandler is DownloadHandlerAudioClip h ? h._clip : throw new InvalidOperationException("The request has no DownloadHandlerAudioClip.");
 
         internal override string Receive(byte[] body)
         {
-            base.Receive(body);
             try
             {
                 _clip = _type switch

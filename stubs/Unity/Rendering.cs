@@ -9,8 +9,9 @@ namespace UnityEngine
 {
     public class Camera : Behaviour
     {
-        // The first enabled camera made.
-        public static Camera main => Object.FindObjectsByType<Camera>(FindObjectsSortMode.InstanceID).FirstOrDefault(c => c.isActiveAndEnabled);
+        // The first enabled camera whose GameObject is tagged "MainCamera".
+        public static Camera main => Object.FindObjectsByType<Camera>(FindObjectsSortMode.InstanceID)
+            .FirstOrDefault(c => c.isActiveAndEnabled && c.gameObject.tag == "MainCamera");
     }
 
     public class Renderer : Component

@@ -23,7 +23,7 @@ namespace TMPro
 
     public class TMP_FontAsset : ScriptableObject { }
 
-    public abstract class TMP_Text : MaskableGraphic, ILayoutElement
+    public abstract class TMP_Text : Graphic, ILayoutElement
     {
         static readonly Regex s_tags = new Regex("<[^>]*>");
         string _text = "";

@@ -18,6 +18,8 @@ namespace UnityEngine
 
         public Transform parent { get => parentT; set => SetParent(value, true); }
         public Transform root => parentT is null ? this : parentT.root;
+        public int childCount => children.Count;
+        public Transform GetChild(int index) => children[index];
 
         public Vector3 position
         {

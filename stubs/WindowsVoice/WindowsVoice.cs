@@ -52,7 +52,8 @@ namespace BingBongAI.Voice
 
         /// <summary>`espeak-ng --voices[=language]` as columns: Pty Language Age/Gender VoiceName File (Other Languages)...</summary>
         private static IEnumerable<string[]> Voices(string language)
-            => RunAsync(new[] { language.Length > 0 ? "--voices=" + language : "--voices" }, null, CancellationToken.None).GetAwaiter().GetResult()
+            // Off the main thread: waiting there for a task that resumes on it would never end.
+            => Task.Run(() => RunAsync(new[] { language.Length > 0 ? "--voices=" + language : "--voices" }, null, CancellationToken.None)).GetAwaiter().GetResult()
                 .Split('\n').Skip(1).Select(line => line.Split(' ', StringSplitOptions.RemoveEmptyEntries))
                 // MBROLA voices need a program that is not installed; "!v/" entries are variants.
                 .Where(c => c.Length >= 5 && !c[4].StartsWith("mb/") && !c[4].StartsWith("!v"));
