@@ -45,6 +45,7 @@ namespace GameHost
         bool _fast;
         int _heard;
         IntPtr _mic;
+        static bool s_resolving;
 
         /// <summary>Loads the plug-ins as BepInEx does, then the level with this game's scout holding Bing Bong.</summary>
         public void Load()
@@ -53,7 +54,11 @@ namespace GameHost
             Directory.CreateDirectory(Paths.ConfigPath);
             Directory.CreateDirectory(Paths.PluginPath);
             Sounds ??= Path.Combine(Root, "sounds");
-            NativeLibrary.SetDllImportResolver(typeof(BingBongAI.Plugin).Assembly, Resolve);
+            // The desktop's opener stand-in beside the host (xdg-open) comes first, for files the plug-in opens.
+            Environment.SetEnvironmentVariable("PATH", AppContext.BaseDirectory + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            // Once per process: like the plug-in's statics, the resolver stays with the first host.
+            if (!s_resolving) NativeLibrary.SetDllImportResolver(typeof(BingBongAI.Plugin).Assembly, Resolve);
+            s_resolving = true;
             UnityHost.AudioPlayed += SaveHeard;
             PhotonNetwork.JoinLocalRoom(Nick, RoomPort);
 
@@ -249,8 +254,8 @@ namespace GameHost
             return true;
         }
 
-        public const string Usage = "Commands: wait S | skip S | press K | hold K | release K | click LABEL | type TEXT | field N TEXT | show | look | mic FILE.wav"
-            + " | squeeze | take | pocket | drop | throw CHARGE | move X Y Z | campfire | stage | run | water | hoop | miss | photo | capybara | bugle | mirage"
+        public const string Usage = "Commands: wait S | skip S | press K | hold K | release K | click LABEL [#N] | type TEXT | field N TEXT | show | look | mic FILE.wav"
+            + " | squeeze | take | pocket | drop | throw CHARGE | move X Y Z | campfire | stage | airport | run | water | hoop | miss | photo | capybara | bugle | mirage"
             + " | scout NAME | passout/wakeup/die/revive [NAME] | status NAME VALUE | pig summon NAME [TRAITS] [FOOD] | pig feed/pet/sleep/wake/beg NAME [FOOD] | pig meet A B [friends] | quit";
 
         static float Number(string[] words, int index, float fallback)
@@ -274,7 +279,11 @@ namespace GameHost
 
         static void Click(string label)
         {
-            var buttons = Controls().OfType<Button>().Where(b => b.IsInteractable()).ToList();
+            // Not a backdrop holding other controls (an open list's click-away area).
+            var buttons = Controls().OfType<Button>().Where(b => b.IsInteractable() && b.GetComponentsInChildren<Selectable>().Length == 1).ToList();
+            // "LABEL #N": the Nth of the buttons with that label, in the window's order (the second "+" …).
+            var nth = Regex.Match(label, @"^(.*\S)\s+#(\d+)$");
+            if (nth.Success) { buttons = buttons.Where(b => string.Equals(Label(b), nth.Groups[1].Value, StringComparison.OrdinalIgnoreCase)).Skip(int.Parse(nth.Groups[2].Value) - 1).Take(1).ToList(); label = nth.Groups[1].Value; }
             // Of two alike the later one is drawn on top (an open list, a panel over the window) and takes the click.
             var button = buttons.LastOrDefault(b => string.Equals(Label(b), label, StringComparison.OrdinalIgnoreCase))
                 ?? buttons.FirstOrDefault(b => Label(b).Contains(label, StringComparison.OrdinalIgnoreCase));
@@ -352,6 +361,8 @@ namespace GameHost
             }
             if (t.GetComponent<TMP_Text>() is TMP_Text text && text.isActiveAndEnabled && text.text.Trim().Length > 0)
                 Console.WriteLine("  " + Plain(text.text));
+            if (t.GetComponent<RawImage>() is RawImage picture && picture.isActiveAndEnabled && picture.texture != null)
+                Console.WriteLine($"  [picture {picture.texture.width}x{picture.texture.height}]");
             for (int i = 0; i < t.childCount; i++) ShowUnder(t.GetChild(i), ref field);
         }
 
@@ -385,6 +396,8 @@ namespace GameHost
                 case "move": Scout.transform.position = new Vector3(Number(words, 1, 0f), Number(words, 2, 0f), Number(words, 3, 0f)); break;
                 case "campfire": Place<Campfire>("Campfire", beside).Light(); break;
                 case "stage": MapHandler.Instance.NextSegment(); break;
+                // Back in the airport, where there is no mountain's map.
+                case "airport": if (MapHandler.Instance != null) UnityEngine.Object.Destroy(MapHandler.Instance.gameObject); break;
                 case "run": Level(); break;
                 case "water": Place<WaterZone>("Water", Scout.Center).zoneBounds = new Bounds(Scout.Center, new Vector3(40f, 4f, 40f)); break;
                 case "hoop": case "miss": Shoot(verb == "hoop"); break;

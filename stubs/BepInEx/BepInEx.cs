@@ -25,8 +25,8 @@ namespace BepInEx
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
         public BepInDependency(string guid, DependencyFlags flags) { DependencyGUID = guid; Flags = flags; }
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
+        internal string DependencyGUID { get; }
+        internal DependencyFlags Flags { get; }
     }
 
     /// <summary>A plug-in's component: its log source and its settings file, made from its BepInPlugin.</summary>
@@ -73,13 +73,13 @@ namespace BepInEx.Logging
     /// <summary>A named log source; BepInEx's console log, here the process's console.</summary>
     public class ManualLogSource
     {
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
-        public string SourceName { get; }
+        private readonly string _source;
+        public ManualLogSource(string sourceName) { _source = sourceName; }
 
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
 
-        private void Write(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
+        private void Write(string level, object data) => Console.WriteLine($"[{level,-7}:{_source}] {data}");
     }
 }

@@ -143,8 +143,8 @@ namespace BepInEx.Configuration
             AcceptableValues = acceptableValues;
         }
 
-        public string Description { get; }
-        public AcceptableValueBase AcceptableValues { get; }
+        internal string Description { get; }
+        internal AcceptableValueBase AcceptableValues { get; }
     }
 
     public abstract class AcceptableValueBase
@@ -156,8 +156,8 @@ namespace BepInEx.Configuration
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
         public AcceptableValueRange(T minValue, T maxValue) { MinValue = minValue; MaxValue = maxValue; }
-        public T MinValue { get; }
-        public T MaxValue { get; }
+        internal T MinValue { get; }
+        internal T MaxValue { get; }
 
         internal override object Clamp(object value)
             => MaxValue.CompareTo(value) < 0 ? MaxValue : MinValue.CompareTo(value) > 0 ? MinValue : value;

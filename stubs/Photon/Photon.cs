@@ -68,8 +68,6 @@ namespace Photon.Realtime
             PhotonNetwork.SendProperties(this, propertiesToSet);
             return true;
         }
-
-        public override string ToString() => $"#{ActorNumber} '{NickName}'";
     }
 
     public class Room
@@ -235,7 +233,7 @@ namespace Photon.Pun
     }
 
     /// <summary>Hands the room's traffic out on the main thread once a frame.</summary>
-    public class PhotonHandler : MonoBehaviour
+    internal class PhotonHandler : MonoBehaviour
     {
         private void Update() => PhotonNetwork.Dispatch();
     }

@@ -1,6 +1,6 @@
 // Shared test helper: the stand-in server (stubs/server/server.py) and 003 (the voice server) started once per
 // test run on free ports and killed when the run ends; the host example run as a child process with a .cfg and
-// a script, giving back what it printed and its folder (saved WAVs under sounds/, keys and memories under appdata/).
+// a script, giving back what it printed and its folder (saved WAVs under BepInEx/sounds/, keys and memories under appdata/).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -16,17 +16,16 @@ namespace BingBongAI.Tests
 {
     public sealed record HostRun(string Output, string Folder)
     {
-        public string Sounds => Path.Combine(Folder, "sounds");
+        public string Sounds => Path.Combine(Folder, "BepInEx", "sounds");
         public string AppData => Path.Combine(Folder, "appdata", "BingBongAI");
     }
 
     public static class Stand
     {
         public static readonly string Repo = FindRepo();
-        static readonly Lazy<int> s_server = new(() => Start("python3", $"{Repo}/stubs/server/server.py --port {{0}}"));
+        static readonly Lazy<int> s_server = new(() => Start("python3", $"'{Repo}/stubs/server/server.py' --port {{0}}"));
         static readonly Lazy<int> s_voice = new(() => Start("mono",
-            $"{Repo}/003_BingBongVoice/bin/Release/net48/BingBongVoice.exe --voices {Repo}/stubs/voice/bin --port {{0}}"));
-        static readonly List<Process> s_started = new();
+            $"'{Repo}/003_BingBongVoice/bin/Release/net48/BingBongVoice.exe' --voices '{Repo}/stubs/voice/bin' --port {{0}}"));
 
         /// <summary>The stand-in server's address (OpenAI-style, ending in /v1).</summary>
         public static string Server => $"http://127.0.0.1:{s_server.Value}/v1";
@@ -48,8 +47,10 @@ namespace BingBongAI.Tests
         }
 
         /// <summary>Runs the host example with this .cfg, these saved keys (service → key) and these typed lines
-        /// (quit is added), in a new folder.</summary>
-        public static HostRun Host(string cfg, string script, Dictionary<string, string> keys = null, int seconds = 120)
+        /// (quit is added), in a new folder; options are the host's own (e.g. --pigs), files (path in the folder → text) are
+        /// written first.</summary>
+        public static HostRun Host(string cfg, string script, Dictionary<string, string> keys = null, int seconds = 120,
+            string[] options = null, Dictionary<string, string> files = null)
         {
             string folder = Directory.CreateTempSubdirectory("bingbong-host-").FullName;
             Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
@@ -60,9 +61,12 @@ namespace BingBongAI.Tests
                 File.WriteAllText(Path.Combine(appData, "keys.dat"),
                     "plain:" + Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(keys))));
             File.WriteAllText(Path.Combine(folder, "script.txt"), script + "\nquit\n");
+            foreach (var file in files ?? new())
+                File.WriteAllText(Path.Combine(folder, file.Key), file.Value);
 
             var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = folder };
-            foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "GameHost.dll"), "--root", Path.Combine(folder, "BepInEx"), "script.txt" })
+            foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "GameHost.dll"), "--root", Path.Combine(folder, "BepInEx") }
+                         .Concat(options ?? Array.Empty<string>()).Append("script.txt"))
                 info.ArgumentList.Add(a);
             info.Environment["XDG_CONFIG_HOME"] = Path.Combine(folder, "appdata");
             var output = new StringBuilder();
@@ -76,24 +80,21 @@ namespace BingBongAI.Tests
             lock (output) return new HostRun(output.ToString(), folder);
         }
 
-        // Starts a server on a free port and waits until it listens; it is killed when the test run ends.
+        // Starts a server on a free port and waits until it listens; a shell beside it stops it when the test run ends.
         static int Start(string program, string arguments)
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            var process = Process.Start(new ProcessStartInfo(program, string.Format(arguments, port))
-                { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Repo });
+            var info = new ProcessStartInfo("sh") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Repo };
+            info.ArgumentList.Add("-c");
+            info.ArgumentList.Add($"{program} {string.Format(arguments, port)} & c=$!; while kill -0 {Environment.ProcessId} $c 2>/dev/null; do sleep 1; done; kill $c");
+            var process = Process.Start(info);
             process.OutputDataReceived += (_, _) => { };
             process.ErrorDataReceived += (_, _) => { };
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
-            lock (s_started)
-            {
-                if (s_started.Count == 0) AppDomain.CurrentDomain.ProcessExit += (_, _) => { lock (s_started) s_started.ForEach(p => { try { p.Kill(true); } catch (InvalidOperationException) { } }); };
-                s_started.Add(process);
-            }
             for (var clock = Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromSeconds(30); Thread.Sleep(100))
             {
                 if (process.HasExited) throw new InvalidOperationException($"{program} {arguments} stopped at once.");

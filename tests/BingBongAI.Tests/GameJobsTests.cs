@@ -1,0 +1,153 @@
+// The jobs that start from the game: reactions, game events, the basketball commentator and his scoreboard, the
+// guinea pigs and the run memory, each set off by a typed line that makes the stand-in game do the thing (the patched
+// game methods run), through the plug-in as the host example loads it; and the rules they rest on.
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace BingBongAI.Tests
+{
+    public class GameJobsTests
+    {
+        static string Cfg(params string[] lines) => Stand.Cfg(new[] { "Voice.Provider = off", "Debug.VerboseLogging = True" }.Concat(lines).ToArray());
+
+        static string Times(int n, string lines) => string.Concat(Enumerable.Repeat(lines + "\n", n));
+
+        static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
+
+        [Fact]
+        public void ReactionsSpeakUpOnFireCookingThrowsFallsAndWaterUnderTheirCooldowns()
+        {
+            var run = Stand.Host(Cfg(),
+                "throw 1\nwait 3\ntake\ncampfire\nskip 30\nwait 1\nmove 20 0 0\nskip 20\n"   // smoking: too soon after the throw
+                + "move 100 30 0\ndrop\nwait 4\n"                                            // fall: throws and falls rest 60 s
+                + "take\nmove 20 0 0\nwater\nwait 6\nskip 25\nmove 100 30 0\ndrop\nwait 5\n"
+                + "skip 21\nrun\ncampfire\nwait 3");
+            string o = run.Output; File.WriteAllText("/tmp/j7/t1.txt", o);
+            foreach (string said in new[] { "Scout threw you hard", "you got cooked", "Scout carried you into the water", "you fell 30 m",
+                                            "Scout is holding you over the fire" })
+            {
+                Assert.Single(Regex.Matches(o, @"reacts \(\w+\): " + Regex.Escape(said)));
+                Assert.Contains("You said: This just happened to you: " + said, o);
+            }
+            Assert.Equal(2, Count(o, "Bing Bong journal: Fell  30"));
+            Assert.True(o.IndexOf("reacts (Water)") < o.IndexOf("reacts (Throw): you fell"), "the first fall came within the 60 s after the throw");
+            Assert.True(o.IndexOf("> run") < o.IndexOf("reacts (Fire): Scout is holding"), "the first smoke came within 20 s of the throw's remark");
+            Assert.Equal(5, Count(o, "[subtitle] You said: This just happened to"));
+        }
+
+        // "speaks up" or "keeps quiet this time" (the chance), one decision each, for what was said.
+        static MatchCollection Decisions(string output, string said) => Regex.Matches(output, @"Bing Bong (speaks up|keeps quiet this time) \(\w+\): " + said);
+
+        [Fact]
+        public void GameEventsAreRemarkedOnAtMostOncePerGameEventMinutes()
+        {
+            var run = Stand.Host(Cfg("AI.Reactions = False", "AI.GameEventMinutes = 1"),
+                string.Concat(Enumerable.Range(1, 8).Select(i => $"scout A{i}\n")) + string.Concat(Enumerable.Range(1, 8).Select(i => $"passout A{i}\n"))
+                + "wait 1\nskip 61\nwakeup A1\nwait 1\nskip 61\ndie A1\nwait 1\nskip 61\nrevive A1\nwait 1\nskip 61\ncampfire\nwait 3\nskip 61\n"
+                + "stage\nwait 3\nskip 61\nphoto\nwait 1\nskip 61\ncapybara\nwait 3\nskip 91\nbugle\nwait 1\nskip 91\nmirage\nwait 1");
+            string o = run.Output; File.WriteAllText("/tmp/j7/t2.txt", o);
+            // Passing out: the chance until one is said, then nothing more within the minute.
+            var passedOut = Decisions(o, @"A\d passed out").Select(m => m.Groups[1].Value).ToList();
+            Assert.Equal("speaks up", passedOut.Last());
+            Assert.Single(passedOut, "speaks up");
+            foreach (string said in new[] { "A1 came to", "A1 died", "A1 was revived", "the campfire was lit", "the scouts reached Alpine",
+                                            "you are in the photo with Scout", "you met a capybara", "Scout blew the bugle to serenade a capybara",
+                                            "the capybara turned out to be a mirage" })
+                Assert.Single(Decisions(o, Regex.Escape(said)));
+            foreach (Match spoken in Regex.Matches(o, @"Bing Bong speaks up \(\w+\): ([^\n]+)"))
+                Assert.Matches(@"Bing Bong \([\d.]+ s\): You said: [^\n]*" + Regex.Escape(spoken.Groups[1].Value.Trim()), o);
+        }
+
+        [Fact]
+        public void SwitchedOffReactionsEventsScoreboardAndMissingPigsModStaySilent()
+        {
+            var run = Stand.Host(Cfg("AI.Reactions = False", "AI.GameEvents = False", "AI.Scoreboard = False"),
+                "campfire\nwait 1\nthrow 1\nwait 3\nscout Anna\npassout Anna\ndie Anna\nstage\nwait 3\npig summon Pip\npig sleep Pip\npig pet Pip\n"
+                + Times(5, "hoop\nwait 1\nskip 9") + "look\npress F6\nwait 1\nclick Behaviour\nwait 1\nshow");
+            string o = run.Output; File.WriteAllText("/tmp/j7/t3.txt", o);
+            Assert.Contains("Bing Bong journal: Smoking Scout", o);
+            Assert.Contains("Bing Bong journal: Thrown Scout 100", o);
+            Assert.DoesNotContain("reacts (", o);
+            Assert.Empty(Decisions(o, ""));
+            Assert.Contains("Commentator: Scout scores", o);
+            Assert.Contains("[look] No screen stands in the world.", o);
+            Assert.Contains("The guinea pigs mod is not installed.", o);
+        }
+
+        [Fact]
+        public void CommentatorRemarksRestsAndKeepsTheBoardsScores()
+        {
+            var run = Stand.Host(Cfg("AI.CommentatorMinutes = 1", "AI.CommentatorRestMinutes = 1", "Debug.LogPrompts = True"),
+                "hoop\nwait 1\nlook\nskip 9\nmiss\nwait 1\nskip 9\nlook\n" + Times(20, "hoop\nwait 1\nskip 9") + "look\nskip 122\nlook\nsqueeze\nwait 1");
+            string o = run.Output; File.WriteAllText("/tmp/j7/t4.txt", o);
+            Assert.Contains("[look] Bing Bong AI scoreboard: BASKETBALL | 00:01 | Scout | 1 | of 1 | streak | ●○○○○", o);
+            Assert.Matches(@"\[look\] Bing Bong AI scoreboard: BASKETBALL \| 00:\d\d \| Scout \| 1 \| of 2 \| streak \| ○○○○○", o);
+            Assert.Matches(@"\[look\] Bing Bong AI scoreboard: BASKETBALL \| 0\d:\d\d \| Scout \| 21 \| of 22 \| 20 in a row \| ●●●●●", o);
+            Assert.Matches(@"\[look\] Bing Bong AI scoreboard: BASKETBALL \| FINAL · 0\d:\d\d \| Scout \| 21 \| of 22 \| 20 in a row \| ●●●●●", o);
+            Assert.Contains("Bing Bong journal: Basketball  0 Scout 21 of 22", o);
+            Assert.Contains("- Basketball games this climb: Scout 21 of 22.", o);
+            Assert.Single(Regex.Matches(o, "Commentator: [^\n]*Mention the scoreboard"));
+            // The first remark a minute into the commentary says he rests; for a minute he skips, then he is back.
+            int rest = o.IndexOf("Commentator takes a break for 1 min.");
+            Assert.True(rest > 0, "a break");
+            Assert.Matches(@"Commentator takes a break for 1 min\.\n[^\n]*Commentator: [^\n]*you are taking a break\.", o);
+            int skipped = o.IndexOf("Commentator skips (on a break)", rest);
+            Assert.True(skipped > 0 && o.IndexOf("Commentator: Scout scores", skipped) > 0, "silent during the break, back after it");
+        }
+    }
+
+    public class PigsAndMemoryTests
+    {
+        static string Cfg(params string[] lines) => Stand.Cfg(new[] { "Voice.Provider = off", "Debug.VerboseLogging = True" }.Concat(lines).ToArray());
+
+        static string Times(int n, string lines) => string.Concat(Enumerable.Repeat(lines + "\n", n));
+
+        [Fact]
+        public void PigsAreDescribedAndRemarkedOnByWeightAtMostOncePerPigRemarkMinutes()
+        {
+            // Ten rounds of petting (said 15% of the time), ten of waking it to a nip (60%), two minutes apart.
+            var run = Stand.Host(Cfg("AI.PigRemarkMinutes = 2", "Debug.LogPrompts = True"),
+                "pig summon Pip shy carrot\npig beg Pip\nskip 7\nwait 1\nsqueeze\nwait 1\nskip 121\n"
+                + Times(10, Times(20, "pig pet Pip") + "pig feed Pip\nwait 0.7\nskip 121")
+                + Times(10, Times(20, "pig sleep Pip\npig pet Pip") + "pig feed Pip\nwait 0.7\nskip 121"), options: new[] { "--pigs" });
+            string o = run.Output; File.WriteAllText("/tmp/j7/t5.txt", o);
+            Assert.Contains("- Guinea pigs nearby: Pip (Scout's; shy) is begging Scout for a treat.", o);
+            string[] rounds = o.Split("> skip 121")[1..^1];
+            Assert.Equal(20, rounds.Length);
+            foreach (string round in rounds)
+            {
+                var decided = Regex.Matches(round, @"Bing Bong (speaks up|keeps quiet this time) \(Pigs\)").Select(m => m.Groups[1].Value).ToList();
+                Assert.True(decided.IndexOf("speaks up") is var said && (said < 0 || said == decided.Count - 1), "nothing more about the pigs within the two minutes");
+            }
+            int quietPetted = rounds[..10].Sum(r => Regex.Matches(r, @"keeps quiet this time \(Pigs\): Scout petted Pip\.").Count);
+            int quietNipped = rounds[10..].Sum(r => Regex.Matches(r, @"keeps quiet this time \(Pigs\): Pip nipped Scout\.").Count);
+            Assert.True(quietPetted > quietNipped, $"petting is said less often ({quietPetted} silent tries) than a nip ({quietNipped})");
+            Assert.True(Regex.Matches(o, @"speaks up \(Pigs\): Pip nipped Scout\.").Count >= 9, "a nip is said again every round");
+            Assert.Matches(@"Bing Bong \([\d.]+ s\): You said: About the guinea pigs: Pip nipped Scout\.", o);
+        }
+
+        [Fact]
+        public void RunMemoryFoldsIsKeptAsAPastRunAndIsForgotten()
+        {
+            string earlier = "[" + string.Join(",", Enumerable.Range(1, 30).Reverse().Select(i => $"{{\"Date\":\"01.01 10:{i:00}\",\"Summary\":\"climb {i}\"}}")) + "]";
+            var run = Stand.Host(Cfg("AI.MemoryPairs = 1", "AI.PastRuns = 2", "Debug.LogPrompts = True"),
+                Times(5, "squeeze\nwait 1") + "run\nwait 2\n" + Times(5, "squeeze\nwait 1")
+                + "press F6\nwait 1\nclick Memory\nwait 1\nshow\nclick Forget this climb\nwait 1\nshow\nclick Forget earlier climbs\nwait 1\nshow",
+                files: new() { ["appdata/BingBongAI/memories.json"] = earlier });
+            string o = run.Output; File.WriteAllText("/tmp/j7/t6.txt", o);
+            Assert.Equal(2, Regex.Matches(o, @"Run memory updated \(4 pairs folded\)").Count);
+            Assert.Contains("Bing Bong will remember this run.", o);
+            // The next run's prompt: the newest two of the (at most 30) earlier runs.
+            string prompt = o[o.IndexOf("> run")..];
+            prompt = prompt[prompt.IndexOf("Prompt:")..prompt.IndexOf("[user]")];
+            Assert.Matches(@"What you remember from earlier climbs:\n\d\d\.\d\d \d\d:\d\d: - You said: The memory so far:[^\n]*\n01\.01 10:30: climb 30\n\n", prompt);
+            Assert.Matches(@"  Remembered so far: - You said: The memory so far:[^\n]*\n(.*\n)*  30 climbs remembered\. Latest, \d\d\.\d\d \d\d:\d\d: - You said", o);
+            Assert.Contains("  Nothing folded into the summary yet.\n  30 climbs remembered.", o);
+            Assert.Contains("  No earlier climbs remembered yet.", o);
+            Assert.Equal("[]", File.ReadAllText(Path.Combine(run.AppData, "memories.json")).Trim());
+        }
+    }
+}
