@@ -9,22 +9,29 @@ using Xunit;
 
 namespace BingBongAI.Tests
 {
-    public class GameJobsTests
+    static class GameJobs
     {
-        static string Cfg(params string[] lines) => Stand.Cfg(new[] { "Voice.Provider = off", "Debug.VerboseLogging = True" }.Concat(lines).ToArray());
+        // The stand-in server as the AI, no voice (subtitles only), and the plug-in's decisions in the log.
+        public static string Cfg(params string[] lines) => Stand.Cfg(new[] { "Voice.Provider = off", "Debug.VerboseLogging = True" }.Concat(lines).ToArray());
 
-        static string Times(int n, string lines) => string.Concat(Enumerable.Repeat(lines + "\n", n));
+        public static string Times(int n, string lines) => string.Concat(Enumerable.Repeat(lines + "\n", n));
 
-        static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
+        public static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
 
+        // "speaks up" or "keeps quiet this time" (the chance): the remark decided on, for what was said.
+        public static MatchCollection Decisions(string output, string said) => Regex.Matches(output, @"Bing Bong (speaks up|keeps quiet this time) \(\w+\): " + said);
+    }
+
+    public class ReactionAndEventTests
+    {
         [Fact]
         public void ReactionsSpeakUpOnFireCookingThrowsFallsAndWaterUnderTheirCooldowns()
         {
-            var run = Stand.Host(Cfg(),
-                "throw 1\nwait 3\ntake\ncampfire\nskip 30\nwait 1\nmove 20 0 0\nskip 20\n"   // smoking: too soon after the throw
-                + "move 100 30 0\ndrop\nwait 4\n"                                            // fall: throws and falls rest 60 s
-                + "take\nmove 20 0 0\nwater\nwait 6\nskip 25\nmove 100 30 0\ndrop\nwait 5\n"
-                + "skip 21\nrun\ncampfire\nwait 3");
+            var run = Stand.Host(GameJobs.Cfg("AI.GameEvents = False"),
+                "throw 1\nskip 3\nwait 1\ntake\ncampfire\nskip 30\nwait 1\nmove 20 0 0\nskip 20\n"   // smoking: too soon after the throw
+                + "move 100 30 0\ndrop\nskip 4\n"                                              // fall: throws and falls rest 60 s
+                + "take\nmove 20 0 0\nwater\nskip 6\nwait 1\nskip 25\nmove 100 30 0\ndrop\nskip 4\nwait 1\n"
+                + "skip 21\nrun\ncampfire\nwait 1");
             string o = run.Output; File.WriteAllText("/tmp/j7/t1.txt", o);
             foreach (string said in new[] { "Scout threw you hard", "you got cooked", "Scout carried you into the water", "you fell 30 m",
                                             "Scout is holding you over the fire" })
@@ -32,31 +39,28 @@ namespace BingBongAI.Tests
                 Assert.Single(Regex.Matches(o, @"reacts \(\w+\): " + Regex.Escape(said)));
                 Assert.Contains("You said: This just happened to you: " + said, o);
             }
-            Assert.Equal(2, Count(o, "Bing Bong journal: Fell  30"));
+            Assert.Equal(2, GameJobs.Count(o, "Bing Bong journal: Fell  30"));
             Assert.True(o.IndexOf("reacts (Water)") < o.IndexOf("reacts (Throw): you fell"), "the first fall came within the 60 s after the throw");
             Assert.True(o.IndexOf("> run") < o.IndexOf("reacts (Fire): Scout is holding"), "the first smoke came within 20 s of the throw's remark");
-            Assert.Equal(5, Count(o, "[subtitle] You said: This just happened to"));
+            Assert.Equal(5, GameJobs.Count(o, "[subtitle] You said: This just happened to"));
         }
-
-        // "speaks up" or "keeps quiet this time" (the chance), one decision each, for what was said.
-        static MatchCollection Decisions(string output, string said) => Regex.Matches(output, @"Bing Bong (speaks up|keeps quiet this time) \(\w+\): " + said);
 
         [Fact]
         public void GameEventsAreRemarkedOnAtMostOncePerGameEventMinutes()
         {
-            var run = Stand.Host(Cfg("AI.Reactions = False", "AI.GameEventMinutes = 1"),
+            var run = Stand.Host(GameJobs.Cfg("AI.Reactions = False", "AI.GameEventMinutes = 1"),
                 string.Concat(Enumerable.Range(1, 8).Select(i => $"scout A{i}\n")) + string.Concat(Enumerable.Range(1, 8).Select(i => $"passout A{i}\n"))
-                + "wait 1\nskip 61\nwakeup A1\nwait 1\nskip 61\ndie A1\nwait 1\nskip 61\nrevive A1\nwait 1\nskip 61\ncampfire\nwait 3\nskip 61\n"
-                + "stage\nwait 3\nskip 61\nphoto\nwait 1\nskip 61\ncapybara\nwait 3\nskip 91\nbugle\nwait 1\nskip 91\nmirage\nwait 1");
+                + "wait 1\nskip 61\nwakeup A1\nwait 1\nskip 61\ndie A1\nwait 1\nskip 61\nrevive A1\nwait 1\nskip 61\ncampfire\nwait 1\nskip 63\n"
+                + "stage\nskip 2\nwait 1\nskip 61\nphoto\nwait 1\nskip 61\ncapybara\nskip 2\nwait 1\nskip 91\nbugle\nwait 1\nskip 91\nmirage\nwait 1");
             string o = run.Output; File.WriteAllText("/tmp/j7/t2.txt", o);
             // Passing out: the chance until one is said, then nothing more within the minute.
-            var passedOut = Decisions(o, @"A\d passed out").Select(m => m.Groups[1].Value).ToList();
+            var passedOut = GameJobs.Decisions(o, @"A\d passed out").Select(m => m.Groups[1].Value).ToList();
             Assert.Equal("speaks up", passedOut.Last());
             Assert.Single(passedOut, "speaks up");
             foreach (string said in new[] { "A1 came to", "A1 died", "A1 was revived", "the campfire was lit", "the scouts reached Alpine",
                                             "you are in the photo with Scout", "you met a capybara", "Scout blew the bugle to serenade a capybara",
                                             "the capybara turned out to be a mirage" })
-                Assert.Single(Decisions(o, Regex.Escape(said)));
+                Assert.Single(GameJobs.Decisions(o, Regex.Escape(said)));
             foreach (Match spoken in Regex.Matches(o, @"Bing Bong speaks up \(\w+\): ([^\n]+)"))
                 Assert.Matches(@"Bing Bong \([\d.]+ s\): You said: [^\n]*" + Regex.Escape(spoken.Groups[1].Value.Trim()), o);
         }
@@ -64,24 +68,28 @@ namespace BingBongAI.Tests
         [Fact]
         public void SwitchedOffReactionsEventsScoreboardAndMissingPigsModStaySilent()
         {
-            var run = Stand.Host(Cfg("AI.Reactions = False", "AI.GameEvents = False", "AI.Scoreboard = False"),
-                "campfire\nwait 1\nthrow 1\nwait 3\nscout Anna\npassout Anna\ndie Anna\nstage\nwait 3\npig summon Pip\npig sleep Pip\npig pet Pip\n"
-                + Times(5, "hoop\nwait 1\nskip 9") + "look\npress F6\nwait 1\nclick Behaviour\nwait 1\nshow");
+            var run = Stand.Host(GameJobs.Cfg("AI.Reactions = False", "AI.GameEvents = False", "AI.Scoreboard = False"),
+                "campfire\nskip 1\nthrow 1\nskip 3\nscout Anna\npassout Anna\ndie Anna\nstage\nskip 3\npig summon Pip\npig sleep Pip\npig pet Pip\n"
+                + GameJobs.Times(5, "hoop\nwait 0.5\nskip 9.5") + "look\npress F6\nwait 1\nclick Behaviour\nwait 1\nshow");
             string o = run.Output; File.WriteAllText("/tmp/j7/t3.txt", o);
             Assert.Contains("Bing Bong journal: Smoking Scout", o);
             Assert.Contains("Bing Bong journal: Thrown Scout 100", o);
             Assert.DoesNotContain("reacts (", o);
-            Assert.Empty(Decisions(o, ""));
+            Assert.Empty(GameJobs.Decisions(o, ""));
             Assert.Contains("Commentator: Scout scores", o);
             Assert.Contains("[look] No screen stands in the world.", o);
             Assert.Contains("The guinea pigs mod is not installed.", o);
         }
 
+    }
+
+    public class CommentatorTests
+    {
         [Fact]
         public void CommentatorRemarksRestsAndKeepsTheBoardsScores()
         {
-            var run = Stand.Host(Cfg("AI.CommentatorMinutes = 1", "AI.CommentatorRestMinutes = 1", "Debug.LogPrompts = True"),
-                "hoop\nwait 1\nlook\nskip 9\nmiss\nwait 1\nskip 9\nlook\n" + Times(20, "hoop\nwait 1\nskip 9") + "look\nskip 122\nlook\nsqueeze\nwait 1");
+            var run = Stand.Host(GameJobs.Cfg("AI.CommentatorMinutes = 1", "AI.CommentatorRestMinutes = 1", "Debug.LogPrompts = True"),
+                "hoop\nwait 1\nlook\nskip 9\nmiss\nwait 1\nskip 9\nlook\n" + GameJobs.Times(20, "hoop\nwait 0.5\nskip 9.5") + "look\nskip 122\nlook\nsqueeze\nwait 1");
             string o = run.Output; File.WriteAllText("/tmp/j7/t4.txt", o);
             Assert.Contains("[look] Bing Bong AI scoreboard: BASKETBALL | 00:01 | Scout | 1 | of 1 | streak | ●○○○○", o);
             Assert.Matches(@"\[look\] Bing Bong AI scoreboard: BASKETBALL \| 00:\d\d \| Scout \| 1 \| of 2 \| streak \| ○○○○○", o);
@@ -99,20 +107,16 @@ namespace BingBongAI.Tests
         }
     }
 
-    public class PigsAndMemoryTests
+    public class PigTests
     {
-        static string Cfg(params string[] lines) => Stand.Cfg(new[] { "Voice.Provider = off", "Debug.VerboseLogging = True" }.Concat(lines).ToArray());
-
-        static string Times(int n, string lines) => string.Concat(Enumerable.Repeat(lines + "\n", n));
-
         [Fact]
         public void PigsAreDescribedAndRemarkedOnByWeightAtMostOncePerPigRemarkMinutes()
         {
             // Ten rounds of petting (said 15% of the time), ten of waking it to a nip (60%), two minutes apart.
-            var run = Stand.Host(Cfg("AI.PigRemarkMinutes = 2", "Debug.LogPrompts = True"),
+            var run = Stand.Host(GameJobs.Cfg("AI.PigRemarkMinutes = 2", "Debug.LogPrompts = True"),
                 "pig summon Pip shy carrot\npig beg Pip\nskip 7\nwait 1\nsqueeze\nwait 1\nskip 121\n"
-                + Times(10, Times(20, "pig pet Pip") + "pig feed Pip\nwait 0.7\nskip 121")
-                + Times(10, Times(20, "pig sleep Pip\npig pet Pip") + "pig feed Pip\nwait 0.7\nskip 121"), options: new[] { "--pigs" });
+                + GameJobs.Times(10, GameJobs.Times(20, "pig pet Pip") + "pig feed Pip\nwait 0.5\nskip 121")
+                + GameJobs.Times(10, GameJobs.Times(10, "pig sleep Pip\npig pet Pip") + "pig feed Pip\nwait 0.5\nskip 121"), options: new[] { "--pigs" });
             string o = run.Output; File.WriteAllText("/tmp/j7/t5.txt", o);
             Assert.Contains("- Guinea pigs nearby: Pip (Scout's; shy) is begging Scout for a treat.", o);
             string[] rounds = o.Split("> skip 121")[1..^1];
@@ -129,12 +133,16 @@ namespace BingBongAI.Tests
             Assert.Matches(@"Bing Bong \([\d.]+ s\): You said: About the guinea pigs: Pip nipped Scout\.", o);
         }
 
+    }
+
+    public class RunMemoryTests
+    {
         [Fact]
         public void RunMemoryFoldsIsKeptAsAPastRunAndIsForgotten()
         {
             string earlier = "[" + string.Join(",", Enumerable.Range(1, 30).Reverse().Select(i => $"{{\"Date\":\"01.01 10:{i:00}\",\"Summary\":\"climb {i}\"}}")) + "]";
-            var run = Stand.Host(Cfg("AI.MemoryPairs = 1", "AI.PastRuns = 2", "Debug.LogPrompts = True"),
-                Times(5, "squeeze\nwait 1") + "run\nwait 2\n" + Times(5, "squeeze\nwait 1")
+            var run = Stand.Host(GameJobs.Cfg("AI.MemoryPairs = 1", "AI.PastRuns = 2", "Debug.LogPrompts = True"),
+                GameJobs.Times(5, "squeeze\nwait 0.6") + "run\nwait 1\n" + GameJobs.Times(5, "squeeze\nwait 0.6")
                 + "press F6\nwait 1\nclick Memory\nwait 1\nshow\nclick Forget this climb\nwait 1\nshow\nclick Forget earlier climbs\nwait 1\nshow",
                 files: new() { ["appdata/BingBongAI/memories.json"] = earlier });
             string o = run.Output; File.WriteAllText("/tmp/j7/t6.txt", o);

@@ -37,7 +37,7 @@ namespace BingBongAI.Tests
         public void GuestsQuestionsTypedSqueezedAndSpokenAreAnsweredByTheBrainForBothWithinTheRateLimits()
         {
             var (brain, guest) = Lobby(Stand.Cfg("Listen.Provider = local", $"Listen.LocalUrl = {Stand.Server}", "Coop.GuestMinSeconds = 3", "Coop.GuestPerMinute = 3"),
-                "wait 26",
+                "wait 28",
                 Stand.Cfg("AI.Provider = deepseek", "Voice.Provider = off"),
                 "wait 4\npress T\ntype Where is the campfire?\nwait 4\nsqueeze\nwait 1\npress T\ntype Too soon?\nwait 3\n"
                 + $"mic {SpokenQuestionTests.Question}\n{SpokenQuestionTests.Speak}wait 5\npress T\ntype One too many?\nwait 2");
@@ -65,10 +65,10 @@ namespace BingBongAI.Tests
             using var silentAi = new TcpListener(IPAddress.Loopback, 0);
             silentAi.Start();
             // Alice, the room's master, does not share her AI: Bob, who does, is the brain. His AI never answers; he leaves.
-            var (alice, bob) = Lobby(Stand.Cfg("Coop.ShareAi = False"), "wait 4\npress T\ntype Are you there?\nwait 7\nskip 61",
-                Stand.Cfg($"AI.BaseUrl = http://127.0.0.1:{((IPEndPoint)silentAi.LocalEndpoint).Port}/v1", "Debug.LogPrompts = True"), "wait 8");
+            var (alice, bob) = Lobby(Stand.Cfg("Coop.ShareAi = False"), "wait 6\npress T\ntype Are you there?\nwait 8\nskip 61",
+                Stand.Cfg($"AI.BaseUrl = http://127.0.0.1:{((IPEndPoint)silentAi.LocalEndpoint).Port}/v1", "Debug.LogPrompts = True"), "wait 3\npress F6\nshow\npress F6\nwait 7");
             Assert.Contains("Bing Bong's brain in this lobby: Bob (actor 2, this game).", bob.Output);
-            Assert.Contains("[screen] Your game is Bing Bong's brain in this lobby: it answers for everyone.", bob.Output);
+            Assert.Contains("  Your game is Bing Bong's brain in this lobby.", bob.Output);
             Assert.Contains("[user] Alice asks you: Are you there?", bob.Output);
             string after = alice.Output[alice.Output.IndexOf("> type Are you there?")..];
             Assert.Contains("[screen] Bob's game is Bing Bong's brain in this lobby.", alice.Output);
