@@ -1,7 +1,6 @@
 // The jobs that start from the game: reactions, game events, the basketball commentator and his scoreboard, the
 // guinea pigs and the run memory, each set off by a typed line that makes the stand-in game do the thing (the patched
 // game methods run), through the plug-in as the host example loads it; and the rules they rest on.
-using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -28,11 +27,11 @@ namespace BingBongAI.Tests
         public void ReactionsSpeakUpOnFireCookingThrowsFallsAndWaterUnderTheirCooldowns()
         {
             var run = Stand.Host(GameJobs.Cfg("AI.GameEvents = False"),
-                "throw 1\nskip 3\nwait 1\ntake\ncampfire\nskip 30\nwait 1\nmove 20 0 0\nskip 20\n"   // smoking: too soon after the throw
-                + "move 100 30 0\ndrop\nskip 4\n"                                              // fall: throws and falls rest 60 s
+                "throw 1\nskip 3\nwait 2\ntake\ncampfire\nskip 30\nwait 1\nmove 20 0 0\nskip 20\n"   // the smoke: silent, 20 s not gone since the throw
+                + "move 100 30 0\ndrop\nskip 4\n"                                             // a fall: silent, throws and falls rest 60 s
                 + "take\nmove 20 0 0\nwater\nskip 6\nwait 1\nskip 25\nmove 100 30 0\ndrop\nskip 4\nwait 1\n"
                 + "skip 21\nrun\ncampfire\nwait 1");
-            string o = run.Output; File.WriteAllText("/tmp/j7/t1.txt", o);
+            string o = run.Output;
             foreach (string said in new[] { "Scout threw you hard", "you got cooked", "Scout carried you into the water", "you fell 30 m",
                                             "Scout is holding you over the fire" })
             {
@@ -50,9 +49,9 @@ namespace BingBongAI.Tests
         {
             var run = Stand.Host(GameJobs.Cfg("AI.Reactions = False", "AI.GameEventMinutes = 1"),
                 string.Concat(Enumerable.Range(1, 8).Select(i => $"scout A{i}\n")) + string.Concat(Enumerable.Range(1, 8).Select(i => $"passout A{i}\n"))
-                + "wait 1\nskip 61\nwakeup A1\nwait 1\nskip 61\ndie A1\nwait 1\nskip 61\nrevive A1\nwait 1\nskip 61\ncampfire\nwait 1\nskip 63\n"
+                + "wait 2\nskip 61\nwakeup A1\nwait 1\nskip 61\ndie A1\nwait 1\nskip 61\nrevive A1\nwait 1\nskip 61\ncampfire\nwait 1\nskip 63\n"
                 + "stage\nskip 2\nwait 1\nskip 61\nphoto\nwait 1\nskip 61\ncapybara\nskip 2\nwait 1\nskip 91\nbugle\nwait 1\nskip 91\nmirage\nwait 1");
-            string o = run.Output; File.WriteAllText("/tmp/j7/t2.txt", o);
+            string o = run.Output;
             // Passing out: the chance until one is said, then nothing more within the minute.
             var passedOut = GameJobs.Decisions(o, @"A\d passed out").Select(m => m.Groups[1].Value).ToList();
             Assert.Equal("speaks up", passedOut.Last());
@@ -71,7 +70,7 @@ namespace BingBongAI.Tests
             var run = Stand.Host(GameJobs.Cfg("AI.Reactions = False", "AI.GameEvents = False", "AI.Scoreboard = False"),
                 "campfire\nskip 1\nthrow 1\nskip 3\nscout Anna\npassout Anna\ndie Anna\nstage\nskip 3\npig summon Pip\npig sleep Pip\npig pet Pip\n"
                 + GameJobs.Times(5, "hoop\nwait 0.5\nskip 9.5") + "look\npress F6\nwait 1\nclick Behaviour\nwait 1\nshow");
-            string o = run.Output; File.WriteAllText("/tmp/j7/t3.txt", o);
+            string o = run.Output;
             Assert.Contains("Bing Bong journal: Smoking Scout", o);
             Assert.Contains("Bing Bong journal: Thrown Scout 100", o);
             Assert.DoesNotContain("reacts (", o);
@@ -90,7 +89,7 @@ namespace BingBongAI.Tests
         {
             var run = Stand.Host(GameJobs.Cfg("AI.CommentatorMinutes = 1", "AI.CommentatorRestMinutes = 1", "Debug.LogPrompts = True"),
                 "hoop\nwait 1\nlook\nskip 9\nmiss\nwait 1\nskip 9\nlook\n" + GameJobs.Times(20, "hoop\nwait 0.5\nskip 9.5") + "look\nskip 122\nlook\nsqueeze\nwait 1");
-            string o = run.Output; File.WriteAllText("/tmp/j7/t4.txt", o);
+            string o = run.Output;
             Assert.Contains("[look] Bing Bong AI scoreboard: BASKETBALL | 00:01 | Scout | 1 | of 1 | streak | ●○○○○", o);
             Assert.Matches(@"\[look\] Bing Bong AI scoreboard: BASKETBALL \| 00:\d\d \| Scout \| 1 \| of 2 \| streak \| ○○○○○", o);
             Assert.Matches(@"\[look\] Bing Bong AI scoreboard: BASKETBALL \| 0\d:\d\d \| Scout \| 21 \| of 22 \| 20 in a row \| ●●●●●", o);
@@ -105,6 +104,13 @@ namespace BingBongAI.Tests
             int skipped = o.IndexOf("Commentator skips (on a break)", rest);
             Assert.True(skipped > 0 && o.IndexOf("Commentator: Scout scores", skipped) > 0, "silent during the break, back after it");
         }
+
+        [Fact]
+        public void TheBoardReachesTheOtherPlayersGameInTheLobby()
+        {
+            var (_, other) = LobbyTests.Lobby(GameJobs.Cfg(), "wait 6\nhoop\nwait 1\nhoop\nwait 4", GameJobs.Cfg(), "wait 9\nlook\nwait 1");
+            Assert.Matches(@"\[look\] Bing Bong AI scoreboard: BASKETBALL \| 00:0\d \| Alice \| 2 \| of 2 \| streak \| ●●○○○", other.Output);
+        }
     }
 
     public class PigTests
@@ -117,7 +123,7 @@ namespace BingBongAI.Tests
                 "pig summon Pip shy carrot\npig beg Pip\nskip 7\nwait 1\nsqueeze\nwait 1\nskip 121\n"
                 + GameJobs.Times(10, GameJobs.Times(20, "pig pet Pip") + "pig feed Pip\nwait 0.5\nskip 121")
                 + GameJobs.Times(10, GameJobs.Times(10, "pig sleep Pip\npig pet Pip") + "pig feed Pip\nwait 0.5\nskip 121"), options: new[] { "--pigs" });
-            string o = run.Output; File.WriteAllText("/tmp/j7/t5.txt", o);
+            string o = run.Output;
             Assert.Contains("- Guinea pigs nearby: Pip (Scout's; shy) is begging Scout for a treat.", o);
             string[] rounds = o.Split("> skip 121")[1..^1];
             Assert.Equal(20, rounds.Length);
@@ -142,10 +148,10 @@ namespace BingBongAI.Tests
         {
             string earlier = "[" + string.Join(",", Enumerable.Range(1, 30).Reverse().Select(i => $"{{\"Date\":\"01.01 10:{i:00}\",\"Summary\":\"climb {i}\"}}")) + "]";
             var run = Stand.Host(GameJobs.Cfg("AI.MemoryPairs = 1", "AI.PastRuns = 2", "Debug.LogPrompts = True"),
-                GameJobs.Times(5, "squeeze\nwait 0.6") + "run\nwait 1\n" + GameJobs.Times(5, "squeeze\nwait 0.6")
+                "squeeze\nwait 2\n" + GameJobs.Times(4, "squeeze\nwait 1") + "run\nwait 1\n" + GameJobs.Times(5, "squeeze\nwait 1")
                 + "press F6\nwait 1\nclick Memory\nwait 1\nshow\nclick Forget this climb\nwait 1\nshow\nclick Forget earlier climbs\nwait 1\nshow",
                 files: new() { ["appdata/BingBongAI/memories.json"] = earlier });
-            string o = run.Output; File.WriteAllText("/tmp/j7/t6.txt", o);
+            string o = run.Output;
             Assert.Equal(2, Regex.Matches(o, @"Run memory updated \(4 pairs folded\)").Count);
             Assert.Contains("Bing Bong will remember this run.", o);
             // The next run's prompt: the newest two of the (at most 30) earlier runs.

@@ -22,7 +22,7 @@ namespace BingBongAI.Tests
         static string Flat(string output) => Regex.Replace(output, @"\n +", " ");
 
         // The first player comes in (and hosts the room), then the second; both run their scripts to the end.
-        static (HostRun First, HostRun Second) Lobby(string firstCfg, string firstScript, string secondCfg, string secondScript)
+        internal static (HostRun First, HostRun Second) Lobby(string firstCfg, string firstScript, string secondCfg, string secondScript)
         {
             string room = SpokenQuestionTests.FreePort().ToString();
             var first = Task.Run(() => Stand.Host(firstCfg, firstScript, options: new[] { "--name", "Alice", "--room", room }));
@@ -60,22 +60,6 @@ namespace BingBongAI.Tests
         }
 
         [Fact]
-        public void TheSharingPlayerIsElectedAndAQuestionToABrainThatLeftGivesUp()
-        {
-            using var silentAi = new TcpListener(IPAddress.Loopback, 0);
-            silentAi.Start();
-            // Alice, the room's master, does not share her AI: Bob, who does, is the brain. His AI never answers; he leaves.
-            var (alice, bob) = Lobby(Stand.Cfg("Coop.ShareAi = False"), "wait 6\npress T\ntype Are you there?\nwait 8\nskip 61",
-                Stand.Cfg($"AI.BaseUrl = http://127.0.0.1:{((IPEndPoint)silentAi.LocalEndpoint).Port}/v1", "Debug.LogPrompts = True"), "wait 3\npress F6\nshow\npress F6\nwait 7");
-            Assert.Contains("Bing Bong's brain in this lobby: Bob (actor 2, this game).", bob.Output);
-            Assert.Contains("  Your game is Bing Bong's brain in this lobby.", bob.Output);
-            Assert.Contains("[user] Alice asks you: Are you there?", bob.Output);
-            string after = alice.Output[alice.Output.IndexOf("> type Are you there?")..];
-            Assert.Contains("[screen] Bob's game is Bing Bong's brain in this lobby.", alice.Output);
-            Assert.Matches(@"Nobody in this lobby is Bing Bong's brain any more\.[\s\S]*> skip 61[\s\S]*\[screen\] The lobby's brain did not answer in time\.", after);
-        }
-
-        [Fact]
         public void OpusRoundTripKeepsTheVoice()
         {
             AssemblyLoadContext.Default.ResolvingUnmanagedDll += (_, name) => name == "opus_egpv" ? NativeLibrary.Load("libopus.so.0") : IntPtr.Zero;
@@ -91,6 +75,26 @@ namespace BingBongAI.Tests
             Assert.InRange(Enumerable.Range(1, middle.Length - 1).Count(i => middle[i - 1] < 0 != middle[i] < 0), 580, 594);
             // A clip cut short decodes up to its last whole packet.
             Assert.Equal(24000 - 480, VoiceCodec.Decode(clip[..^10]).Samples.Length);
+        }
+    }
+
+    // Apart from LobbyTests, so the two lobbies run side by side.
+    public class LobbyElectionTests
+    {
+        [Fact]
+        public void TheSharingPlayerIsElectedAndAQuestionToABrainThatLeftGivesUp()
+        {
+            using var silentAi = new TcpListener(IPAddress.Loopback, 0);
+            silentAi.Start();
+            // Alice, the room's master, does not share her AI: Bob, who does, is the brain. His AI never answers; he leaves.
+            var (alice, bob) = LobbyTests.Lobby(Stand.Cfg("Coop.ShareAi = False"), "wait 6\npress T\ntype Are you there?\nwait 8\nskip 61",
+                Stand.Cfg($"AI.BaseUrl = http://127.0.0.1:{((IPEndPoint)silentAi.LocalEndpoint).Port}/v1", "Debug.LogPrompts = True"), "wait 3\npress F6\nshow\npress F6\nwait 7");
+            Assert.Contains("Bing Bong's brain in this lobby: Bob (actor 2, this game).", bob.Output);
+            Assert.Contains("  Your game is Bing Bong's brain in this lobby.", bob.Output);
+            Assert.Contains("[user] Alice asks you: Are you there?", bob.Output);
+            string after = alice.Output[alice.Output.IndexOf("> type Are you there?")..];
+            Assert.Contains("[screen] Bob's game is Bing Bong's brain in this lobby.", alice.Output);
+            Assert.Matches(@"Nobody in this lobby is Bing Bong's brain any more\.[\s\S]*> skip 61[\s\S]*\[screen\] The lobby's brain did not answer in time\.", after);
         }
     }
 }
