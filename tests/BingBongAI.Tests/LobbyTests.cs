@@ -52,8 +52,8 @@ namespace BingBongAI.Tests
                 foreach (string said in new[] { "Bob asks you: Where is the campfire?", "Bob squeezes you.", "Bob asks you: " + heard })
                     Assert.Contains("[subtitle] You said: " + said, Flat(run.Output));
                 Assert.Equal(3, Count(run.Output, "[heard]"));
-                Assert.DoesNotContain("asks you: Too soon", run.Output);
-                Assert.DoesNotContain("asks you: One too many", run.Output);
+                Assert.DoesNotContain("asks you: Too soon", Flat(run.Output));
+                Assert.DoesNotContain("asks you: One too many", Flat(run.Output));
             }
             // One second after the last (GuestMinSeconds 3), then a fourth in the minute (GuestPerMinute 3).
             Assert.Equal(2, Count(guest.Output, "Message: Too many questions: wait a little before asking the lobby's brain again."));
