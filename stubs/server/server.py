@@ -9,7 +9,7 @@ voices, models), kie.ai (createTask, recordInfo, file download), fal.ai (model p
 Google interactions. Speech is the request's text said by Debian's espeak-ng (MP3 made by Debian's lame).
 
 Listens on 127.0.0.1 only (any --host is ignored). The form is chosen by the arguments:
-  server.py --port N [--models a,b] [--refuse field,...]
+  server.py --port N [--models a,b]
   whisper-server -m ggml-NAME.bin --host 127.0.0.1 --port 8080 --inference-path /v1/audio/transcriptions [-pp] ...
   ollama serve                  (port from OLLAMA_HOST, default 11434)
   lms server start [--port N]   (LM Studio, default 1234)
@@ -21,7 +21,6 @@ Auth: a key starting with "bad" is refused; a missing key only where the real se
 service's error shape: OpenAI {"error":{"message"}}, Anthropic {"type":"error","error":{...}}, Google
 {"error":{"code","message","status"}} (a bad key is 400 "API key not valid"), ElevenLabs/fal.ai
 {"detail":{"status","message"}} (422 for a missing field), kie.ai HTTP 200 {"code":401|422,"msg"}.
---refuse f: a request holding field f is answered 400 "Unsupported parameter: 'f' ...".
 """
 import base64, email, email.policy, json, os, re, subprocess, sys, tempfile, threading, time, uuid, wave
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -41,11 +40,10 @@ elif "-m" in args:
 else:
     form, port = "plain", opt("--port")
 if port is None:
-    sys.exit("usage: server.py --port N [--models a,b] [--refuse field,...]")
+    sys.exit("usage: server.py --port N [--models a,b]")
 MODELS = (opt("--models") or (re.sub(r"^ggml-|\.bin$", "", os.path.basename(opt("-m", ""))) if form == "whisper" else "")
           or "standin-chat").split(",")
 LOADED = {MODELS[0]}
-REFUSE = [f for f in (opt("--refuse") or "").split(",") if f]
 INFERENCE = opt("--inference-path", "/inference")
 VOICES = [(l.split()[1], l.split()[2][-1], l.split()[3])   # (id, M/F/-, name)
           for l in subprocess.run(["espeak-ng", "--voices"], capture_output=True, text=True).stdout.splitlines()[1:]]
@@ -142,11 +140,7 @@ class Handler(BaseHTTPRequestHandler):
                              {"google": "PERMISSION_DENIED", "anthropic": "authentication_error"}.get(fam, "missing_api_key"))
 
     def check(self, fam, body, required):
-        """Refused fields, then missing required ones; True once an error was sent."""
-        inner = body.get("input") if isinstance(body.get("input"), dict) else {}
-        for f in REFUSE:
-            if f in body or f in inner:
-                return self.fail(fam, 400, f"Unsupported parameter: '{f}' is not supported with this model.")
+        """Missing required fields; True once an error was sent."""
         for f in required:
             if body.get(f) in (None, "", [], b""):
                 return self.fail(fam, 422 if fam in ("eleven", "fal", "kie") else 400, f"Missing required parameter: '{f}'.")
