@@ -115,9 +115,8 @@ namespace GameHost
         static void LoadPlugin(GameObject manager, Type type)
         {
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(type, typeof(BepInPlugin));
-            var info = new PluginInfo { Metadata = meta };
-            Chainloader.PluginInfos[meta.GUID] = info;
-            info.Instance = (BaseUnityPlugin)manager.AddComponent(type);
+            Chainloader.PluginInfos[meta.GUID] = new PluginInfo();
+            manager.AddComponent(type);
         }
 
         // The plug-in's native names on this machine: Photon Voice's Opus is Debian's libopus; winmm's microphone the stand-in.
@@ -256,7 +255,7 @@ namespace GameHost
 
         public const string Usage = "Commands: wait S | skip S | press K | hold K | release K | click LABEL [#N] | type TEXT | field N TEXT | show | look | mic FILE.wav"
             + " | squeeze | take | pocket | drop | throw CHARGE | move X Y Z | campfire | stage | airport | run | water | hoop | miss | photo | capybara | bugle | mirage"
-            + " | scout NAME | passout/wakeup/die/revive [NAME] | status NAME VALUE | pig summon NAME [TRAITS] [FOOD] | pig feed/pet/sleep/wake/beg NAME [FOOD] | pig meet A B [friends] | quit";
+            + " | scout NAME | passout/wakeup/die/revive [NAME] | pig summon NAME [TRAITS] [FOOD] | pig feed/pet/sleep/beg NAME [FOOD] | quit";
 
         static float Number(string[] words, int index, float fallback)
             => words.Length > index ? float.Parse(words[index], CultureInfo.InvariantCulture) : fallback;
@@ -410,9 +409,6 @@ namespace GameHost
                 case "wakeup": Who(words).WakeUp(); break;
                 case "die": Who(words).Die(); break;
                 case "revive": Who(words).Revive(Scout.Center + Vector3.left); break;
-                case "status":
-                    Who(words).refs.afflictions.SetStatus(Enum.Parse<CharacterAfflictions.STATUSTYPE>(words[2], true), Number(words, 3, 1f));
-                    break;
                 case "pig": Pig(words); break;
                 default: return false;
             }
@@ -465,9 +461,7 @@ namespace GameHost
                 case "feed": pig.Feed(Scout, words.ElementAtOrDefault(3) ?? "berry"); break;
                 case "pet": pig.Pet(Scout); break;
                 case "sleep": pig.Do(PigDoing.Sleeping); break;
-                case "wake": pig.Do(PigDoing.Idle); break;
                 case "beg": pig.Do(PigDoing.Begging, Scout, treat: true); break;
-                case "meet": pig.Meet(_pigs[words[3]], words.ElementAtOrDefault(4) == "friends"); break;
                 default: throw new FormatException();
             }
         }

@@ -24,9 +24,7 @@ namespace BepInEx
     public class BepInDependency : Attribute
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public BepInDependency(string guid, DependencyFlags flags) { DependencyGUID = guid; Flags = flags; }
-        internal string DependencyGUID { get; }
-        internal DependencyFlags Flags { get; }
+        public BepInDependency(string guid, DependencyFlags flags) { }
     }
 
     /// <summary>A plug-in's component: its log source and its settings file, made from its BepInPlugin.</summary>
@@ -52,11 +50,7 @@ namespace BepInEx
     }
 
     /// <summary>A loaded plug-in as the loader keeps it.</summary>
-    public class PluginInfo
-    {
-        public BepInPlugin Metadata { get; set; }
-        public BaseUnityPlugin Instance { get; set; }
-    }
+    public class PluginInfo { }
 }
 
 namespace BepInEx.Bootstrap

@@ -125,9 +125,6 @@ public class CharacterAfflictions : MonoBehaviour
     private readonly float[] _status = new float[Enum.GetValues(typeof(STATUSTYPE)).Length];
 
     public float GetCurrentStatus(STATUSTYPE type) => _status[(int)type];
-
-    /// <summary>Host entry: sets a status (clamped to 0..1).</summary>
-    public void SetStatus(STATUSTYPE type, float value) => _status[(int)type] = Mathf.Clamp01(value);
 }
 
 /// <summary>What a scout holds and lets go of. A pocketed item leaves the world until it is taken out.</summary>

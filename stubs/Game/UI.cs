@@ -13,15 +13,15 @@ using UnityEngine.UI;
 /// A window of the game's menus: Open shows it (freeing the cursor) and Close hides it (locking the cursor for play
 /// again); Escape closes it when it allows.
 /// </summary>
-public class MenuWindow : MonoBehaviour
+public abstract class MenuWindow : MonoBehaviour
 {
     public bool isOpen { get; private set; }
-    public virtual bool openOnStart => false;
-    public virtual bool closeOnPause => true;
-    public virtual bool closeOnUICancel => true;
-    public virtual bool blocksPlayerInput => true;
-    public virtual bool showCursorWhileOpen => true;
-    public virtual Selectable objectToSelectOnOpen => null;
+    public abstract bool openOnStart { get; }
+    public abstract bool closeOnPause { get; }
+    public abstract bool closeOnUICancel { get; }
+    public abstract bool blocksPlayerInput { get; }
+    public abstract bool showCursorWhileOpen { get; }
+    public abstract Selectable objectToSelectOnOpen { get; }
 
     protected virtual void Start()
     {

@@ -1,17 +1,16 @@
 // Stand-in for the GuineaPigsAndTreats mod (another BepInEx plug-in, "GalteTo.GuineaPigsAndTreats"): guinea
-// pigs a scout summons, who follow their owner, beg, eat treats, sleep, ride and are petted. PigsApi is what other
+// pigs a scout summons, who follow their owner, beg, eat treats, sleep and are petted. PigsApi is what other
 // mods read: the pigs (PigInfo) and the news of what just happened (PigNews). Plain state; texts are as the host
 // gives them (one language). The host loads PigsPlugin before BingBongAI and acts through the "Host entry" members.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
-using BepInEx.Bootstrap;
 using UnityEngine;
 
 namespace GuineaPigsAndTreats
 {
-    /// <summary>The mod's plug-in: on load it enters itself in BepInEx's list of plug-ins.</summary>
+    /// <summary>The mod's plug-in (BepInEx enters it in its list of plug-ins).</summary>
     [BepInPlugin(Id, "Guinea Pigs and Treats", "1.0.0")]
     public class PigsPlugin : BaseUnityPlugin
     {
@@ -19,8 +18,6 @@ namespace GuineaPigsAndTreats
 
         private void Awake()
         {
-            var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
-            Chainloader.PluginInfos[Id] = new PluginInfo { Metadata = meta, Instance = this };
             Logger.LogInfo("Guinea pigs are ready for treats.");
         }
     }
@@ -56,10 +53,8 @@ namespace GuineaPigsAndTreats
     {
         public static event Action<PigNews> News;
 
-        /// <summary>The language news texts are asked in.</summary>
-        public static string NewsLanguage { get; private set; } = "en";
-
-        public static void SetNewsLanguage(string language) => NewsLanguage = language;
+        /// <summary>The language news texts are asked in: the stand-in's texts have one.</summary>
+        public static void SetNewsLanguage(string language) { }
 
         public static IEnumerable<PigInfo> Pigs(string language) =>
             UnityEngine.Object.FindObjectsByType<GuineaPig>(FindObjectsSortMode.InstanceID).Select(pig => pig.Info()).ToList();
@@ -95,7 +90,7 @@ namespace GuineaPigsAndTreats
             return pig;
         }
 
-        /// <summary>Host entry: the pig starts doing something (sleeping, riding, resting …); begging is from a scout, for a treat or not.</summary>
+        /// <summary>Host entry: the pig starts doing something (sleeping, begging …); begging is from a scout, for a treat or not.</summary>
         public void Do(PigDoing what, Character from = null, bool treat = false)
         {
             doing = what;
@@ -124,21 +119,13 @@ namespace GuineaPigsAndTreats
             Tell(woken ? PigHappening.Nipped : PigHappening.Petted, by);
         }
 
-        /// <summary>Host entry: two pigs meet: friends snuggle, the others argue.</summary>
-        public void Meet(GuineaPig other, bool friends)
-        {
-            var news = new PigNews { Pig = Info(), Other = other.Info(), What = friends ? PigHappening.Snuggle : PigHappening.Argument };
-            PigsApi.Tell(news);
-        }
-
-        // Follows its owner: walks while more than 3 units away, else rests; rides on the owner's head; a petting
-        // ends after 3 s. Sleeping and begging pigs stay put.
+        // Follows its owner: walks while more than 3 units away, else rests; a petting ends after 3 s. Sleeping and
+        // begging pigs stay put.
         private void Update()
         {
             if (doing == PigDoing.BeingPetted && Time.time >= _pettedUntil) doing = PigDoing.Resting;
             if (owner == null) return;
-            if (doing == PigDoing.Riding) transform.position = owner.Head;
-            if (doing != PigDoing.Walking && doing != PigDoing.Resting && doing != PigDoing.Idle) return;
+            if (doing != PigDoing.Walking && doing != PigDoing.Resting) return;
             Vector3 gap = owner.Center - transform.position;
             float far = gap.magnitude;
             doing = far > 3f ? PigDoing.Walking : PigDoing.Resting;

@@ -247,8 +247,6 @@ namespace UnityEngine
             try { return method.Invoke(this, null); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); return null; }
         }
-
-        internal bool Has(string message) => UnityHost.Message(GetType(), message) != null;
     }
 
     public class MonoBehaviour : Behaviour

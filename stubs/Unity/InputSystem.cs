@@ -1,6 +1,6 @@
 // Stand-in for Unity's Input System package (UnityEngine.InputSystem): Keyboard.current reports the keys the
-// host presses with UnityHost.SetKey. A key pressed or released between two frames shows as
-// wasPressedThisFrame / wasReleasedThisFrame during the next UnityHost.Frame; isPressed holds while it is down.
+// host presses with UnityHost.SetKey. A key pressed between two frames shows as wasPressedThisFrame during
+// the next UnityHost.Frame; isPressed holds while it is down.
 using System;
 using System.Collections.Generic;
 
@@ -20,10 +20,9 @@ namespace UnityEngine.InputSystem
 
     public class KeyControl
     {
-        internal bool down, changedUp, changedDown;
+        internal bool down, changedDown;
         public bool isPressed => down;
         public bool wasPressedThisFrame => changedDown;
-        public bool wasReleasedThisFrame => changedUp;
     }
 
     public class Keyboard
@@ -55,11 +54,7 @@ namespace UnityEngine.InputSystem
             lock (_keys)
             {
                 foreach (var k in _pressed) { var c = this[k]; c.changedDown = !c.down; c.down = true; }
-                foreach (var k in _released)
-                {
-                    var c = this[k];
-                    if (c.down || c.changedDown) { c.changedUp = true; c.down = false; }
-                }
+                foreach (var k in _released) this[k].down = false;
                 _pressed.Clear();
                 _released.Clear();
             }
@@ -67,7 +62,7 @@ namespace UnityEngine.InputSystem
 
         internal void EndFrame()
         {
-            lock (_keys) foreach (var c in _keys.Values) { c.changedDown = c.changedUp = false; }
+            lock (_keys) foreach (var c in _keys.Values) { c.changedDown = false; }
         }
     }
 }

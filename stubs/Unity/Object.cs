@@ -38,11 +38,9 @@ namespace UnityEngine
         static bool Dead(Object o) => o is null || o.destroyed;
         public static bool operator ==(Object a, Object b) => Dead(a) || Dead(b) ? Dead(a) && Dead(b) : ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !Dead(o);
 
         // Marks the object for destruction at the end of the current frame.
         public static void Destroy(Object obj) => UnityHost.ScheduleDestroy(obj);
-        public static void DestroyImmediate(Object obj) => UnityHost.DestroyNow(obj);
 
         // Keeps the root GameObject across UnityHost.LoadScene.
         public static void DontDestroyOnLoad(Object target)

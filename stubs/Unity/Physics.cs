@@ -53,7 +53,6 @@ namespace UnityEngine
     {
         static readonly List<string> s_names = new List<string> { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
         public int value;
-        public static implicit operator int(LayerMask m) => m.value;
 
         // The layer of that name; a name not met before takes the next free layer from 8 on.
         internal static int NameToLayer(string layerName)

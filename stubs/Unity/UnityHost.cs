@@ -8,7 +8,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -198,13 +197,10 @@ namespace UnityEngine
 
     public static class Time
     {
-        static readonly Stopwatch s_clock = Stopwatch.StartNew();
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
         public static int frameCount { get; private set; }
-        // Wall-clock seconds since the engine started.
-        public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
 
         internal static void Advance(float seconds)
         {

@@ -2,7 +2,7 @@
  * 001_BingBongAI/src/Voice/Voice.cs declares). There is no sound card here: the one
  * "microphone" plays a WAV file (16 kHz mono 16-bit PCM) into the queued buffers at
  * real-time pace, then silence; silence throughout when no file is set. The file is
- * named by BINGBONG_MIC_WAV, read at waveInOpen, or by bingbong_mic_set_wav(path). */
+ * named by bingbong_mic_set_wav(path) and read at waveInOpen. */
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -64,7 +64,7 @@ typedef struct {
 static const char DeviceName[] = "BingBong WAV microphone";
 static char s_wav[4096];
 
-/* The WAV file the next recording plays; NULL or "" goes back to BINGBONG_MIC_WAV. */
+/* The WAV file the next recording plays; NULL or "" for silence. */
 void bingbong_mic_set_wav(const char *path)
 {
     snprintf(s_wav, sizeof s_wav, "%s", path ? path : "");
@@ -172,8 +172,7 @@ uint32_t waveInOpen(void **handle, uint32_t id, const WAVEFORMATEX *format, uint
         return WAVERR_BADFORMAT;
     Mic *m = calloc(1, sizeof *m);
     if (!m) return MMSYSERR_NOMEM;
-    const char *path = s_wav[0] ? s_wav : getenv("BINGBONG_MIC_WAV");
-    if (path && *path && load_wav(path, &m->wav, &m->wavSamples) != 0) { free(m); return WAVERR_BADFORMAT; }
+    if (s_wav[0] && load_wav(s_wav, &m->wav, &m->wavSamples) != 0) { free(m); return WAVERR_BADFORMAT; }
     pthread_mutex_init(&m->lock, NULL);
     *handle = m;
     return MMSYSERR_NOERROR;
