@@ -280,17 +280,18 @@ class Handler(BaseHTTPRequestHandler):
                 for part in msg.iter_parts()} if msg.is_multipart() else {}
         if self.check("openai", form, ["file"]): return
         with tempfile.TemporaryDirectory() as d:
-            heard, wav = os.path.join(d, "heard"), os.path.join(d, "16k.wav")
+            heard, wav, padded = os.path.join(d, "heard"), os.path.join(d, "16k.wav"), os.path.join(d, "padded.wav")
             with open(heard, "wb") as f:
                 f.write(form["file"])
-            if subprocess.run(["sox", heard, "-r", "16000", "-c", "1", "-b", "16", wav, "pad", "0.3", "0.3"],
-                              capture_output=True).returncode:
+            if subprocess.run(["sox", heard, "-r", "16000", "-c", "1", "-b", "16", wav], capture_output=True).returncode:
                 return self.fail("openai", 400, "The audio file could not be decoded or its format is not supported.")
             with wave.open(wav) as w:
                 frames = w.getnframes()
             if "-pp" in args:
                 print(f"processing 'question.wav' ({frames} samples, {frames / 16000:.1f} sec)", flush=True)
-            text = " ".join(subprocess.run(["pocketsphinx_continuous", "-infile", wav, "-logfn", "/dev/null"],
+            # pocketsphinx hears the words at the edges better with a little silence around them.
+            subprocess.run(["sox", wav, padded, "pad", "0.3", "0.3"], capture_output=True)
+            text = " ".join(subprocess.run(["pocketsphinx_continuous", "-infile", padded, "-logfn", "/dev/null"],
                                            capture_output=True, text=True).stdout.split())
             if "-pp" in args:
                 print("progress = 100%", flush=True)

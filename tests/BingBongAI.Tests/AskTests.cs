@@ -15,7 +15,7 @@ namespace BingBongAI.Tests
         [Fact]
         public void TypedQuestionIsAnsweredAloudSubtitledAndRemembered()
         {
-            var run = Stand.Host(Stand.Cfg("Debug.LogPrompts = True"), "press T\ntype Where are we going?\nwait 8\npress T\ntype And then?\nwait 8");
+            var run = Stand.Host(Stand.Cfg("Debug.LogPrompts = True"), "press T\ntype Where are we going?\nuntil [subtitle] You said\npress T\ntype And then?\nuntil [subtitle] You said");
             Assert.Contains("[subtitle] You said: Scout asks you: Where", run.Output);
             Assert.Contains("[subtitle] You said: Scout asks you: And", run.Output);
             // 003's 16 kHz voice, heard at the default pitch 1.25.
@@ -29,7 +29,7 @@ namespace BingBongAI.Tests
         [Fact]
         public void SqueezeMakesHimRemarkAloud()
         {
-            var run = Stand.Host(Stand.Cfg("Voice.Provider = windows"), "squeeze\nwait 8");
+            var run = Stand.Host(Stand.Cfg("Voice.Provider = windows"), "squeeze\nuntil [subtitle] You said");
             Assert.Contains("[subtitle] You said: Scout squeezes you. Say", run.Output);
             Assert.Matches(@"\[heard\] [\d.]+ s \(pitch 1.25\) from Bing Bong AI speech", run.Output);
         }
@@ -38,8 +38,8 @@ namespace BingBongAI.Tests
         public async Task MessagesSayWhyHeDoesNotAnswer()
         {
             var down = Task.Run(() => Stand.Host(Stand.Cfg("AI.BaseUrl = http://127.0.0.1:9/v1"),
-                "drop\nmove 100 0 0\nwait 1\npress T\nmove 0 0 0\ntake\npress T\ntype Hello?\nwait 3"));
-            var badKey = Task.Run(() => Stand.Host(Stand.Cfg(), "press T\ntype Hello?\nwait 3", new() { ["custom"] = "bad-key" }));
+                "drop\nmove 100 0 0\nwait 1\npress T\nmove 0 0 0\ntake\npress T\ntype Hello?\nuntil Nothing answers"));
+            var badKey = Task.Run(() => Stand.Host(Stand.Cfg(), "press T\ntype Hello?\nuntil refused the key", new() { ["custom"] = "bad-key" }));
             var off = Task.Run(() => Stand.Host(Stand.Cfg("AI.Enabled = False"), "squeeze\nwait 1\npress T\nwait 1"));
             Assert.Contains("[screen] Bing Bong is not near you", (await down).Output);
             Assert.Contains("[screen] Nothing answers at 127.0.0.1:9.", (await down).Output);
@@ -52,7 +52,7 @@ namespace BingBongAI.Tests
         public void ReplyIsCleanedAndCutToTheLengthSetting()
         {
             string question = string.Concat(Enumerable.Repeat("Is the summit far from here? ", 12));
-            var run = Stand.Host(Stand.Cfg("AI.ReplyLength = short", "Voice.Provider = off", "Debug.VerboseLogging = True"), $"press T\ntype {question}\nwait 3");
+            var run = Stand.Host(Stand.Cfg("AI.ReplyLength = short", "Voice.Provider = off", "Debug.VerboseLogging = True"), $"press T\ntype {question}\nuntil [subtitle] You said");
             string said = Regex.Match(run.Output, @"Bing Bong \([\d.]+ s\): (.*)").Groups[1].Value;
             Assert.StartsWith("You said: Scout asks you: Is the summit far from here? Is", said);
             Assert.InRange(said.Length, 67, 200);
@@ -65,8 +65,10 @@ namespace BingBongAI.Tests
         [Fact]
         public void OlderPairsAreFoldedIntoTheRunMemory()
         {
-            string asks = string.Concat(new[] { "One", "Two", "Three", "Four", "Five", "Six" }.Select(q => $"press T\ntype Question {q}?\nwait 2\n"));
-            var run = Stand.Host(Stand.Cfg("AI.MemoryPairs = 1", "Voice.Provider = off", "Debug.LogPrompts = True"), asks);
+            // The fifth pair sets off the fold of four; the sixth question comes once it is in.
+            string asks = string.Concat(new[] { "One", "Two", "Three", "Four", "Five" }.Select(q => $"press T\ntype Question {q}?\nuntil [subtitle] You said\n"));
+            var run = Stand.Host(Stand.Cfg("AI.MemoryPairs = 1", "Voice.Provider = off", "Debug.LogPrompts = True", "Debug.VerboseLogging = True"),
+                asks + "until Run memory updated\npress T\ntype Question Six?\nuntil [subtitle] You said");
             string last = run.Output[run.Output.LastIndexOf("Prompt:")..];
             Assert.Contains("What has happened on this climb so far:\n- You said: The memory so far:", last);
             Assert.DoesNotContain("Question Four", last);

@@ -4,6 +4,7 @@
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace BingBongAI.Tests
@@ -12,10 +13,6 @@ namespace BingBongAI.Tests
     {
         // The stand-in server as the AI, no voice (subtitles only), and the plug-in's decisions in the log.
         public static string Cfg(params string[] lines) => Stand.Cfg(new[] { "Voice.Provider = off", "Debug.VerboseLogging = True" }.Concat(lines).ToArray());
-
-        public static string Times(int n, string lines) => string.Concat(Enumerable.Repeat(lines + "\n", n));
-
-        public static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
 
         // "speaks up" or "keeps quiet this time" (the chance): the remark decided on, for what was said.
         public static MatchCollection Decisions(string output, string said) => Regex.Matches(output, @"Bing Bong (speaks up|keeps quiet this time) \(\w+\): " + said);
@@ -38,10 +35,10 @@ namespace BingBongAI.Tests
                 Assert.Single(Regex.Matches(o, @"reacts \(\w+\): " + Regex.Escape(said)));
                 Assert.Contains("You said: This just happened to you: " + said, o);
             }
-            Assert.Equal(2, GameJobs.Count(o, "Bing Bong journal: Fell  30"));
+            Assert.Equal(2, Stand.Count(o, "Bing Bong journal: Fell  30"));
             Assert.True(o.IndexOf("reacts (Water)") < o.IndexOf("reacts (Throw): you fell"), "the first fall came within the 60 s after the throw");
             Assert.True(o.IndexOf("> run") < o.IndexOf("reacts (Fire): Scout is holding"), "the first smoke came within 20 s of the throw's remark");
-            Assert.Equal(5, GameJobs.Count(o, "[subtitle] You said: This just happened to"));
+            Assert.Equal(5, Stand.Count(o, "[subtitle] You said: This just happened to"));
         }
 
         [Fact]
@@ -69,7 +66,7 @@ namespace BingBongAI.Tests
         {
             var run = Stand.Host(GameJobs.Cfg("AI.Reactions = False", "AI.GameEvents = False", "AI.Scoreboard = False"),
                 "campfire\nskip 1\nthrow 1\nskip 3\nscout Anna\npassout Anna\ndie Anna\nstage\nskip 3\npig summon Pip\npig sleep Pip\npig pet Pip\n"
-                + GameJobs.Times(5, "hoop\nwait 0.5\nskip 9.5") + "look\npress F6\nwait 1\nclick Behaviour\nwait 1\nshow");
+                + Stand.Times(5, "hoop\nwait 0.5\nskip 9.5") + "look\npress F6\nwait 1\nclick Behaviour\nwait 1\nshow");
             string o = run.Output;
             Assert.Contains("Bing Bong journal: Smoking Scout", o);
             Assert.Contains("Bing Bong journal: Thrown Scout 100", o);
@@ -88,7 +85,7 @@ namespace BingBongAI.Tests
         public void CommentatorRemarksRestsAndKeepsTheBoardsScores()
         {
             var run = Stand.Host(GameJobs.Cfg("AI.CommentatorMinutes = 1", "AI.CommentatorRestMinutes = 1", "Debug.LogPrompts = True"),
-                "hoop\nwait 1\nlook\nskip 9\nmiss\nwait 1\nskip 9\nlook\n" + GameJobs.Times(20, "hoop\nwait 0.5\nskip 9.5") + "look\nskip 122\nlook\nsqueeze\nwait 1");
+                "hoop\nwait 1\nlook\nskip 9\nmiss\nwait 1\nskip 9\nlook\n" + Stand.Times(20, "hoop\nwait 0.5\nskip 9.5") + "look\nskip 122\nlook\nsqueeze\nwait 1");
             string o = run.Output;
             Assert.Contains("[look] Bing Bong AI scoreboard: BASKETBALL | 00:01 | Scout | 1 | of 1 | streak | ●○○○○", o);
             Assert.Matches(@"\[look\] Bing Bong AI scoreboard: BASKETBALL \| 00:\d\d \| Scout \| 1 \| of 2 \| streak \| ○○○○○", o);
@@ -108,8 +105,14 @@ namespace BingBongAI.Tests
         [Fact]
         public void TheBoardReachesTheOtherPlayersGameInTheLobby()
         {
-            var (_, other) = LobbyTests.Lobby(GameJobs.Cfg(), "wait 6\nhoop\nwait 1\nhoop\nwait 4", GameJobs.Cfg(), "wait 9\nlook\nwait 1");
-            Assert.Matches(@"\[look\] Bing Bong AI scoreboard: BASKETBALL \| 00:0\d \| Alice \| 2 \| of 2 \| streak \| ●●○○○", other.Output);
+            var (alice, inOther) = LobbyTests.Lobby(GameJobs.Cfg(), GameJobs.Cfg());
+            inOther.Until("[screen] Alice's game is Bing Bong's brain in this lobby.");
+            alice.Type("hoop\nwait 1\nhoop");
+            const string board = @"\[look\] Bing Bong AI scoreboard: BASKETBALL \| 00:0\d \| Alice \| 2 \| of 2 \| streak \| ●●○○○";
+            Stand.Until(() => { inOther.Type("look"); Thread.Sleep(500); return Regex.IsMatch(inOther.Output, board); }, 30);
+            var other = inOther.End();
+            alice.End();
+            Assert.Matches(board, other.Output);
         }
     }
 
@@ -121,8 +124,8 @@ namespace BingBongAI.Tests
             // Ten rounds of petting (said 15% of the time), ten of waking it to a nip (60%), two minutes apart.
             var run = Stand.Host(GameJobs.Cfg("AI.PigRemarkMinutes = 2", "Debug.LogPrompts = True"),
                 "pig summon Pip shy carrot\npig beg Pip\nskip 7\nwait 1\nsqueeze\nwait 1\nskip 121\n"
-                + GameJobs.Times(10, GameJobs.Times(20, "pig pet Pip") + "pig feed Pip\nwait 0.5\nskip 121")
-                + GameJobs.Times(10, GameJobs.Times(10, "pig sleep Pip\npig pet Pip") + "pig feed Pip\nwait 0.5\nskip 121"), options: new[] { "--pigs" });
+                + Stand.Times(10, Stand.Times(20, "pig pet Pip") + "pig feed Pip\nwait 0.5\nskip 121")
+                + Stand.Times(10, Stand.Times(10, "pig sleep Pip\npig pet Pip") + "pig feed Pip\nwait 0.5\nskip 121"), options: new[] { "--pigs" });
             string o = run.Output;
             Assert.Contains("- Guinea pigs nearby: Pip (Scout's; shy) is begging Scout for a treat.", o);
             string[] rounds = o.Split("> skip 121")[1..^1];
@@ -148,8 +151,8 @@ namespace BingBongAI.Tests
         {
             string earlier = "[" + string.Join(",", Enumerable.Range(1, 30).Reverse().Select(i => $"{{\"Date\":\"01.01 10:{i:00}\",\"Summary\":\"climb {i}\"}}")) + "]";
             var run = Stand.Host(GameJobs.Cfg("AI.MemoryPairs = 1", "AI.PastRuns = 2", "Debug.LogPrompts = True"),
-                "squeeze\nwait 2\n" + GameJobs.Times(4, "squeeze\nwait 1") + "run\nwait 1\n" + GameJobs.Times(5, "squeeze\nwait 1")
-                + "press F6\nwait 1\nclick Memory\nwait 1\nshow\nclick Forget this climb\nwait 1\nshow\nclick Forget earlier climbs\nwait 1\nshow",
+                Stand.Times(5, "squeeze\nuntil Bing Bong (") + "until Run memory updated\nrun\nuntil Bing Bong will remember this run.\n" + Stand.Times(5, "squeeze\nuntil Bing Bong (")
+                + "until Run memory updated\npress F6\nwait 1\nclick Memory\nwait 1\nshow\nclick Forget this climb\nwait 1\nshow\nclick Forget earlier climbs\nwait 1\nshow",
                 files: new() { ["appdata/BingBongAI/memories.json"] = earlier });
             string o = run.Output;
             Assert.Equal(2, Regex.Matches(o, @"Run memory updated \(4 pairs folded\)").Count);

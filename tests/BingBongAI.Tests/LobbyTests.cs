@@ -8,8 +8,6 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Runtime.Loader;
 using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
 using BingBongAI.Net;
 using Xunit;
 
@@ -17,30 +15,25 @@ namespace BingBongAI.Tests
 {
     public class LobbyTests
     {
-        static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
-
-        static string Flat(string output) => Regex.Replace(output, @"\n +", " ");
-
-        // The first player comes in (and hosts the room), then the second; both run their scripts to the end.
-        internal static (HostRun First, HostRun Second) Lobby(string firstCfg, string firstScript, string secondCfg, string secondScript)
+        // The first player comes in (and hosts the room), then the second; the test types their lines as it goes.
+        internal static (Game First, Game Second) Lobby(string firstCfg, string secondCfg)
         {
-            string room = SpokenQuestionTests.FreePort().ToString();
-            var first = Task.Run(() => Stand.Host(firstCfg, firstScript, options: new[] { "--name", "Alice", "--room", room }));
-            for (int i = 0; i < 200 && !first.IsCompleted; i++, Thread.Sleep(100))
-                try { using (new TcpClient("127.0.0.1", int.Parse(room))) break; }
-                catch (SocketException) { }
-            var second = Stand.Host(secondCfg, secondScript, options: new[] { "--name", "Bob", "--room", room });
-            return (first.Result, second);
+            string room = Stand.FreePort().ToString();
+            var first = new Game(firstCfg, options: new[] { "--name", "Alice", "--room", room });
+            Assert.True(Stand.Until(() => Stand.Listens(int.Parse(room))), "The room's relay listens.\n" + first.Output);
+            return (first, new Game(secondCfg, options: new[] { "--name", "Bob", "--room", room }));
         }
 
         [Fact]
         public void GuestsQuestionsTypedSqueezedAndSpokenAreAnsweredByTheBrainForBothWithinTheRateLimits()
         {
-            var (brain, guest) = Lobby(Stand.Cfg("Listen.Provider = local", $"Listen.LocalUrl = {Stand.Server}", "Coop.GuestMinSeconds = 3", "Coop.GuestPerMinute = 3"),
-                "wait 28",
-                Stand.Cfg("AI.Provider = deepseek", "Voice.Provider = off"),
-                "wait 4\npress T\ntype Where is the campfire?\nwait 4\nsqueeze\nwait 1\npress T\ntype Too soon?\nwait 3\n"
-                + $"mic {SpokenQuestionTests.Question}\n{SpokenQuestionTests.Speak}wait 5\npress T\ntype One too many?\nwait 2");
+            var (lobbyBrain, lobbyGuest) = Lobby(Stand.Cfg("Listen.Provider = local", $"Listen.LocalUrl = {Stand.Server}", "Coop.GuestMinSeconds = 3", "Coop.GuestPerMinute = 3"),
+                Stand.Cfg("AI.Provider = deepseek", "Voice.Provider = off"));
+            // Each answer is waited for (the brain answers one at a time); the typed waits are the gaps the limits see.
+            lobbyGuest.Type("until [screen] Alice's game is Bing Bong's brain in this lobby.\npress T\ntype Where is the campfire?\nuntil [heard]\n"
+                + $"wait 4\nsqueeze\nwait 1\npress T\ntype Too soon?\nuntil [heard]\nwait 1\nmic {SpokenQuestionTests.Question}\n{SpokenQuestionTests.Speak}"
+                + "until [heard]\npress T\ntype One too many?\nuntil Message: Too many questions");
+            var (guest, brain) = (lobbyGuest.End(), lobbyBrain.End());
             Assert.Contains("[screen] Alice's game is Bing Bong's brain in this lobby.", guest.Output);
             Assert.Contains("Bing Bong's brain in this lobby: Alice (actor 1, this game).", brain.Output);
             string heard = Regex.Match(guest.Output, @"\[screen\] Heard: (.+)").Groups[1].Value;
@@ -50,13 +43,13 @@ namespace BingBongAI.Tests
             {
                 // Both games show the answers and play their voice: the brain's own, the guest's decoded from Opus.
                 foreach (string said in new[] { "Bob asks you: Where is the campfire?", "Bob squeezes you.", "Bob asks you: " + heard })
-                    Assert.Contains("[subtitle] You said: " + said, Flat(run.Output));
-                Assert.Equal(3, Count(run.Output, "[heard]"));
-                Assert.DoesNotContain("asks you: Too soon", Flat(run.Output));
-                Assert.DoesNotContain("asks you: One too many", Flat(run.Output));
+                    Assert.Contains("[subtitle] You said: " + said, Stand.Flat(run.Output));
+                Assert.Equal(3, Stand.Count(run.Output, "[heard]"));
+                Assert.DoesNotContain("asks you: Too soon", Stand.Flat(run.Output));
+                Assert.DoesNotContain("asks you: One too many", Stand.Flat(run.Output));
             }
             // One second after the last (GuestMinSeconds 3), then a fourth in the minute (GuestPerMinute 3).
-            Assert.Equal(2, Count(guest.Output, "Message: Too many questions: wait a little before asking the lobby's brain again."));
+            Assert.Equal(2, Stand.Count(guest.Output, "Message: Too many questions: wait a little before asking the lobby's brain again."));
         }
 
         [Fact]
@@ -87,8 +80,17 @@ namespace BingBongAI.Tests
             using var silentAi = new TcpListener(IPAddress.Loopback, 0);
             silentAi.Start();
             // Alice, the room's master, does not share her AI: Bob, who does, is the brain. His AI never answers; he leaves.
-            var (alice, bob) = LobbyTests.Lobby(Stand.Cfg("Coop.ShareAi = False"), "wait 6\npress T\ntype Are you there?\nwait 8\nskip 61",
-                Stand.Cfg($"AI.BaseUrl = http://127.0.0.1:{((IPEndPoint)silentAi.LocalEndpoint).Port}/v1", "Debug.LogPrompts = True"), "wait 3\npress F6\nshow\npress F6\nwait 7");
+            var (inAlice, inBob) = LobbyTests.Lobby(Stand.Cfg("Coop.ShareAi = False"),
+                Stand.Cfg($"AI.BaseUrl = http://127.0.0.1:{((IPEndPoint)silentAi.LocalEndpoint).Port}/v1", "Debug.LogPrompts = True"));
+            inAlice.Until("[screen] Bob's game is Bing Bong's brain in this lobby.");
+            inBob.Type("until Bing Bong's brain in this lobby: Bob\npress F6\nshow\npress F6");
+            inAlice.Type("press T\ntype Are you there?");
+            inBob.Until("[user] Alice asks you: Are you there?");
+            var bob = inBob.End();
+            inAlice.Until("Nobody in this lobby is Bing Bong's brain any more.");
+            inAlice.Type("skip 61");
+            inAlice.Until("[screen] The lobby's brain did not answer in time.");
+            var alice = inAlice.End();
             Assert.Contains("Bing Bong's brain in this lobby: Bob (actor 2, this game).", bob.Output);
             Assert.Contains("  Your game is Bing Bong's brain in this lobby.", bob.Output);
             Assert.Contains("[user] Alice asks you: Are you there?", bob.Output);

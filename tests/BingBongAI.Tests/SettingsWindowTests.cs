@@ -5,9 +5,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using BingBongAI.Secrets;
 using Xunit;
@@ -29,8 +27,6 @@ namespace BingBongAI.Tests
 
         static string Keys(HostRun run) => Encoding.UTF8.GetString(Convert.FromBase64String(File.ReadAllText(Path.Combine(run.AppData, "keys.dat"))["plain:".Length..]));
 
-        static string Times(int n, string line) => string.Concat(Enumerable.Repeat(line + "\n", n));
-
         // A stand-in server form on the fixed port its preset names (LM Studio 1234, Ollama 11434), until disposed.
         sealed class Local : IDisposable
         {
@@ -41,9 +37,7 @@ namespace BingBongAI.Tests
                 foreach (string a in form.Prepend(Path.Combine(Stand.Repo, "stubs", "server", "server.py")).Concat(new[] { "--models", models })) info.ArgumentList.Add(a);
                 info.Environment["OLLAMA_HOST"] = "127.0.0.1:" + port;
                 _server = Process.Start(info);
-                for (int i = 0; i < 100; i++, Thread.Sleep(100))
-                    try { using (new TcpClient("127.0.0.1", port)) return; } catch (SocketException) { }
-                throw new TimeoutException("Nothing listens on " + port);
+                if (!Stand.Until(() => Stand.Listens(port), 10)) throw new TimeoutException("Nothing listens on " + port);
             }
             public void Dispose() { _server.Kill(); _server.WaitForExit(); }
         }
@@ -51,7 +45,7 @@ namespace BingBongAI.Tests
         [Fact]
         public void BrainTabListsModelsKeepsTheKeyTestsAndSwitchesServices()
         {
-            var run = Stand.Host(Stand.Cfg(), "press F6\nclick All models\nwait 2\nfield 3 sk-test-12345678\nwait 1\nshow\nclick Test\nwait 3\nshow\n"
+            var run = Stand.Host(Stand.Cfg(), "press F6\nclick All models\nwait 2\nfield 3 sk-test-12345678\nwait 1\nshow\nclick Test\nwait 6\nshow\n"
                 + "click Delete key\nclick Online\nclick DeepSeek\nclick OpenAI\nwait 1\nshow\nclick This computer\nwait 1");
             Assert.Contains("[standin]", run.Output);
             Assert.Contains("Key saved: ••••5678. The key is stored unencrypted on this computer.", run.Output);
@@ -93,8 +87,8 @@ namespace BingBongAI.Tests
         [Fact]
         public void VoiceTabPicksVoicesClampsItsSteppersAndSpeaksASample()
         {
-            var run = Stand.Host(Stand.Cfg(), "press F6\nclick Voice\nwait 2\nclick Pick a voice\nclick tiny · en-US\n" + Times(12, "click - #1") + Times(20, "click + #2")
-                + Times(12, "click + #3") + "show\nclick Listen\nwait 5\nclick Computer\nclick English (Great Britain) · en-GB · male\nclick English (America) · en-US · male\n"
+            var run = Stand.Host(Stand.Cfg(), "press F6\nclick Voice\nwait 2\nclick Pick a voice\nclick tiny · en-US\n" + Stand.Times(12, "click - #1") + Stand.Times(20, "click + #2")
+                + Stand.Times(12, "click + #3") + "show\nclick Listen\nuntil [heard]\nclick Computer\nclick English (Great Britain) · en-GB · male\nclick English (America) · en-US · male\n"
                 + "click Online\nclick OpenAI\nclick ElevenLabs\nclick Off");
             Assert.Contains("  10%\n", run.Output);
             Assert.Contains("  2.00\n", run.Output);
@@ -110,8 +104,9 @@ namespace BingBongAI.Tests
         [Fact]
         public void ListenTabKeepsModelsAndKeysAndTestsTheMicrophone()
         {
-            var run = Stand.Host(Stand.Cfg("Listen.Provider = groq", $"Listen.LocalUrl = {Stand.Server}"),
-                $"press F6\nclick Listen\nclick whisper-large-v3\nfield 2 gsk-12345678\nclick Groq\nclick OpenAI\nclick This computer\nmic {SpokenQuestionTests.Question}\nclick Test microphone\nwait 12\nshow");
+            var run = Stand.Host(Stand.Cfg("Listen.Provider = groq", $"Listen.LocalUrl = {Stand.Server}", "Debug.VerboseLogging = True"),
+                $"press F6\nclick Listen\nclick whisper-large-v3\nfield 2 gsk-12345678\nclick Groq\nclick OpenAI\nclick This computer\nmic {SpokenQuestionTests.Question}\nclick Test microphone\n"
+                + "until Heard (\nwait 1\nshow");
             Assert.Matches(@"  Heard: \w+", run.Output);
             var cfg = Settings(run);
             Assert.Equal(("local", "whisper-large-v3"), (cfg["Listen.Provider"], cfg["Listen.GroqModel"]));
@@ -124,7 +119,7 @@ namespace BingBongAI.Tests
             var run = Stand.Host(Stand.Cfg("Voice.Provider = off"), "press F6\nclick Behaviour\nclick Send\nclick She\nclick My name\nfield 1 Mira\nclick Nickname\n"
                 + "click Only for me\nclick About himself\nclick Game events\nclick Basketball\nclick Guinea pigs\nclick Hide\nclick Long\nclick As the game (English)\n"
                 + "click Русский\nclick Keep it\nclick Detailed\nclick Your own\nfield 2 A tiny pirate plush who loves maps.\nclick Off\nclick On\n"
-                + "click Close\npress T\ntype Where is the peak?\nwait 3");
+                + "click Close\npress T\ntype Where is the peak?\nuntil [subtitle] You said");
             var cfg = Settings(run);
             Assert.Equal("True|True|she|name|Mira|False|False|False|False|False|False|custom|long|ru|False|True|True",
                 string.Join("|", new[] { "AI.Enabled", "AI.SendNicknames", "General.AddressMeAs", "General.CallMeBy", "General.MyName", "Coop.ShareAi", "AI.Reactions",
@@ -141,9 +136,9 @@ namespace BingBongAI.Tests
         [Fact]
         public void MemoryTabForgetsAndClampsAndTheLanguageButtonCycles()
         {
-            var run = Stand.Host(Stand.Cfg("Voice.Provider = off", "Debug.LogPrompts = True"), "press T\ntype First question?\nwait 3\npress F6\nclick Memory\nshow\n"
+            var run = Stand.Host(Stand.Cfg("Voice.Provider = off", "Debug.LogPrompts = True"), "press T\ntype First question?\nuntil [subtitle] You said\npress F6\nclick Memory\nshow\n"
                 + "click Much · 24\nclick Off\nfield 2 99\nclick Forget this climb\nclick Forget earlier climbs\nclick Language: auto (English)\nclick Language: English\n"
-                + "show\nclick Close\npress T\ntype Second question?\nwait 3",
+                + "show\nclick Close\npress T\ntype Second question?\nuntil [subtitle] You said",
                 files: new() { ["appdata/BingBongAI/memories.json"] = "[{\"Date\": \"2026-12-01\", \"Summary\": \"Bing Bong fell in a river.\"}]" });
             Assert.Contains("1 climbs remembered. Latest, 2026-12-01: Bing Bong fell in a river.", run.Output);
             Assert.Contains("No earlier climbs remembered yet.", run.Output);
@@ -159,7 +154,7 @@ namespace BingBongAI.Tests
         {
             static Dictionary<string, string> State(string json) => new() { ["appdata/BingBongAI/support.json"] = json };
             static string Since(int days) => DateTime.UtcNow.AddDays(-days).ToString("o");
-            var first = Task.Run(() => Stand.Host(Stand.Cfg("Voice.Provider = off"), "airport\nskip 12\nshow\npress T\ntype Hello?\nwait 3\nskip 12\nshow\n"
+            var first = Task.Run(() => Stand.Host(Stand.Cfg("Voice.Provider = off"), "airport\nskip 12\nshow\npress T\ntype Hello?\nuntil [subtitle] You said\nskip 12\nshow\n"
                 + "click DonationAlerts #2\nclick DeStream #2\nclick Feedback #2\nclick Close\nshow", files: State("{\"Lines\": 29}")));
             var week = Task.Run(() => Stand.Host(Stand.Cfg(), "airport\nskip 12\nshow", files: State($"{{\"Lines\": 30, \"TimesShown\": 1, \"FirstShown\": \"{Since(8)}\"}}")));
             var early = Task.Run(() => Stand.Host(Stand.Cfg(), "airport\nskip 12\nshow", files: State($"{{\"Lines\": 30, \"TimesShown\": 1, \"FirstShown\": \"{Since(6)}\"}}")));

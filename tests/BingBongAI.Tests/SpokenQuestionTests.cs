@@ -3,8 +3,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using BingBongAI.Voice;
@@ -27,27 +25,17 @@ namespace BingBongAI.Tests
 
         internal const string Speak = "hold Y\nwait 2.5\nrelease Y\n";
 
-        /// <summary>A port nothing listens on.</summary>
-        internal static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
         [Fact]
         public async Task SpokenQuestionIsHeardShownAndAskedThroughLocalAndServerRecognition()
         {
-            var local = Task.Run(() => Stand.Host(Stand.Cfg("Listen.Provider = local", $"Listen.LocalUrl = {Stand.Server}"), $"mic {Question}\n{Speak}wait 5"));
+            var local = Task.Run(() => Stand.Host(Stand.Cfg("Listen.Provider = local", $"Listen.LocalUrl = {Stand.Server}"), $"mic {Question}\n{Speak}until [subtitle] You said"));
             var server = Task.Run(() => Stand.Host(Stand.Cfg("Listen.Provider = server", $"Listen.OwnServerUrl = {Stand.Server}"),
-                $"mic {Question}\n{Speak}wait 5", new() { ["listen-server"] = "sk-listen" }));
+                $"mic {Question}\n{Speak}until [subtitle] You said", new() { ["listen-server"] = "sk-listen" }));
             foreach (var run in new[] { await local, await server })
             {
                 string heard = Regex.Match(run.Output, @"\[screen\] Heard: (.+)").Groups[1].Value;
                 Assert.StartsWith("where", heard);
-                Assert.Contains("[subtitle] You said: Scout asks you: " + heard, Regex.Replace(run.Output, @"\n +", " "));
+                Assert.Contains("[subtitle] You said: Scout asks you: " + heard, Stand.Flat(run.Output));
                 Assert.Matches(@"\[heard\] [\d.]+ s \(pitch 1.25\) from Bing Bong AI speech", run.Output);
             }
         }
@@ -55,11 +43,11 @@ namespace BingBongAI.Tests
         [Fact]
         public async Task ListenOffSilenceAndADownRecognizerEachSayWhy()
         {
-            string down = $"Listen.LocalUrl = http://127.0.0.1:{FreePort()}/v1";
+            string down = $"Listen.LocalUrl = http://127.0.0.1:{Stand.FreePort()}/v1";
             var off = Task.Run(() => Stand.Host(Stand.Cfg(), $"mic {Question}\n{Speak}wait 1"));
             // A silent recording is dropped before the recognizer is asked: a down one does not show.
             var silent = Task.Run(() => Stand.Host(Stand.Cfg("Listen.Provider = local", down), Speak + "wait 1"));
-            var unreachable = Task.Run(() => Stand.Host(Stand.Cfg("Listen.Provider = local", down), $"mic {Question}\n{Speak}wait 2"));
+            var unreachable = Task.Run(() => Stand.Host(Stand.Cfg("Listen.Provider = local", down), $"mic {Question}\n{Speak}until Nothing answers"));
             Assert.Contains("[screen] Listening is switched off. Press F6 and choose a service on the Listen tab.", (await off).Output);
             Assert.Contains("[screen] Nothing was heard. Speak a little longer and louder.", (await silent).Output);
             Assert.DoesNotContain("Nothing answers", (await silent).Output);

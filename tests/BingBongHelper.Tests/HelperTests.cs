@@ -37,14 +37,23 @@ public class HelperTests
     static LocalService Custom(string program, string args, int port = 1) =>
         Services.TextAi(new HelperSettings(Ini("llm.kind=custom", "llm.program=" + program, "llm.args=" + args, "llm.port=" + port)));
 
+    // Polls until done holds (at most 20 s); the caller asserts it.
+    static void Until(Func<bool> done)
+    {
+        for (int i = 0; i < 200 && !done(); i++) Thread.Sleep(100);
+    }
+
     static void WaitFor(LocalService service, ServerState state)
     {
-        for (int i = 0; i < 200 && service.State != state; i++)
-        {
-            Thread.Sleep(100);
-            service.Refresh(true, Ports.Listening());
-        }
+        Until(() => { service.Refresh(true, Ports.Listening()); return service.State == state; });
         Assert.Equal(state, service.State);
+    }
+
+    // Gone, or a zombie waiting for its parent to collect it.
+    static bool Gone(int id)
+    {
+        try { return File.ReadAllText($"/proc/{id}/stat").Split(')')[1].Trim()[0] == 'Z'; }
+        catch (IOException) { return true; }
     }
 
     static IEnumerable<Control> All(Control control) => control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
@@ -78,8 +87,8 @@ public class HelperTests
             string wav = Path.GetTempFileName();
             File.WriteAllBytes(wav, Wav(8000));
             new WebClient().UploadFile($"http://127.0.0.1:{port}/v1/audio/transcriptions", wav);
-            for (int i = 0; i < 50 && whisper.LastAt == null; i++) Thread.Sleep(100);
-            Assert.Equal(1.1, whisper.LastSpeechSeconds);           // half a second, padded by 0.3 s each side
+            Until(() => whisper.LastAt != null);
+            Assert.Equal(0.5, whisper.LastSpeechSeconds);           // the half second sent
         }
         finally { whisper.Stop(); }
         WaitFor(whisper, ServerState.NotRunning);
@@ -147,13 +156,12 @@ public class HelperTests
     {
         var job = new JobObject();
         job.Add(Process.Start(new ProcessStartInfo("sh", "-c \"sleep 60 & sleep 60\"") { UseShellExecute = false }));
-        Thread.Sleep(300);
+        Until(() => job.ProcessIds().Count == 3);
         List<int> ids = job.ProcessIds();
         Assert.Equal(3, ids.Count);
         job.Terminate();
-        Thread.Sleep(300);
-        // Gone, or a zombie waiting for its parent to collect it.
-        Assert.All(ids, id => Assert.True(!File.Exists($"/proc/{id}/stat") || File.ReadAllText($"/proc/{id}/stat").Split(')')[1].Trim()[0] == 'Z'));
+        Until(() => ids.All(Gone));
+        Assert.All(ids, id => Assert.True(Gone(id)));
     }
 
     [Fact]
@@ -163,7 +171,7 @@ public class HelperTests
         own.Start();
         try
         {
-            Thread.Sleep(500);
+            Until(() => LogWindow.Read(own.LogPath).Contains("hello from the helper"));
             using var window = new LogWindow(new List<LocalService> { own }, SystemIcons.Application);
             Assert.Contains("hello from the helper", All(window).OfType<TextBox>().Single().Text);
         }
