@@ -25,7 +25,7 @@ internal static class GameHooks
 
     public static void PatchAll(Harmony harmony)
     {
-        int n = 0;
+        int n = 0, brokenBefore = s_broken.Count;
         // Each patch class is its own unit: an error reading one class is counted and logged as
         // that class, and the loop goes on to the next.
         foreach (Type patch in AccessTools.GetTypesFromAssembly(typeof(Plugin).Assembly))
@@ -107,9 +107,9 @@ internal static class GameHooks
                 }
             }
         }
-        // The count covers only this pass, but Broken also holds earlier Start failures, so the
-        // in-place number can be lower than the true one.
-        Plugin.Log.LogInfo($"Game hooks: {n - s_broken.Count} of {n} in place.");
+        // The count covers only this pass, so only this pass's failures are taken off it; Broken
+        // also holds earlier Start failures.
+        Plugin.Log.LogInfo($"Game hooks: {n - (s_broken.Count - brokenBefore)} of {n} in place.");
     }
 
     /// <summary>Runs a startup step; what does not load is logged once.</summary>

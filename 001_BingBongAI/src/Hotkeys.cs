@@ -55,8 +55,8 @@ internal sealed class Hotkeys : MonoBehaviour
                 {
                     _parsedName = name;
                     // Case-insensitive and trimmed, so " f6 " gives Key.F6; an empty name or
-                    // "None" falls back like an unknown name.
-                    if (System.Enum.TryParse(name.Trim(), true, out Key key) && key != Key.None)
+                    // "None" falls back like an unknown name, and so does a number, which names no key.
+                    if (!int.TryParse(name, out _) && System.Enum.TryParse(name.Trim(), true, out Key key) && key != Key.None)
                     {
                         _key = key;
                     }

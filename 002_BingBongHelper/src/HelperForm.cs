@@ -98,7 +98,10 @@ namespace BingBongHelper
         {
             SuspendLayout();
             // Called again after settings change: all controls are rebuilt, and the row arrays are
-            // resized to match the current service count.
+            // resized to match the current service count. The old controls are disposed, not only
+            // removed, so their handles do not pile up.
+            foreach (Control old in Controls.Cast<Control>().ToList())
+                old.Dispose();
             Controls.Clear();
             Text = "Bing Bong AI – " + BingBongHelper.Text.T("помощники на ПК", "local helpers");
 

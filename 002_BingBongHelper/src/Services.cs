@@ -140,6 +140,9 @@ namespace BingBongHelper
             _log.WriteLine($"[{DateTime.Now:HH:mm:ss}] {start.FileName} {start.Arguments}");
             _stopping = false;
             _lastLine = "";
+            // A run that failed still holds its job and process; they go before new ones take their place.
+            _job?.Dispose();
+            _process?.Dispose();
             _process = new Process { StartInfo = start, EnableRaisingEvents = true };
             _process.OutputDataReceived += (_, e) => Write(e.Data);
             _process.ErrorDataReceived += (_, e) => Write(e.Data);

@@ -151,7 +151,9 @@ namespace BingBongVoice {
             Boolean continuesSentence = false;
             for (Int32 index = 0; index < pieces.Length; index++) {
                 String piece = pieces[index];
-                if (piece.StartsWith("[[", StringComparison.Ordinal)) {
+                // Split puts each matched [[ ]] run at an odd index, between the pieces of plain
+                // text, so an unclosed [[ stays plain text.
+                if (index % 2 == 1) {
 
                     // text written directly in phoneme forms goes in as it stands
                     continuesSentence = true;

@@ -4,7 +4,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Text;
 using System.Threading.Tasks;
 using BingBongAI.Ai;
 using BingBongAI.Voice;
@@ -37,6 +39,27 @@ namespace BingBongAI.Tests
             Assert.Contains("standin-chat", await ChatClient.ListModelsAsync(endpoint));
             Assert.Contains("standin-chat", await ChatClient.LoadedLmStudioModelsAsync(endpoint));
             Assert.Equal(ChatErrorKind.Unreachable, await Refused(() => ChatClient.ListModelsAsync(endpoint with { BaseUrl = "http://127.0.0.1:9/v1" })));
+        }
+
+        // Some OpenAI-compatible servers send the token details as null.
+        [Fact]
+        public async Task ChatOpenAiCompatibleTakesNullTokenDetails()
+        {
+            using var listener = new HttpListener();
+            string root = $"http://127.0.0.1:{Stand.FreePort()}/";
+            listener.Prefixes.Add(root);
+            listener.Start();
+            _ = Task.Run(async () =>
+            {
+                var context = await listener.GetContextAsync();
+                byte[] body = Encoding.UTF8.GetBytes("{\"choices\": [{\"message\": {\"role\": \"assistant\", \"content\": \"Up the ridge.\"}, \"finish_reason\": \"stop\"}], "
+                    + "\"usage\": {\"prompt_tokens\": 12, \"completion_tokens\": 4, \"completion_tokens_details\": null}}");
+                context.Response.ContentType = "application/json";
+                await context.Response.OutputStream.WriteAsync(body);
+                context.Response.Close();
+            });
+            var reply = await ChatClient.CompleteAsync(new ChatEndpoint(root + "v1", "any", ""), new[] { ChatMessage.User("Where is the peak?") }, new ChatOptions(300, 0.5f, Wait));
+            Assert.Equal(("Up the ridge.", 4), (reply.Text, reply.CompletionTokens));
         }
 
         [Fact]

@@ -192,7 +192,7 @@ namespace BingBongAI.Ai
                     // The learned flags are stored per endpoint and model before the next pass,
                     // and the next pass rebuilds the body from them. Later calls with the same key
                     // skip the refused fields from the start.
-                    s_quirks[quirkKey] = learned;
+                    s_quirks.AddOrUpdate(quirkKey, learned, (_, stored) => stored | learned);
                 }
             }
         }
@@ -232,7 +232,7 @@ namespace BingBongAI.Ai
             // Any one of three signs counts as thinking: a separate reasoning field, a reasoning
             // token count above zero, or a closing think tag inside the text.
             bool sawThinking = !string.IsNullOrWhiteSpace(reasoning)
-                               || (int?)usage?["completion_tokens_details"]?["reasoning_tokens"] > 0
+                               || (int?)(usage?["completion_tokens_details"] as JObject)?["reasoning_tokens"] > 0
                                || text.IndexOf("</think>", StringComparison.OrdinalIgnoreCase) >= 0;
             // Token counts that are missing become 0, so Usage.Add always gets numbers.
             return new ChatReply(text, finish,
@@ -314,7 +314,7 @@ namespace BingBongAI.Ai
                     // An endpoint that refuses any of the thinking knobs gets none of them.
                     if (Mentions(e, "reasoning") || Mentions(e, "thinking") || Mentions(e, "effort")) learned |= Quirks.NoThinkingParam;
                     if (learned == quirks) throw;
-                    s_quirks[quirkKey] = learned;
+                    s_quirks.AddOrUpdate(quirkKey, learned, (_, stored) => stored | learned);
                 }
             }
         }
@@ -403,7 +403,7 @@ namespace BingBongAI.Ai
                     if (Mentions(e, "effort") || Mentions(e, "output_config") || Mentions(e, "thinking")) learned |= Quirks.NoThinkingParam;
                     if (Mentions(e, "fallback")) learned |= Quirks.NoFallbacks;
                     if (learned == quirks) throw;
-                    s_quirks[quirkKey] = learned;
+                    s_quirks.AddOrUpdate(quirkKey, learned, (_, stored) => stored | learned);
                 }
             }
         }

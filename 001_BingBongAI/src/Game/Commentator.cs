@@ -194,8 +194,9 @@ internal static class Commentator
     private static Score Player(Character thrower)
     {
         float now = Time.time;
-        // A long pause closes the old game before this shot counts, so it starts a new one.
-        if (now - s_lastEvent > GameOverSeconds) FinishGame();
+        // A long pause closes the old game before this shot counts, so it starts a new one. The
+        // throws still pending came after the pause, so they stay for the new game.
+        if (now - s_lastEvent > GameOverSeconds) { var thrown = s_pending.ToList(); FinishGame(); s_pending.AddRange(thrown); }
         // Set even for a null thrower, so any shot keeps the game alive.
         s_lastEvent = now;
         if (thrower == null) return null;

@@ -389,6 +389,8 @@ internal sealed class HoloBoard : MonoBehaviour
     {
         if (_beam != null)
         {
+            // The beam's material was made for it alone.
+            Destroy(_beam.material);
             Destroy(_beam.gameObject);
         }
         // The static is cleared only when it still points at this board, so destroying an old

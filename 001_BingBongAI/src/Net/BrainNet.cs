@@ -417,8 +417,16 @@ namespace BingBongAI.Net
             // clip.
             if (audio.Length > 0 && audio.Length <= 768 * 1024)
             {
-                var (wave, rate) = await Task.Run(() => VoiceCodec.Decode(audio));
-                if (wave.Length > 0) clip = Voice.VoiceService.LobbyClip(wave, rate);
+                // Voice this machine cannot decode leaves the answer as text alone.
+                try
+                {
+                    var (wave, rate) = await Task.Run(() => VoiceCodec.Decode(audio));
+                    if (wave.Length > 0) clip = Voice.VoiceService.LobbyClip(wave, rate);
+                }
+                catch (Exception e)
+                {
+                    Plugin.Log.LogWarning($"The voice of a Bing Bong answer could not be read: {e.Message}");
+                }
             }
 
             // If the place is gone, the text is still shown as a message rather than lost.

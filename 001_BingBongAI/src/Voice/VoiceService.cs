@@ -643,6 +643,8 @@ namespace BingBongAI.Voice
         {
             float[] samples = new float[clip.samples * clip.channels];
             clip.GetData(samples, 0);
+            // Only the downloaded clips come here, and their samples are all that is kept.
+            UnityEngine.Object.Destroy(clip);
             return new VoiceAudio(samples, clip.channels, clip.frequency);
         }
 
