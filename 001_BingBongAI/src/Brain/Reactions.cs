@@ -108,17 +108,17 @@ internal static class Reactions
 
             // The window starts just before the throw, so the Thrown entry itself is included.
             var flight = BingBongJournal.Since(id, start - 0.1f);
-            var rough = flight.Any(e => e.Event == JournalEvent.Wet);
-            var broke = flight.Any(e => e.Event == JournalEvent.Fell);
-            var aboard = flight.Any(e => e.Event == JournalEvent.Hoop);
+            var wet = flight.Any(e => e.Event == JournalEvent.Wet);
+            var fell = flight.Any(e => e.Event == JournalEvent.Fell);
+            var throughHoop = flight.Any(e => e.Event == JournalEvent.Hoop);
             var story = string.Join("; ", flight.Where(e => e.Event is JournalEvent.Thrown or JournalEvent.Fell or JournalEvent.Wet or JournalEvent.Hoop).Select(e => e.Text));
             // Nothing that can be told means no remark at all, not an empty one.
             if (story.Length == 0) return;
 
-            var kind = rough ? Kind.Water : Kind.Throw;
+            var kind = wet ? Kind.Water : Kind.Throw;
             // Anything that happened in the air makes the remark certain; a plain soft throw
             // speaks 35% of the time.
-            var chance = rough || broke || aboard || strength >= HardThrow ? 1f : SoftThrowChance;
+            var chance = wet || fell || throughHoop || strength >= HardThrow ? 1f : SoftThrowChance;
             TryReact(kind, chance, id, story);
         }
         catch (Exception e) { Plugin.Log.LogError($"Bing Bong's flight could not be followed: {e}"); }
