@@ -126,10 +126,10 @@ internal static class Reactions
     }
 
     /// <summary>A remark about the pigs, at most once per the configured number of minutes.</summary>
-    public static bool TryPigRemark(float chance, Guid id, string text) => TryRemark(Kind.Pigs, chance, id, text, Plugin.PigRemarkMinutes.Value * PhotoPauseSeconds, "ctx.pig_reaction");
+    public static bool TryPigRemark(float chance, Guid id, string text) => TryRemark(Kind.Pigs, chance, id, text, Plugin.PigRemarkMinutes.Value * 60f, "ctx.pig_reaction");
 
     /// <summary>A remark about a game event, at most once per the configured number of minutes.</summary>
-    public static bool TryGameRemark(float chance, Guid id, string text) => TryRemark(Kind.Game, chance, id, text, Plugin.GameEventMinutes.Value * PhotoPauseSeconds, "ctx.event_reaction");
+    public static bool TryGameRemark(float chance, Guid id, string text) => TryRemark(Kind.Game, chance, id, text, Plugin.GameEventMinutes.Value * 60f, "ctx.event_reaction");
 
     /// <summary>
     /// Fixed ninety-second pause for capybaras; the configured minutes apply only to pigs and game
