@@ -103,8 +103,8 @@ internal static class RunMemory
         try
         {
             //the old folds, then the most recent pairs, then the events since the last fold
-            var before = await SummarizeAsync(summary, history, events);
-            var memory = before ?? summary;
+            var summarized = await SummarizeAsync(summary, history, events);
+            var memory = summarized ?? summary;
             PastRuns.Add(WithGames(memory, games));
         }
         catch (Exception e)
