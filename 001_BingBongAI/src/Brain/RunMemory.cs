@@ -228,12 +228,12 @@ internal sealed class RunTracker : MonoBehaviour
         if (Time.time < _nextPoll) return;
         _nextPoll = Time.time + PollSeconds;
 
-        var atop = MapHandler.Instance;
-        if (atop == null) return;
-        var segment = atop.GetCurrentSegment();
+        var map = MapHandler.Instance;
+        if (map == null) return;
+        var segment = map.GetCurrentSegment();
         // Only a change from a known segment is noted, with the place it leads to as the text.
         if (s_segment.HasValue && s_segment.Value != segment)
-            BingBongJournal.Add(Guid.Empty, JournalEvent.Reached, "", 0, GameContext.Place(atop));
+            BingBongJournal.Add(Guid.Empty, JournalEvent.Reached, "", 0, GameContext.Place(map));
         s_segment = segment;
     }
 
