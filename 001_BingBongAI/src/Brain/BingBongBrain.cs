@@ -578,9 +578,9 @@ namespace BingBongAI.Brain
             {
                 // A random three each time; with fewer lines all of them are offered, in random
                 // order.
-                string escorted = string.Join(" / ",
+                string quoted = string.Join(" / ",
                     signature.OrderBy(_ => s_random.Next()).Take(3).Select(l => $"«{l}»"));
-                system += "\n\n" + Lang.Get("ctx.signature", ("lines", escorted));
+                system += "\n\n" + Lang.Get("ctx.signature", ("lines", quoted));
             }
 
             // What happened in the runs before this one, from memories.json.
