@@ -609,7 +609,7 @@ namespace BingBongAI.Brain
 
             // For the expert personality: what he knows about a game the question names, and for a
             // couple of follow-up questions after that, when they do not name it again.
-            if (Prompts.Personality == "expert" && topic != null)
+            if (Prompts.Personality == Prompts.Expert && topic != null)
             {
                 // Up to 4 facts, looked up only by the expert personality and only when there is a
                 // topic; a squeeze has none.
