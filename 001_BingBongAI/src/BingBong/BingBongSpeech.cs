@@ -614,8 +614,8 @@ internal sealed class BingBongWatcher : MonoBehaviour
             float now = Time.time;
             // DrySince starts at minus infinity, so the first dip always counts. Going back in
             // within 10 s of drying off adds nothing.
-            bool reentry = now - state.DrySince >= DrySecondsBeforeNewDip;
-            if (reentry)
+            bool newDip = now - state.DrySince >= DrySecondsBeforeNewDip;
+            if (newDip)
             {
                 // The current height counts toward the fall before it is closed.
                 state.LowestY = Mathf.Min(state.LowestY, position.y);
