@@ -345,8 +345,8 @@ namespace BingBongHelper
             string what = service.Name == "whisper"
                 ? BingBongHelper.Text.T("последний вопрос", "last question")
                 : BingBongHelper.Text.T("последняя фраза", "last phrase");
-            string speech = service.LastSpeechSeconds is double seconds2
-                ? $"{seconds2:0.0} " + BingBongHelper.Text.T("с речи, ", "s of speech, ")
+            string speech = service.LastSpeechSeconds is double speechSeconds
+                ? $"{speechSeconds:0.0} " + BingBongHelper.Text.T("с речи, ", "s of speech, ")
                 : "";
             return $"\n{what}: {seconds:0.00} " + BingBongHelper.Text.T("с", "s") + " (" + speech + BingBongHelper.Text.T("в ", "at ") + $"{at:HH:mm})";
         }
