@@ -97,7 +97,7 @@ namespace BingBongHelper
             }
         }
 
-        public override ValueTuple<long, long?> Memory()
+        public override (long, long?) Memory()
         {
             var ids = new HashSet<int>(_job?.ProcessIds() ?? new List<int>());
             foreach (Process process in Process.GetProcessesByName("LM Studio"))

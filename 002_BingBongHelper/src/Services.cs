@@ -45,13 +45,13 @@ namespace BingBongHelper
         public abstract void Start();
         public abstract void Stop();
         public abstract void Refresh(bool detailed, ISet<int> listening);
-        public abstract ValueTuple<long, long?> Memory();
+        public abstract (long, long?) Memory();
 
         /// <summary>
         /// Processes that have already exited are skipped; GPU memory is asked for only when there
         /// is at least one id, otherwise it stays null.
         /// </summary>
-        protected static ValueTuple<long, long?> MemoryOf(ICollection<int> ids)
+        protected static (long, long?) MemoryOf(ICollection<int> ids)
         {
             long ram = 0;
             foreach (int id in ids)
@@ -228,7 +228,7 @@ namespace BingBongHelper
             return line.Length > 200 ? line.Substring(0, 200) + "…" : line;
         }
 
-        public override ValueTuple<long, long?> Memory()
+        public override (long, long?) Memory()
         {
             // The job covers child processes too, so their memory is counted as well.
             return MemoryOf(_job?.ProcessIds() ?? new List<int>());
@@ -346,10 +346,10 @@ namespace BingBongHelper
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BingBongAI", "voices");
 
         // A voice folder listed as model and whether its own .json is there.
-        public static List<ValueTuple<string, bool>> PiperVoices(string folder)
+        public static List<(string, bool)> PiperVoices(string folder)
         {
             if (!Directory.Exists(folder))
-                return new List<ValueTuple<string, bool>>();
+                return new List<(string, bool)>();
             return Directory.GetFiles(folder, "*.onnx").OrderBy(f => f).Select(file =>
             {
                 string name = Path.GetFileNameWithoutExtension(file);
