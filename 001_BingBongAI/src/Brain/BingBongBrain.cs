@@ -13,7 +13,7 @@ using BingBongAI.Voice;
 namespace BingBongAI.Brain
 {
     /// <summary>
-    /// Provides the BingBongBrain capability.
+    /// Asks the AI service for Bing Bong's answers and remarks, and keeps the conversation.
     /// </summary>
     internal static class BingBongBrain
     {
@@ -121,22 +121,16 @@ namespace BingBongAI.Brain
         }
 
         /// <summary>
-        /// Decides whether is configured is true.
+        /// Whether an address, a model and, where the provider needs one, a key are set.
         /// </summary>
-        /// <returns>
-        /// A value indicating whether the condition is met.
-        /// </returns>
         public static bool IsConfigured =>
             !string.IsNullOrWhiteSpace(BaseUrl)
             && !string.IsNullOrWhiteSpace(Plugin.Model.Value)
             && (!Preset.NeedsKey || Secrets.SecretStore.Has(Preset.KeyName));
 
         /// <summary>
-        /// Decides whether is active is true.
+        /// Whether the AI is switched on and set up.
         /// </summary>
-        /// <returns>
-        /// A value indicating whether the condition is met.
-        /// </returns>
         public static bool IsActive => Plugin.AiEnabled.Value && IsConfigured;
 
         /// <summary>
@@ -160,11 +154,8 @@ namespace BingBongAI.Brain
         }
 
         /// <summary>
-        /// Resets state.
+        /// Forgets the conversation: the run's memory, his own remarks and the last game asked about.
         /// </summary>
-        /// <returns>
-        /// Nothing.
-        /// </returns>
         public static void ResetConversation()
         {
             RunMemory.Reset();
@@ -176,14 +167,8 @@ namespace BingBongAI.Brain
         }
 
         /// <summary>
-        /// Coordinates squeeze between its collaborating services.
+        /// Answers a squeeze of the plush; on a guest the host is asked over the network.
         /// </summary>
-        /// <param name="bingBong">
-        /// The bing bong parameter.
-        /// </param>
-        /// <returns>
-        /// Nothing.
-        /// </returns>
         public static void Squeeze(Action_AskBingBong bingBong)
         {
             var place = BingBongPlace.Of(bingBong);
@@ -204,15 +189,6 @@ namespace BingBongAI.Brain
         /// <summary>
         /// Asks a spoken question for this bing bong.
         /// </summary>
-        /// <param name="place">
-        /// The bing bong parameter.
-        /// </param>
-        /// <param name="question">
-        /// The question parameter.
-        /// </param>
-        /// <returns>
-        /// Nothing.
-        /// </returns>
         public static void Ask(BingBongPlace place, string question)
         {
             // Whitespace-only questions are dropped before anything is sent or marked busy.
@@ -232,23 +208,8 @@ namespace BingBongAI.Brain
         }
 
         /// <summary>
-        /// Asks a spoken question with a caller and networking owner.
+        /// Asks a question on the asker's behalf, answering the guest too when there is one.
         /// </summary>
-        /// <param name="place">
-        /// The bing bong parameter.
-        /// </param>
-        /// <param name="question">
-        /// The question parameter.
-        /// </param>
-        /// <param name="asker">
-        /// The asker parameter.
-        /// </param>
-        /// <param name="guest">
-        /// The guest parameter.
-        /// </param>
-        /// <returns>
-        /// Nothing.
-        /// </returns>
         public static void AskAs(BingBongPlace place, string question, Character asker, Net.Guest? guest)
         {
             var who = ScoutNames.Of(asker);
@@ -258,20 +219,8 @@ namespace BingBongAI.Brain
         }
 
         /// <summary>
-        /// Coordinates squeeze as with its callers.
+        /// Answers a squeeze on the asker's behalf, answering the guest too when there is one.
         /// </summary>
-        /// <param name="place">
-        /// The bing bong parameter.
-        /// </param>
-        /// <param name="asker">
-        /// The asker parameter.
-        /// </param>
-        /// <param name="guest">
-        /// The guest parameter.
-        /// </param>
-        /// <returns>
-        /// Nothing.
-        /// </returns>
         public static void SqueezeAs(BingBongPlace place, Character asker, Net.Guest? guest)
         {
             var who = ScoutNames.Of(asker);
@@ -282,24 +231,6 @@ namespace BingBongAI.Brain
         /// <summary>
         /// Reacts to a game event without waiting for a player question.
         /// </summary>
-        /// <param name="id">
-        /// The id parameter.
-        /// </param>
-        /// <param name="eventText">
-        /// The event text parameter.
-        /// </param>
-        /// <param name="delaySeconds">
-        /// The delay seconds parameter.
-        /// </param>
-        /// <param name="frame">
-        /// The frame parameter.
-        /// </param>
-        /// <param name="said">
-        /// The said parameter.
-        /// </param>
-        /// <returns>
-        /// Nothing.
-        /// </returns>
         // A spontaneous remark about something that just happened in the game: after a short pause,
         // so it doesn't talk over whatever the moment still had to say. Quietly ignored if he's busy
         // or the place is gone by then. `frame` is the prompt text around the event, `said` gets
@@ -487,14 +418,8 @@ namespace BingBongAI.Brain
         }
 
         /// <summary>
-        /// Coordinates with as loaded model.
+        /// With LM Studio, the endpoint for the model it has loaded, which may not be the chosen one.
         /// </summary>
-        /// <param name="endpoint">
-        /// The endpoint parameter.
-        /// </param>
-        /// <returns>
-        /// The result of with as loaded model.
-        /// </returns>
         internal static async Task<ChatEndpoint> WithLoadedModel(ChatEndpoint endpoint)
         {
             ProviderPreset preset = Preset;
@@ -552,12 +477,6 @@ namespace BingBongAI.Brain
         /// <summary>
         /// Tests the configured AI provider with a short live request.
         /// </summary>
-        /// <param name="endpoint">
-        /// The endpoint parameter.
-        /// </param>
-        /// <returns>
-        /// The result of the operation.
-        /// </returns>
         public static Task<ChatReply> TestAsync(ChatEndpoint endpoint) =>
             ChatClient.CompleteAsync(endpoint, new[] { ChatMessage.System(Prompts.System), ChatMessage.User(Lang.Get("ctx.test") + LanguageNote()) }, Options);
 
@@ -662,14 +581,8 @@ namespace BingBongAI.Brain
         }
 
         /// <summary>
-        /// Writes a text or decision into the mod's persistent state.
+        /// Keeps his own remark, only the last OwnRemarksKept of them.
         /// </summary>
-        /// <param name="text">
-        /// The text parameter.
-        /// </param>
-        /// <returns>
-        /// Nothing.
-        /// </returns>
         private static void RememberOwnRemark(string text)
         {
             s_ownRemarks.Add(text);
@@ -681,17 +594,8 @@ namespace BingBongAI.Brain
         }
 
         /// <summary>
-        /// Writes a text or decision into the mod's persistent state.
+        /// Keeps the exchange in this run's memory.
         /// </summary>
-        /// <param name="userLine">
-        /// The user line parameter.
-        /// </param>
-        /// <param name="answer">
-        /// The answer parameter.
-        /// </param>
-        /// <returns>
-        /// Nothing.
-        /// </returns>
         private static void Remember(string userLine, string answer)
         {
             RunMemory.Remember(userLine, answer);
@@ -702,14 +606,8 @@ namespace BingBongAI.Brain
         // folding, so casing and trailing punctuation don't hide it.
 
         /// <summary>
-        /// Reports whether used catchphrase lately now.
+        /// Whether one of his last replies stuttered or repeated a signature line.
         /// </summary>
-        /// <param name="lines">
-        /// The lines parameter.
-        /// </param>
-        /// <returns>
-        /// A value indicating whether the condition is met.
-        /// </returns>
         private static bool UsedCatchphraseLately(IReadOnlyList<string> lines)
         {
             // Short lines are dropped so common words don't count as a catchphrase; e.g. a
@@ -726,9 +624,6 @@ namespace BingBongAI.Brain
         /// <summary>
         /// Reads signature lines from configured or external data.
         /// </summary>
-        /// <param name="bingBong">
-        /// The bing bong parameter.
-        /// </param>
         /// <returns>
         /// The computed signature lines.
         /// </returns>
@@ -773,9 +668,6 @@ namespace BingBongAI.Brain
         /// Folds case and 'ё', and trims spaces and punctuation, so an answer and a game line match
         /// even where casing or punctuation differ.
         /// </summary>
-        /// <param name="text">
-        /// The text parameter.
-        /// </param>
         /// <returns>
         /// The folded text.
         /// </returns>
@@ -785,9 +677,6 @@ namespace BingBongAI.Brain
         /// <summary>
         /// The user-facing reason for a failed request.
         /// </summary>
-        /// <param name="e">
-        /// The chat exception parameter.
-        /// </param>
         /// <returns>
         /// The error text.
         /// </returns>
@@ -796,12 +685,6 @@ namespace BingBongAI.Brain
         /// <summary>
         /// The user-facing reason for a failed request.
         /// </summary>
-        /// <param name="e">
-        /// The chat exception parameter.
-        /// </param>
-        /// <param name="endpoint">
-        /// The endpoint parameter.
-        /// </param>
         /// <returns>
         /// The error text.
         /// </returns>

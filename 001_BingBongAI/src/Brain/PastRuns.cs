@@ -24,11 +24,8 @@ namespace BingBongAI.Brain
             public string Date { get; set; } = "";
 
             /// <summary>
-            /// Gets or sets summary.
+            /// A short summary of the run.
             /// </summary>
-            /// <value>
-            /// The summary.
-            /// </value>
             public string Summary { get; set; } = "";
         }
 
@@ -43,42 +40,24 @@ namespace BingBongAI.Brain
         private static List<Run>? s_runs;
 
         /// <summary>
-        /// Gets file path.
+        /// memories.json in BingBongAI under the user's application data.
         /// </summary>
-        /// <value>
-        /// The file path.
-        /// </value>
         private static string FilePath => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BingBongAI", "memories.json");
 
         /// <summary>
-        /// Gets all.
+        /// Every stored run, newest first.
         /// </summary>
-        /// <value>
-        /// All.
-        /// </value>
         public static IReadOnlyList<Run> All => Runs;
 
         /// <summary>
-        /// Runs the operation that this API documents.
+        /// The newest runs, at most count of them.
         /// </summary>
-        /// <param name="count">
-        /// The count parameter.
-        /// </param>
-        /// <returns>
-        /// The operation result.
-        /// </returns>
         public static IEnumerable<Run> Recent(int count) => Runs.Take(Math.Max(0, count));
 
         /// <summary>
-        /// Handles add for this component.
+        /// Adds a run's summary at the front and saves the list.
         /// </summary>
-        /// <param name="summary">
-        /// The summary parameter.
-        /// </param>
-        /// <returns>
-        /// Nothing.
-        /// </returns>
         public static void Add(string summary)
         {
             if (string.IsNullOrWhiteSpace(summary))
@@ -100,9 +79,6 @@ namespace BingBongAI.Brain
         /// <summary>
         /// Clears the mod's remembered state.
         /// </summary>
-        /// <returns>
-        /// Nothing.
-        /// </returns>
         public static void Clear()
         {
             Runs.Clear();
@@ -110,19 +86,13 @@ namespace BingBongAI.Brain
         }
 
         /// <summary>
-        /// Gets runs.
+        /// The stored runs, loaded on first use.
         /// </summary>
-        /// <value>
-        /// The runs.
-        /// </value>
         private static List<Run> Runs => s_runs ?? (s_runs = Load());
 
         /// <summary>
-        /// Loads or creates load data for the mod.
+        /// Reads the stored runs; none when the file is missing or unreadable.
         /// </summary>
-        /// <returns>
-        /// The load result.
-        /// </returns>
         private static List<Run> Load()
         {
             try
@@ -142,11 +112,8 @@ namespace BingBongAI.Brain
         }
 
         /// <summary>
-        /// Handles save for this component.
+        /// Writes the whole list back to the file.
         /// </summary>
-        /// <returns>
-        /// Nothing.
-        /// </returns>
         private static void Save()
         {
             try
