@@ -273,18 +273,18 @@ namespace BingBongAI.UI
             // The list opens upward when its bottom edge would land within 8 screen pixels of the
             // screen bottom. The design height is multiplied by the overlay's lossy scale because
             // the corners are in world (screen) units.
-            bool open = corners[0].y - visible * scale < 8f;
+            bool upward = corners[0].y - visible * scale < 8f;
             Image listFrame = UiKit.Panel(catcherRect, "List", UiKit.Field);
             RectTransform rect = listFrame.rectTransform;
             rect.anchorMin = rect.anchorMax = Vector2.zero;
             // The pivot is at the bottom-left when opening upward and top-left when opening
             // downward. The list then grows away from the box, from its top corner or its bottom
             // corner respectively.
-            rect.pivot = new Vector2(0f, open ? 0f : 1f);
+            rect.pivot = new Vector2(0f, upward ? 0f : 1f);
             rect.sizeDelta = new Vector2(Mathf.Max(box.rect.width, listWidth), visible);
             // The world corners come from GetWorldCorners, so the list is placed with position
             // rather than anchoredPosition.
-            rect.position = open ? corners[1] : corners[0];
+            rect.position = upward ? corners[1] : corners[0];
 
             ScrollRect scroller = listFrame.gameObject.AddComponent<ScrollRect>();
             scroller.horizontal = false;
