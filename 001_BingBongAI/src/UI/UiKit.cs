@@ -650,10 +650,10 @@ namespace BingBongAI.UI
                     float px = x + 0.5f, py = y + 0.5f;
                     float dx = Mathf.Abs(px - 32f) - 14f, dy = Mathf.Abs(py - 38f) - 7f; // rounded box
                     float bubble = -(Mathf.Sqrt(Mathf.Max(dx, 0f) * Mathf.Max(dx, 0f) + Mathf.Max(dy, 0f) * Mathf.Max(dy, 0f)) + Mathf.Min(Mathf.Max(dx, dy), 0f) - 12f);
-                    float hole1 = 24f - py;
-                    float hole2 = (18f * (px - 32f) - 20f * (py - 24f)) / -Mathf.Sqrt(18f * 18f + 20f * 20f);
-                    float hole3 = (-18f * (px - 12f) - -6f * (py - 6f)) / -Mathf.Sqrt(18f * 18f + 6f * 6f);
-                    float distance = Mathf.Min(hole1, Mathf.Min(hole2, hole3)); // the tail, inside all three half-planes
+                    float tailTop = 24f - py;
+                    float tailRight = (18f * (px - 32f) - 20f * (py - 24f)) / -Mathf.Sqrt(18f * 18f + 20f * 20f);
+                    float tailLeft = (-18f * (px - 12f) - -6f * (py - 6f)) / -Mathf.Sqrt(18f * 18f + 6f * 6f);
+                    float distance = Mathf.Min(tailTop, Mathf.Min(tailRight, tailLeft)); // the tail, inside all three half-planes
                     // Taking the max of the box and tail distances joins the two shapes into one
                     // outline with a one-pixel soft edge.
                     return new Color(1f, 1f, 1f, Mathf.Clamp01(Mathf.Max(bubble, distance) + 0.5f));
@@ -670,10 +670,10 @@ namespace BingBongAI.UI
                 {
                     // A=(10,42) B=(10,6) C=(40,24), inside the three half-planes, aa width one pixel
                     float px = x + 0.5f, py = y + 0.5f;
-                    float great = Mathf.Sqrt(30f * 30f + 18f * 18f);
+                    float slant = Mathf.Sqrt(30f * 30f + 18f * 18f);
                     float left = px - 10f;
-                    float topward = -(18f * (px - 10f) + 30f * (py - 42f)) / great;
-                    float botward = (30f * (py - 6f) - 18f * (px - 10f)) / great;
+                    float topward = -(18f * (px - 10f) + 30f * (py - 42f)) / slant;
+                    float botward = (30f * (py - 6f) - 18f * (px - 10f)) / slant;
                     // The smallest of the three edge distances is the distance to the triangle's
                     // outline, and it is positive inside.
                     float distance = Mathf.Min(left, Mathf.Min(topward, botward));
