@@ -882,8 +882,8 @@ internal sealed class SettingsWindow : MenuWindow
         // A button with text but no action is not shown.
         if (buttonText != null && onButton != null)
         {
-            UiKit.Button(row, buttonText, 260f, onButton, out TextMeshProUGUI label2);
-            label2.fontSize = 22f;
+            UiKit.Button(row, buttonText, 260f, onButton, out TextMeshProUGUI buttonLabel);
+            buttonLabel.fontSize = 22f;
         }
     }
 
