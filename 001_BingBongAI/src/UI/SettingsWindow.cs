@@ -1126,9 +1126,9 @@ internal sealed class SettingsWindow : MenuWindow
             // or the whole text when it does not fit.
             bool doesNotFit = UiKit.FitChipText(chipText, text, wantedWidth, 15f);
             // A hint function that returns null gives no tooltip unless the text does not fit.
-            string hint2 = hint != null ? hint(value) : text != value ? value : null;
-            if (hint2 != null || doesNotFit)
-                UiKit.Hint(chip.gameObject, _root, hint2 ?? text);
+            string tooltip = hint != null ? hint(value) : text != value ? value : null;
+            if (tooltip != null || doesNotFit)
+                UiKit.Hint(chip.gameObject, _root, tooltip ?? text);
         }
     }
 
