@@ -846,18 +846,18 @@ internal sealed class SettingsWindow : MenuWindow
     {
         string name = voice.Name.Trim();
         // A description after " - " in the name itself goes last.
-        string place = "";
+        string description = "";
         int cut = name.IndexOf(" - ", StringComparison.Ordinal);
-        // "Rachel - calm narrator" becomes the name "Rachel" and the place "calm narrator". A dash
+        // "Rachel - calm narrator" becomes the name "Rachel" and the description "calm narrator". A dash
         // at position 0 is not a split.
-        if (cut > 0) { place = name.Substring(cut + 3).Trim(); name = name.Substring(0, cut).Trim(); }
+        if (cut > 0) { description = name.Substring(cut + 3).Trim(); name = name.Substring(0, cut).Trim(); }
         var parts = new List<string> { name };
         if (voice.Gender.Length > 0)
             parts.Add(Lang.Find("voice.gender_short." + voice.Gender.ToLowerInvariant()) ?? voice.Gender.ToLowerInvariant());
         if (voice.Language.Length > 0) parts.Add(voice.Language);
         // Library voices are marked as paid.
         if (voice.Library) parts.Add(Lang.Get("voice.eleven_paid_tag"));
-        if (place.Length > 0) parts.Add(place);
+        if (description.Length > 0) parts.Add(description);
         return string.Join(" · ", parts);
     }
 
