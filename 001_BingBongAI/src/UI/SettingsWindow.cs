@@ -1863,12 +1863,12 @@ internal sealed class SettingsWindow : MenuWindow
         // Saved under the voice service's own key name; see SaveSpeechKey.
         SaveSpeechKey(VoiceService.Provider);
         // The listening fields, saved against the listening provider.
-        string ears = ListenService.Provider;
+        string listenProvider = ListenService.Provider;
         if (_listenUrl != null)
-            (ears == "local" ? Plugin.ListenLocalUrl : Plugin.ListenServerUrl).Value = _listenUrl.text.Trim();
+            (listenProvider == "local" ? Plugin.ListenLocalUrl : Plugin.ListenServerUrl).Value = _listenUrl.text.Trim();
         if (_listenModel != null)
-            (ears == "openai" ? Plugin.ListenOpenAiModel : ears == "server" ? Plugin.ListenServerModel
-                : ears == "local" ? Plugin.ListenLocalModel : Plugin.ListenGroqModel).Value = _listenModel.text.Trim();
+            (listenProvider == "openai" ? Plugin.ListenOpenAiModel : listenProvider == "server" ? Plugin.ListenServerModel
+                : listenProvider == "local" ? Plugin.ListenLocalModel : Plugin.ListenGroqModel).Value = _listenModel.text.Trim();
         SaveListenKey();
     }
 
