@@ -1780,23 +1780,23 @@ internal sealed class SettingsWindow : MenuWindow
                 // No key is sent: a local service is asked for its list directly.
                 ChatEndpoint endpoint = new ChatEndpoint(preset.BaseUrl, "", null, ChatProtocol.OpenAiCompatible, false, false);
                 List<string> models = await ChatClient.ListModelsAsync(endpoint, default);
-                var (loaded, loadedModels) = await LoadedFirst(preset, endpoint, preset.Filter(models).Where(IsChatModel).ToList());
+                var (shown, loaded) = await LoadedFirst(preset, endpoint, preset.Filter(models).Where(IsChatModel).ToList());
                 if (generation != _generation || this == null) return;
                 Plugin.Provider.Value = preset.Id;
                 Plugin.BaseUrl.Value = preset.BaseUrl;
                 // asLoaded is how many entries at the front of the list are loaded (LoadedFirst
                 // puts them there).
-                int asLoaded = loaded.Count(m => loadedModels != null && loadedModels.Contains(m, StringComparer.OrdinalIgnoreCase));
-                int chosen = loaded.IndexOf(Plugin.Model.Value.Trim());
+                int asLoaded = shown.Count(m => loaded != null && loaded.Contains(m, StringComparer.OrdinalIgnoreCase));
+                int chosen = shown.IndexOf(Plugin.Model.Value.Trim());
                 // The current model is kept only if it is loaded, or if nothing is reported
-                // loaded. E.g. loaded list [a, b, c] with asLoaded 1 and current "c" (index 2 >=
+                // loaded. E.g. shown list [a, b, c] with asLoaded 1 and current "c" (index 2 >=
                 // 1): "a" is chosen.
                 Plugin.Model.Value = (chosen < 0 || (chosen >= asLoaded && asLoaded != 0))
-                    ? loaded.FirstOrDefault() ?? "" : loaded[chosen];
+                    ? shown.FirstOrDefault() ?? "" : shown[chosen];
                 _fetchedFor = preset.Id;
-                _fetchedModels = loaded;
-                _lmLoaded = loadedModels;
-                brain = loaded.Count > 0
+                _fetchedModels = shown;
+                _lmLoaded = loaded;
+                brain = shown.Count > 0
                     ? Lang.Get("settings.all_local_ai", ("service", preset.Name), ("model", Plugin.Model.Value))
                     : Lang.Get("settings.all_local_no_model", ("service", preset.Name));
                 found = true;
