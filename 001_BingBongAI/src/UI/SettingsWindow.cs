@@ -1967,9 +1967,9 @@ internal sealed class SettingsWindow : MenuWindow
             List<string> loaded = await ChatClient.LoadedLmStudioModelsAsync(endpoint, default);
             // Matched ignoring case. Example: models [x, y, z] with loaded [z] give [z, x, y].
             var byLoaded = models.Where(m => loaded.Contains(m, StringComparer.OrdinalIgnoreCase)).ToList();
-            var rest = new List<string>(byLoaded);
-            rest.AddRange(models.Except(byLoaded));
-            return (rest, loaded);
+            var ordered = new List<string>(byLoaded);
+            ordered.AddRange(models.Except(byLoaded));
+            return (ordered, loaded);
         }
         catch (ChatException) { return (models, null); }
     }
