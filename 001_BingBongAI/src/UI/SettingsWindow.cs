@@ -2003,10 +2003,10 @@ internal sealed class SettingsWindow : MenuWindow
                                     ? WithoutSnapshots(_fetchedModels) : new List<string>();
         // For a service with routes: a saved model none of them covers is
         // reported rather than listed.
-        string added = preset.Routes.Length > 0 && current.Length > 0
+        string unrouted = preset.Routes.Length > 0 && current.Length > 0
                        && preset.BaseUrlFor(current) == null ? current : null;
         // Otherwise the saved model goes first, so it can always be seen selected.
-        if (added == null && current.Length > 0 && !models.Contains(current, StringComparer.OrdinalIgnoreCase))
+        if (unrouted == null && current.Length > 0 && !models.Contains(current, StringComparer.OrdinalIgnoreCase))
             models.Insert(0, current);
 
         // Why the list is empty or short: no reason once a list is known, else a missing key, a
@@ -2037,7 +2037,7 @@ internal sealed class SettingsWindow : MenuWindow
         }
         if (why != null) Note(why);
 
-        if (added != null) Note(Lang.Get("settings.model_gone", ("model", added)));
+        if (unrouted != null) Note(Lang.Get("settings.model_gone", ("model", unrouted)));
     }
 
     // Models shown as buttons before a list is cut short or becomes a dropdown.
