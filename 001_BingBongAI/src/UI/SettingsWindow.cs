@@ -232,8 +232,7 @@ internal sealed class SettingsWindow : MenuWindow
                 ("list", string.Join(", ", GameHooks.Broken.ToArray()))), 20f, UiKit.Bad, Content);
 
         // Only this part scrolls, so the buttons below stay where they are.
-        _panel = UiKit.ScrollArea(_frame, Content, 9f, out ScrollRect scrollRect);
-        _scroll = scrollRect;
+        _panel = UiKit.ScrollArea(_frame, Content, 9f, out _scroll);
         _scrolledTab = _tab;
 
         switch (_tab)
