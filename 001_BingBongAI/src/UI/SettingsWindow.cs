@@ -54,8 +54,8 @@ internal sealed class SettingsWindow : MenuWindow
     /// Provider id to the (address, model) last typed for it, for services that take a typed
     /// address.
     /// </summary>
-    private static readonly Dictionary<string, ValueTuple<string, string>> s_typed =
-        new Dictionary<string, ValueTuple<string, string>>();
+    private static readonly Dictionary<string, (string, string)> s_typed =
+        new Dictionary<string, (string, string)>();
     /// <summary>
     /// The online listening service that the Online chip returns to.
     /// </summary>
@@ -871,7 +871,7 @@ internal sealed class SettingsWindow : MenuWindow
     }
 
     private void DropdownRow(string label, string current,
-        IReadOnlyList<ValueTuple<string, string>> options, string selected, Action<string> pick,
+        IReadOnlyList<(string, string)> options, string selected, Action<string> pick,
         string buttonText = null, UnityEngine.Events.UnityAction onButton = null)
     {
         RectTransform row = UiKit.Row(_panel, "Dropdown", 12f, TextAnchor.MiddleLeft, Content);
