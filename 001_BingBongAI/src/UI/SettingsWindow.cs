@@ -354,8 +354,8 @@ internal sealed class SettingsWindow : MenuWindow
 
         // The services of the chosen group.
         DropdownRow("", PresetName(preset),
-            BingBongAI.Ai.ProviderPreset.All.Where(p => IsLocalGroup(p) == local).Select(p => (PresetName(p), p.Id)).ToList(),
-            preset.Id, id => SwitchProvider(BingBongAI.Ai.ProviderPreset.Find(id)));
+            ProviderPreset.All.Where(p => IsLocalGroup(p) == local).Select(p => (PresetName(p), p.Id)).ToList(),
+            preset.Id, id => SwitchProvider(ProviderPreset.Find(id)));
 
         // A service's own note, where one is written.
         Note(Lang.Find("settings.service_note." + preset.Id));
@@ -1010,23 +1010,23 @@ internal sealed class SettingsWindow : MenuWindow
             () => SetScoreboard(false));
         Note(Lang.Get("settings.board_note"));
 
-        ChipGrid(Lang.Get("settings.personality"), BingBongAI.Brain.Prompts.Personalities.Select(id => (Lang.Get("persona_ui." + id), id)),
-            BingBongAI.Brain.Prompts.Personality, id => { ApplyFields(); Plugin.Personality.Value = id; Rebuild(); },
+        ChipGrid(Lang.Get("settings.personality"), Prompts.Personalities.Select(id => (Lang.Get("persona_ui." + id), id)),
+            Prompts.Personality, id => { ApplyFields(); Plugin.Personality.Value = id; Rebuild(); },
             id => Lang.Get("persona_ui.note." + id), smallLabel: false);
 
         // The free-text box exists only for the "custom" personality; ApplyFields saves it only
         // then.
-        if (BingBongAI.Brain.Prompts.Personality == "custom")
+        if (Prompts.Personality == "custom")
         {
             _persona = FieldRow(Lang.Get("settings.personality_custom"), Plugin.PersonalityCustom.Value, Lang.Get("persona_ui.custom_placeholder"));
             _persona.characterLimit = 400;
         }
-        Note(Lang.Get("persona_ui.note." + BingBongAI.Brain.Prompts.Personality));
+        Note(Lang.Get("persona_ui.note." + Prompts.Personality));
 
         RectTransform lengthRow = UiKit.Row(_panel, "Length", 10f, TextAnchor.MiddleLeft, Content);
         RowLabel(lengthRow, Lang.Get("settings.length"));
-        foreach (string id in BingBongAI.Brain.Prompts.Lengths)
-            UiKit.Chip(lengthRow, Lang.Get("length_ui." + id), 254.66667f, BingBongAI.Brain.Prompts.Length == id,
+        foreach (string id in Prompts.Lengths)
+            UiKit.Chip(lengthRow, Lang.Get("length_ui." + id), 254.66667f, Prompts.Length == id,
                 () => { ApplyFields(); Plugin.ReplyLength.Value = id; Rebuild(); });
         // Which language BingBong speaks, apart from the game's own.
         string uiLanguage = SpeechLanguage.NativeName(Lang.CodeFor(LocalizedText.CURRENT_LANGUAGE));
@@ -1178,7 +1178,7 @@ internal sealed class SettingsWindow : MenuWindow
         }
     }
 
-    private static string KeyInfo(BingBongAI.Ai.ProviderPreset preset)
+    private static string KeyInfo(ProviderPreset preset)
     {
         string key = SecretStore.Get(preset.KeyName);
         var parts = new List<string>();
@@ -1659,10 +1659,10 @@ internal sealed class SettingsWindow : MenuWindow
     /// Local and custom services share a group: both run on a computer the
     /// player chooses rather than on a company's website.
     /// </summary>
-    private static bool IsLocalGroup(BingBongAI.Ai.ProviderPreset preset) => preset.IsLocal || preset.IsCustom;
+    private static bool IsLocalGroup(ProviderPreset preset) => preset.IsLocal || preset.IsCustom;
 
     // The translated name when the preset has one, else its own name.
-    private static string PresetName(BingBongAI.Ai.ProviderPreset preset)
+    private static string PresetName(ProviderPreset preset)
         => preset.NameKey != null ? Lang.Get(preset.NameKey) : preset.Name;
 
     /// <summary>
@@ -1683,7 +1683,7 @@ internal sealed class SettingsWindow : MenuWindow
         SwitchProvider(target);
     }
 
-    private void SwitchProvider(BingBongAI.Ai.ProviderPreset preset)
+    private void SwitchProvider(ProviderPreset preset)
     {
         ApplyFields();
         // Any list or test still running for the old service sees the changed generation and drops
@@ -1773,7 +1773,7 @@ internal sealed class SettingsWindow : MenuWindow
         bool found = false;
         foreach (string id in new[] { "lmstudio", "ollama" })
         {
-            BingBongAI.Ai.ProviderPreset preset = BingBongAI.Ai.ProviderPreset.Find(id);
+            ProviderPreset preset = ProviderPreset.Find(id);
             try
             {
                 // No key is sent: a local service is asked for its list directly.
@@ -1808,7 +1808,7 @@ internal sealed class SettingsWindow : MenuWindow
         {
             // Nothing answered: LM Studio is chosen with no model, so the tab
             // shows that nothing is running.
-            var lm = BingBongAI.Ai.ProviderPreset.Find("lmstudio");
+            var lm = ProviderPreset.Find("lmstudio");
             Plugin.Provider.Value = lm.Id;
             Plugin.BaseUrl.Value = lm.BaseUrl;
             Plugin.Model.Value = "";
@@ -1819,7 +1819,7 @@ internal sealed class SettingsWindow : MenuWindow
 
     // Whether the address is one of the ready-made services' own.
     private static bool IsReadyMadeAddress(string url) =>
-        BingBongAI.Ai.ProviderPreset.IsReadyMade(url);
+        ProviderPreset.IsReadyMade(url);
 
     private void SaveKeyFromField()
     {
@@ -1898,7 +1898,7 @@ internal sealed class SettingsWindow : MenuWindow
     {
         ApplyFields();
         Plugin.Model.Value = id;
-        string suggested = BingBongAI.Brain.BingBongBrain.Preset.BaseUrlFor(id);
+        string suggested = BingBongBrain.Preset.BaseUrlFor(id);
         // Left as it was when the model has no route of its own.
         if (suggested != null) Plugin.BaseUrl.Value = suggested;
         SetStatus("", UiKit.Ink, rebuild: true);
