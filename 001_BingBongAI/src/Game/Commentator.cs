@@ -233,7 +233,7 @@ internal static class Commentator
         float now = Time.time;
         // The checks come before the chance roll, so a skipped remark never uses up the roll.
         var reason = now < s_restUntil ? "on a break" :
-            now - s_lastComment < 8f ? "just spoke" :
+            now - s_lastComment < MinGapSeconds ? "just spoke" :
             BingBongBrain.Busy ? "still answering" : null;
         if (reason != null) { Plugin.Verbose($"Commentator skips ({reason}): {text}"); return; }
         var near = Speaker(where, thrower);
