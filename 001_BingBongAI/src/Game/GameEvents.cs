@@ -138,9 +138,9 @@ namespace BingBongAI.Game
             if (booth == null)
                 return;
             Vector3 spot = booth.position;
-            // The booth's spot is a point; only the side where x is smaller counts, within 6
-            // units, which matches BoothDistance.
-            bool nearIt(Vector3 p) => p.x < spot.x && Vector3.Distance(p, spot) < 6f;
+            // The booth's spot is a point; only the side where x is smaller counts, within
+            // BoothDistance.
+            bool nearIt(Vector3 p) => p.x < spot.x && Vector3.Distance(p, spot) < BoothDistance;
 
             List<Character> together = ScoutNames.Scouts().Where(s => !s.data.dead && nearIt(s.Center)).ToList();
 
