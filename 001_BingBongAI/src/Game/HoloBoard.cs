@@ -263,7 +263,7 @@ internal sealed class HoloBoard : MonoBehaviour
         Place(made.rectTransform, new Vector2(20f, -92f), new Vector2(stats - 30f, 164f));
 
         var of = Label(panel, Lang.Get("board.of", ("shots", player.Shots)), 54f,
-            Light(colour, FadeSeconds), TextAlignmentOptions.MidlineLeft);
+            Light(colour, 0.6f), TextAlignmentOptions.MidlineLeft);
         Fit(of, 30f);
         Place(of.rectTransform, new Vector2(stats, -90f), new Vector2(width - stats - Gap, 70f));
 
@@ -323,7 +323,7 @@ internal sealed class HoloBoard : MonoBehaviour
 
         // One tile is a strip of texels scrolled upward against the height of the screen; the wrap
         // does the rest.
-        _scan.uvRect = new Rect(0f, -now * FadeSeconds, 1f, _rect!.sizeDelta.y / 8f);
+        _scan.uvRect = new Rect(0f, -now * 0.6f, 1f, _rect!.sizeDelta.y / 8f);
     }
 
     private void LateUpdate()
