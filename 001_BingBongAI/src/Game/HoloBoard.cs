@@ -39,7 +39,7 @@ internal sealed class HoloBoard : MonoBehaviour
     private const float StaleSeconds = 150f;        // Hidden when nothing new arrives this long
     private const float FadeSeconds = 0.6f;         // Fading in and out
 
-    private static global::UnityEngine.Color Holo => new global::UnityEngine.Color(0.45f, 0.9f, 1f, 1f);
+    private static Color Holo => new Color(0.45f, 0.9f, 1f, 1f);
     private static Texture2D? s_scanTexture;
     private static Sprite? s_glow;
     private static Sprite? s_dot;
