@@ -339,8 +339,8 @@ internal sealed class HoloBoard : MonoBehaviour
         stuck.y = 0f;
 
         // From the camera to the screen.
-        var away = MainCamera.instance != null ? MainCamera.instance.cam : Camera.main;
-        var current = away != null ? transform.position - away.transform.position : stuck;
+        var camera = MainCamera.instance != null ? MainCamera.instance.cam : Camera.main;
+        var current = camera != null ? transform.position - camera.transform.position : stuck;
         current.y = 0f;
         // If the facing was flat or zero, the screen simply faces the camera direction.
         if (stuck.sqrMagnitude < 0.001f)
