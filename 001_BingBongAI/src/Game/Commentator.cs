@@ -200,7 +200,7 @@ internal static class Commentator
         // Set even for a null thrower, so any shot keeps the game alive.
         s_lastEvent = now;
         if (thrower == null) return null;
-        string key = ScoutNames.Of(thrower);
+        string name = ScoutNames.Of(thrower);
         int actor = thrower.photonView != null && thrower.photonView.Owner != null
             ? thrower.photonView.Owner.ActorNumber
             : thrower.GetInstanceID();
@@ -208,11 +208,11 @@ internal static class Commentator
         {
             // Game time on the board runs from the first player's first shot.
             if (s_scores.Count == 0) s_gameStart = now;
-            s_scores[actor] = score = new Score(key) { Order = actor };
+            s_scores[actor] = score = new Score(name) { Order = actor };
         }
         // Names and colour refresh on every shot, so a change mid-game reaches the board.
-        score.Name = key;
-        score.Nick = string.IsNullOrWhiteSpace(thrower.characterName) ? key : thrower.characterName.Trim();
+        score.Name = name;
+        score.Nick = string.IsNullOrWhiteSpace(thrower.characterName) ? name : thrower.characterName.Trim();
         score.Colour = ScoutNames.ColourOf(thrower);
         return score;
     }
