@@ -17,7 +17,7 @@ namespace BingBongAI.Game
 
             // The summary is measured from Bing Bong's own position when known, else from the
             // local scout, else from the world origin.
-            Vector3 within = place != null ? place.Position
+            Vector3 origin = place != null ? place.Position
                 : Character.localCharacter != null ? Character.localCharacter.Center : Vector3.zero;
 
             MapHandler map = Singleton<MapHandler>.Instance;
@@ -29,7 +29,7 @@ namespace BingBongAI.Game
             {
                 text.AppendLine("- " + Lang.Get("ctx.place",
                     ("place", Place(map)),
-                    ("height", Mathf.RoundToInt(within.y * CharacterStats.unitsToMeters))));
+                    ("height", Mathf.RoundToInt(origin.y * CharacterStats.unitsToMeters))));
                 string time = TimeOfDay();
                 if (time != null)
                     text.AppendLine("- " + time);
@@ -75,12 +75,12 @@ namespace BingBongAI.Game
                 : spot == BingBongSpot.Backpack ? Lang.Get("ctx.has_you_backpack")
                 : Lang.Get("ctx.holds_you");
             foreach (var scout in scouts)
-                text.AppendLine("  - " + DescribeScout(scout.Key, scout.Value, holder, yours, within));
+                text.AppendLine("  - " + DescribeScout(scout.Key, scout.Value, holder, yours, origin));
 
-            if (Commentator.Status(within) is string status)
+            if (Commentator.Status(origin) is string status)
                 text.AppendLine("- " + status);
 
-            if (BingBongAI.Pigs.PigsLink.Describe(within, place?.Carrier) is string pigs)
+            if (BingBongAI.Pigs.PigsLink.Describe(origin, place?.Carrier) is string pigs)
                 text.AppendLine("- " + pigs);
 
             // Every line ends with a line break, so the trailing one is trimmed off.
