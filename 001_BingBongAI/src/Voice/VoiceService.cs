@@ -117,8 +117,7 @@ namespace BingBongAI.Voice
             // also converts any old single Id that resolved.
             chosen[LanguagePrefix(language)] = voiceId;
 
-            string packed = string.Join(";", System.Linq.Enumerable.Select(chosen, (pair) => pair.Key + "=" + pair.Value));
-            Plugin.WindowsVoiceId.Value = packed;
+            Plugin.WindowsVoiceId.Value = string.Join(";", System.Linq.Enumerable.Select(chosen, (pair) => pair.Key + "=" + pair.Value));
         }
 
         /// <summary>"en-US" and "en-GB" are one language for this.</summary>
