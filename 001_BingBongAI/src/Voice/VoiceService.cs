@@ -318,10 +318,9 @@ namespace BingBongAI.Voice
                         AudioClip downloaded = await DownloadClipAsync(url,
                             falGemini ? AudioType.WAV : AudioType.MPEG,
                             TimeSpan.FromSeconds(Plugin.TimeoutSeconds.Value));
-                        clip = downloaded;
                         Plugin.Log.LogInfo($"fal.ai voice {falModel}: {falTask:0.0} s, with download {falWatch.Elapsed.TotalSeconds:0.0} s, {text.Length} letters.");
                         LastError = "";
-                        return Spent(text, ToClip(FromClip(clip)));
+                        return Spent(text, ToClip(FromClip(downloaded)));
                     }
                     catch (ChatException)
                     {
