@@ -569,14 +569,14 @@ namespace BingBongAI.Voice
             // volume setting. For example, rms 0.05 gives 0.15 / 0.05 = 3, and at volume 0.8 that
             // is 2.4. An rms of 0.01 would ask for 15 but gets 6. An rms at or below 0.001 keeps a
             // gain of 1, so near-silent audio is not blown up into noise.
-            float tuning = (rms > 0.001f ? Mathf.Clamp(SpeechLevel / rms, 0.25f, 6f) : 1f) * volume;
+            float gain = (rms > 0.001f ? Mathf.Clamp(SpeechLevel / rms, 0.25f, 6f) : 1f) * volume;
 
             // Beyond the knee the signal is folded in a smooth curve up to a peak of 1.0
             // rather than being cut off at full scale.
             const float knee = 0.7f;
             for (int i = 0; i < samples.Length; i++)
             {
-                float v = samples[i] * tuning;
+                float v = samples[i] * gain;
                 float abs = Math.Abs(v);
                 // Samples at or below the knee pass through unchanged. Above it, the curve
                 // approaches 1.0 but never reaches it. For example, 1.0 becomes 0.7 + 0.3 *
