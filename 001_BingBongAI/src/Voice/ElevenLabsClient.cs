@@ -95,7 +95,6 @@ namespace BingBongAI.Voice
                      .Where(m => (bool?)m["can_do_text_to_speech"] != false)
                      .Select(m => (string)m["model_id"])
                      .Where(id => !string.IsNullOrWhiteSpace(id))
-                     .Select(id => id)
                      .ToList();
       }
       catch (JsonException x) { throw new ChatException(ChatErrorKind.BadResponse, "The ElevenLabs model list is not JSON.", x); }
