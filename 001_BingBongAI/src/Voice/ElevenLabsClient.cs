@@ -50,8 +50,8 @@ namespace BingBongAI.Voice
       for (int page = 0; page < 3; page++) // 300 at most
       {
         string path = "v2/voices?page_size=100" + (token != null ? "&next_page_token=" + Uri.EscapeDataString(token) : "");
-        string ask = await ChatClient.GetStringAsync(endpoint, path, TimeSpan.FromSeconds(15), cancel).ConfigureAwait(false);
-        JObject answer = Parse(ask);
+        string json = await ChatClient.GetStringAsync(endpoint, path, TimeSpan.FromSeconds(15), cancel).ConfigureAwait(false);
+        JObject answer = Parse(json);
         foreach (JToken voice in answer["voices"] as JArray ?? new JArray())
         {
           string id = (string)voice["voice_id"];
