@@ -83,7 +83,7 @@ namespace BingBongAI.Voice
         public static IReadOnlyList<(string Name, string Display, string Label)> VoicesFor(string model) =>
             IsGemini(model)
                 ? (model.IndexOf("gemini-3-1", StringComparison.OrdinalIgnoreCase) >= 0
-                    ? GeminiVoices.Take(30).ToList() : (IReadOnlyList<(string, string, string)>)GeminiVoices)
+                    ? GeminiVoices.Take(30).ToList() : GeminiVoices)
                 : Voices;
 
         /// <summary>
