@@ -47,10 +47,10 @@ internal static class ListenService
     /// <summary>The address of the recognizer; a blank model or address means its default.</summary>
     public static ChatEndpoint Endpoint => Provider switch
     {
-        OpenAi => new(OpenAiUrl, OrDefault(Plugin.ListenOpenAiModel.Value, OpenAiModels[0])!, SecretStore.Get(KeyName(OpenAi)!), ChatProtocol.OpenAiCompatible),
+        OpenAi => new(OpenAiUrl, OrDefault(Plugin.ListenOpenAiModel.Value, OpenAiModels[0]), SecretStore.Get(KeyName(OpenAi)), ChatProtocol.OpenAiCompatible),
         Server => new(Plugin.ListenServerUrl.Value.Trim(), Plugin.ListenServerModel.Value.Trim(), SecretStore.Get(ServerKey), ChatProtocol.OpenAiCompatible),
         Local => new(Plugin.ListenLocalUrl.Value.Trim(), Plugin.ListenLocalModel.Value.Trim(), null, ChatProtocol.OpenAiCompatible),
-        _ => new(GroqUrl, OrDefault(Plugin.ListenGroqModel.Value, GroqModels[0])!, SecretStore.Get(KeyName(Groq)!), ChatProtocol.OpenAiCompatible),
+        _ => new(GroqUrl, OrDefault(Plugin.ListenGroqModel.Value, GroqModels[0]), SecretStore.Get(KeyName(Groq)), ChatProtocol.OpenAiCompatible),
     };
     // A cleared setting is saved as an empty string, so read an empty model as unset.
     private static string OrDefault(string model, string fallback) => string.IsNullOrWhiteSpace(model) ? fallback : model.Trim();
@@ -61,7 +61,7 @@ internal static class ListenService
         Off => false,
         Server => !string.IsNullOrWhiteSpace(Plugin.ListenServerUrl.Value),
         Local => !string.IsNullOrWhiteSpace(Plugin.ListenLocalUrl.Value),
-        var p => SecretStore.Has(KeyName(p)!),
+        var p => SecretStore.Has(KeyName(p)),
     };
 
     /// <summary>
@@ -373,7 +373,7 @@ internal static class SpeechClient
             if (string.IsNullOrWhiteSpace(id)) continue;
             var name = (string?)(entry as JObject)?["name"] ?? id;
             var language = (string?)(entry as JObject)?["language"] ?? "";
-            voices.Add(new VoiceInfo(id!, name!, language, "", false));
+            voices.Add(new VoiceInfo(id, name, language, "", false));
         }
         return voices;
     }
