@@ -52,8 +52,8 @@ namespace BingBongVoice {
                     if (config.TryGetValue("dataset", out Object dataset) && dataset is String datasetName && datasetName.Length > 0) {
                         name = datasetName;
                     }
-                    if (config.TryGetValue("language", out Object spoken) && spoken is Dictionary<String, Object> tongue && tongue.TryGetValue("code", out Object code) && code is String code2) {
-                        language = code2;
+                    if (config.TryGetValue("language", out Object spoken) && spoken is Dictionary<String, Object> tongue && tongue.TryGetValue("code", out Object code) && code is String languageCode) {
+                        language = languageCode;
                     }
                 } catch (Exception x) when (x is IOException || x is ArgumentException || x is InvalidOperationException || x is InvalidCastException) {
                 }
