@@ -294,7 +294,7 @@ namespace BingBongVoice {
                 inputs.Add(NamedOnnxValue.CreateFromTensor("sid", new DenseTensor<Int64>(new[] { _defaultSpeaker }, new[] { 1 })));
             }
             using (IDisposableReadOnlyCollection<DisposableNamedOnnxValue> output = _session.Run(inputs)) {
-                Single[] audio = ((NamedOnnxValue) output.First()).AsEnumerable<Single>().ToArray();
+                Single[] audio = output.First().AsEnumerable<Single>().ToArray();
 
                 // scaled so the loudest part is at full volume
                 Single loudest = 0;
