@@ -198,8 +198,7 @@ namespace BingBongVoice {
             foreach ((String phonemes, String mark, Boolean endsSentence) in Espeak.Clauses(_espeakVoice, text)) {
 
                 // the language flags are left out
-                String noTag = s_languageFlags.Replace(phonemes, "");
-                String clause = noTag + mark;
+                String clause = s_languageFlags.Replace(phonemes, "") + mark;
                 // Marks inside a sentence get a trailing space so the next clause reads as a new
                 // word; sentence-ending marks do not.
                 if (mark == "," || mark == ":" || mark == ";") {
