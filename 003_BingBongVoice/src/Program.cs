@@ -46,8 +46,6 @@ namespace BingBongVoice {
 
             // load the engine and the first voice now, so a missing runtime shows before the game asks
             try {
-                // Loads the engine and the first voice up front. A missing native library or bad
-                // architecture is reported here rather than at the first request.
                 Espeak.Initialize();
                 s_voices.Get((string)available[0]["id"]);
             } catch (Exception error) when (error is DllNotFoundException || error is BadImageFormatException ||
@@ -272,8 +270,7 @@ namespace BingBongVoice {
         static byte[] ReadExactly(NetworkStream stream, int size) {
             // grow with what actually arrives rather than with what the header announces
             using (MemoryStream buffer = new MemoryStream()) {
-                // Reads in chunks of at most 80 KiB. The buffer grows only with bytes that
-                // actually arrive.
+                // Reads in chunks of at most 80 KiB.
                 byte[] chunk = new byte[Math.Min(size, 81920)];
                 while (buffer.Length < size) {
                     int got = stream.Read(chunk, 0, (int)Math.Min(chunk.Length, size - buffer.Length));
