@@ -434,11 +434,10 @@ namespace BingBongAI.Ai
         static async Task<string> SendAsync(ChatEndpoint endpoint, HttpMethod method, string path,
             string? jsonBody, string? anthropicBeta, TimeSpan timeout, CancellationToken cancel)
         {
-            Encoding encoding = Encoding.UTF8;
             byte[] raw = await SendRawAsync(endpoint, method, path, jsonBody, anthropicBeta, timeout, cancel)
                 .ConfigureAwait(false);
             // The answer is always decoded as UTF-8, whatever charset the response declares.
-            return encoding.GetString(raw);
+            return Encoding.UTF8.GetString(raw);
         }
 
         // ---- media and upload endpoints (no chat semantics) ----
@@ -452,10 +451,9 @@ namespace BingBongAI.Ai
         internal static async Task<string> PostFormAsync(ChatEndpoint endpoint, string path,
             HttpContent form, TimeSpan timeout, CancellationToken cancel)
         {
-            Encoding encoding = Encoding.UTF8;
             byte[] raw = await SendRawAsync(endpoint, HttpMethod.Post, path, null, null, timeout, cancel, form)
                 .ConfigureAwait(false);
-            return encoding.GetString(raw);
+            return Encoding.UTF8.GetString(raw);
         }
 
         /// <summary>GETs a path that answers with text.</summary>
