@@ -112,7 +112,6 @@ namespace BingBongAI.Ai
                         && ((string)m["type"] == "llm" || (string)m["type"] == "vlm"))
                     .Select(m => (string)m["id"])
                     .Where(id => !string.IsNullOrWhiteSpace(id))
-                    .Select(id => id!)
                     .ToList();
             }
             catch (JsonException e)
