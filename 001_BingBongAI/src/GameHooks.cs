@@ -37,7 +37,7 @@ internal static class GameHooks
                 if (!patch.IsDefined(typeof(HarmonyPatch), inherit: false)) continue;
                 // A class-level [HarmonyPatch] gives the default target; a method's own attribute
                 // overrides it field by field below.
-                declaring = (patch.GetCustomAttributes<HarmonyPatch>(false).FirstOrDefault() as HarmonyAttribute)?.info;
+                declaring = patch.GetCustomAttributes<HarmonyPatch>(false).FirstOrDefault()?.info;
                 methods = AccessTools.GetDeclaredMethods(patch);
             }
             catch (Exception e) { n++; Fail(patch.Name, e); continue; }
@@ -56,7 +56,7 @@ internal static class GameHooks
                     bool post = m.IsDefined(typeof(HarmonyPostfix), false) || m.Name == "Postfix";
                     if (!pre && !post) continue;
 
-                    var target = (m.GetCustomAttributes<HarmonyPatch>(false).FirstOrDefault() as HarmonyAttribute)?.info ?? declaring;
+                    var target = m.GetCustomAttributes<HarmonyPatch>(false).FirstOrDefault()?.info ?? declaring;
                     Type type = target?.declaringType ?? declaring?.declaringType;
                     string name = target?.methodName ?? declaring?.methodName;
                     if (type == null || name == null) throw new InvalidOperationException("no target method");
