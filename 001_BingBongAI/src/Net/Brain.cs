@@ -264,10 +264,10 @@ internal static class Brain
     public static int CompareBuilds(string a, string b)
     {
         // Either side unreadable gives zero, not an order.
-        if (!System.Version.TryParse(a, out var older) || !System.Version.TryParse(b, out var newer)) {
+        if (!System.Version.TryParse(a, out var versionA) || !System.Version.TryParse(b, out var versionB)) {
             return 0;
         }
-        return older.CompareTo(newer);
+        return versionA.CompareTo(versionB);
     }
 
     /// <summary>The modded players whose build isn't this one.</summary>
