@@ -190,17 +190,17 @@ namespace BingBongAI
             // Codes are compared ignoring case, so "PT-BR.json" and "pt-br.json" fill one table.
             var tables = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
             Assembly asm = Assembly.GetExecutingAssembly();
-            foreach (string primary in asm.GetManifestResourceNames())
+            foreach (string resource in asm.GetManifestResourceNames())
             {
-                if (primary.StartsWith("Lang.", StringComparison.Ordinal) && primary.EndsWith(".json", StringComparison.Ordinal))
+                if (resource.StartsWith("Lang.", StringComparison.Ordinal) && resource.EndsWith(".json", StringComparison.Ordinal))
                 {
                     // Strips the 5-character "Lang." prefix and the 5-character ".json" suffix, so
                     // "Lang.pt-br.json" gives "pt-br"; the code is lower-cased to match the keys
                     // CodeFor returns.
-                    string code = primary.Substring(5, primary.Length - 5 - 5).ToLowerInvariant();
-                    using Stream stream = asm.GetManifestResourceStream(primary);
+                    string code = resource.Substring(5, resource.Length - 5 - 5).ToLowerInvariant();
+                    using Stream stream = asm.GetManifestResourceStream(resource);
                     using var reader = new StreamReader(stream);
-                    Merge(tables, code, reader.ReadToEnd(), primary);
+                    Merge(tables, code, reader.ReadToEnd(), resource);
                 }
             }
 
