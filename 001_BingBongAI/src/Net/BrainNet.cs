@@ -305,7 +305,7 @@ namespace BingBongAI.Net
                         var (wave, rate) = await Task.Run(() => VoiceCodec.Decode(audio));
                         // Samples are clamped before the cast, because a decoded value above 1.0
                         // would otherwise wrap around as a short.
-                        short[] pcm = VoiceCodec.Resample(wave, rate, QuestionBitrate).Select(f => (short)Mathf.Clamp(f * 32767f, -32768, 32767)).ToArray();
+                        short[] pcm = VoiceCodec.Resample(wave, rate, Voice.MicRecorder.SampleRate).Select(f => (short)Mathf.Clamp(f * 32767f, -32768, 32767)).ToArray();
                         string heard = await Voice.ListenService.RecognizeAsync(pcm);
                         if (string.IsNullOrWhiteSpace(heard)) { Refuse(guest, "msg.not_heard"); break; }
 
