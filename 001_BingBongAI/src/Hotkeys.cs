@@ -131,8 +131,7 @@ internal sealed class Hotkeys : MonoBehaviour
         {
             if (Plugin.AiEnabled.Value)
             {
-                // The 25 shown to the player should match TalkDistance.
-                Messages.Show(Lang.Get("msg.no_bingbong", ("m", 25)));
+                Messages.Show(Lang.Get("msg.no_bingbong", ("m", TalkDistance)));
             }
             return;
         }
