@@ -1,5 +1,0 @@
-#nullable enable
-using System.Net.Http;
-using System.Net.Http.Headers;
-
-namespace BingBongAI.Ai;
