@@ -119,8 +119,6 @@ internal static class Brain
     /// <summary>
     /// The scout's name when the player has a character, otherwise their nickname.
     /// </summary>
-    /// <param name="player"></param>
-    /// <returns></returns>
     public static string NameOf(Player player)
     {
         // With no character, for example before spawning, the Photon nickname is used.

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading.Tasks;
 using BepInEx.Logging;
 using BingBongAI.Ai;
@@ -99,8 +100,8 @@ namespace BingBongAI.Voice
             }
 
             // Voices are matched by prefix only, so an "en-GB" voice can serve an "en-US" request.
-            List<VoiceInfo> installed = System.Linq.Enumerable.ToList(
-                System.Linq.Enumerable.Where(WindowsVoices, (v) => LanguagePrefix(v.Language) == prefix));
+            List<VoiceInfo> installed = WindowsVoices
+                .Where((v) => LanguagePrefix(v.Language) == prefix).ToList();
             return installed.Count == 0 ? null : WindowsVoice.Pick(installed, prefix);
         }
 
@@ -117,7 +118,7 @@ namespace BingBongAI.Voice
             // also converts any old single Id that resolved.
             chosen[LanguagePrefix(language)] = voiceId;
 
-            Plugin.WindowsVoiceId.Value = string.Join(";", System.Linq.Enumerable.Select(chosen, (pair) => pair.Key + "=" + pair.Value));
+            Plugin.WindowsVoiceId.Value = string.Join(";", chosen.Select((pair) => pair.Key + "=" + pair.Value));
         }
 
         /// <summary>"en-US" and "en-GB" are one language for this.</summary>
